@@ -24,15 +24,6 @@ namespace Core
         /// Handler signatures for the events below; most of them pass the ApplicationLogic instance
         /// that raised the event as their first argument.
         /// </summary>
-        public delegate void LoadEventHandler(ApplicationLogic a, string message);
-        public delegate void NotifyUserOfUpdateEventHandler(ApplicationLogic a, bool newAppCodeVersionExists, bool appConfigFileChanged);
-        public delegate void ApplicationExitEventHandler();
-        public delegate void UpdateJobLabelEventHandler(string message);
-        public delegate void UpdatePlaylistUIEventHandler(ApplicationLogic a, List<DLL_Track> tracks);
-        public delegate void UpdateShortlistUIEventHandler(ApplicationLogic a, List<DLL_Track> tracks);
-        public delegate void RedrawPlaylistUIEventHandler(ApplicationLogic a);
-        public delegate void AccountConnectionStateChangedEventHandler(ApplicationLogic a, bool state);
-        public delegate void PreloadsChangedEventHandler(ApplicationLogic a);
 
         /// <summary>
         /// Readonly fixes only the list reference, so the list's contents can still change but the
@@ -44,6 +35,18 @@ namespace Core
         /// assigned to this field.
         /// </summary>
         private MusicFileTypes _musicFileTypeInView = MusicFileTypes.All;
+
+        private NotifyUserOfUpdateEventHandler af;
+        private ApplicationExitEventHandler ag;
+        private static UpdateJobLabelEventHandler ah;
+        private static AutoSyncManager.AutoSyncPollStartedEventHandler ai;
+        private static AutoSyncManager.AutoSyncPollFinishedEventHandler aj;
+        private UpdatePlaylistUIEventHandler ak;
+        private UpdateShortlistUIEventHandler al;
+        private RedrawPlaylistUIEventHandler am;
+        private FacebookManager.OpenWebDialogEventHandler an;
+        private AccountConnectionStateChangedEventHandler ao;
+        private PreloadsChangedEventHandler ap;
 
         /// <summary>
         /// Handlers added and removed through this event are combined into and taken out of af, so

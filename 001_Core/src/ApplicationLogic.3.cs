@@ -357,17 +357,17 @@ namespace Core
 
         private static void HandleAutoSyncPollFinishedEvent()
         {
-            if (AutoSyncPollFinished != null)
+            if (aj != null)
             {
-                AutoSyncPollFinished();
+                aj();
             }
         }
 
         private static void HandleAutoSyncPollStartedEvent()
         {
-            if (AutoSyncPollStarted != null)
+            if (ai != null)
             {
-                AutoSyncPollStarted();
+                ai();
             }
         }
 
@@ -724,17 +724,17 @@ namespace Core
         #region Raise Event methods
         internal void RaisePreloadsChangedEvent()
         {
-            if (PreloadsChangedEvent != null)
+            if (ap != null)
             {
-                PreloadsChangedEvent();
+                ap();
             }
         }
 
         internal void RaiseOpenWebDialogEvent(WebDialogSpec webDialogSpec)
         {
-            if (OpenWebDialogEvent != null)
+            if (an != null)
             {
-                OpenWebDialogEvent(webDialogSpec);
+                an(webDialogSpec);
             }
         }
 

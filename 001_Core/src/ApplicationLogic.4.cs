@@ -5,7 +5,6 @@ using System.IO;
 using System.Net;
 using System.Threading;
 using APICommon.Common;
-using Core.AccountManagement;
 using Core.AutoSync;
 using log4net;
 

@@ -7,19 +7,12 @@ using System.Xml.Serialization;
 using System.Xml.Linq;
 using ICSharpCode.SharpZipLib.Zip;
 using APICommon.Common;
-using Common.Helpers;
 using Core.AutoSync;
 using log4net;
 using TagLib;
-using Core.CacheProviders.Downloader;
-using CacheProviders.Background;
-using CacheProviders.Background.Model;
 using log4net.Repository.Hierarchy;
 using log4net.Core;
-using Core.Managers;
 using System.Net.NetworkInformation;
-using Core.Utilities.NetworkUtils;
-using TrackDatasources;
 using ICSharpCode.SharpZipLib.Zip.Compression.Streams;
 
 namespace Core

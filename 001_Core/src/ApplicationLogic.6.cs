@@ -13,7 +13,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Diagnostics;
 using Core.ActionTracking;
-using Core.TrackList;
 using Core.AutoSync;
 
 namespace Core
@@ -193,7 +192,7 @@ namespace Core
             {
                 // Short-circuit order matters: with getUserConfirmation false no dialog is raised
                 // at all.
-                if (!getUserConfirmation || RaiseShowMessageEvent("Confirm remove", "Are you sure you want to remove \"" + trackToRemove.Title + "\" from your playlist?", MessageType.Question, MessageButtons.YesNo) == MessageResult.Ok)
+                if (!getUserConfirmation || RaiseShowMessageEvent("Confirm remove", "Are you sure you want to remove \"" + trackToRemove.Title + "\" from your playlist?", MessageType.Question, MessageButtons.YesNo) == MessageResult.Yes)
                 {
                     LogWriter.Debug("Removing track from playlist [" + trackToRemove.Title + "]");
 
@@ -223,7 +222,7 @@ namespace Core
         {
             if (tracksToRemove != null && tracksToRemove.Count > 0 && !BackgroundJobManager.IsProcessing(true))
             {   
-                if (!getUserConfirmation || RaiseShowMessageEvent("Confirm remove", "Are you sure you want to remove " + tracksToRemove.Count + " tracks from your playlist?", MessageType.Question, MessageButtons.YesNo) == MessageResult.Ok)
+                if (!getUserConfirmation || RaiseShowMessageEvent("Confirm remove", "Are you sure you want to remove " + tracksToRemove.Count + " tracks from your playlist?", MessageType.Question, MessageButtons.YesNo) == MessageResult.Yes)
                 {
                     // The lambda captures the list itself, so the caller must not change it while
                     // the job runs.
@@ -469,7 +468,7 @@ namespace Core
         {   
             if (tracksToRemove != null && tracksToRemove.Count > 0)
             {   
-                if (!getUserConfirmation || RaiseShowMessageEvent("Confirm remove", "Are you sure you want to remove " + tracksToRemove.Count + " tracks from your shortlist?", MessageType.Question, MessageButtons.YesNo) == MessageResult.Ok)
+                if (!getUserConfirmation || RaiseShowMessageEvent("Confirm remove", "Are you sure you want to remove " + tracksToRemove.Count + " tracks from your shortlist?", MessageType.Question, MessageButtons.YesNo) == MessageResult.Yes)
                 {
                     foreach(APICommon.Common.DLL_Track trackToRemove in tracksToRemove)
                     {
@@ -508,7 +507,7 @@ namespace Core
                     return;
                 }                               
 
-                if (forceRemove || RaiseShowMessageEvent("Confirm remove", "Are you sure you want to remove \"" + trackToRemove.Title + "\" from your shortlist?", MessageType.Question, MessageButtons.YesNo) == MessageResult.Ok)
+                if (forceRemove || RaiseShowMessageEvent("Confirm remove", "Are you sure you want to remove \"" + trackToRemove.Title + "\" from your shortlist?", MessageType.Question, MessageButtons.YesNo) == MessageResult.Yes)
                 {
                     DoRemoveTrackFromShortlist(trackToRemove, recordForAutoSync);
                 }
@@ -709,7 +708,7 @@ namespace Core
                 // accepting opens the dialog and cancels the exit.
                 if (!HasApplicationRunBefore() && !FeedbackSentRecently())
                 {
-                    if (RaiseShowMessageEvent("Feedback", "I pay attention to all feedback and it's very easy for you to send it anonymously.\n\nPlease leave some feedback before you leave so I can improve Trackhunter?", MessageType.Question, MessageButtons.YesNo) == MessageResult.Ok)
+                    if (RaiseShowMessageEvent("Feedback", "I pay attention to all feedback and it's very easy for you to send it anonymously.\n\nPlease leave some feedback before you leave so I can improve Trackhunter?", MessageType.Question, MessageButtons.YesNo) == MessageResult.Yes)
                     {
                         OpenSendFeedbackDialog();
                         return false;

@@ -6,7 +6,6 @@ using log4net;
 using APICommon.Common;
 using APICommon;
 using System.IO;
-using TH_GlobalResources;
 using System.Linq;
 using Core;
 
@@ -111,7 +110,7 @@ namespace Core
             catch (Exception ex)
             {
                 BackgroundJobManager.UpdateGUIForJobState("Failed", 100, false);
-                LogWriter.Error(ErrorHandling.ExtractExceptionInfo(ex, "Update failed"));
+                LogWriter.Error(ErrorHandler.ExtractExceptionInfo(ex, "Update failed"));
             }
             // Runs on every path, after success, no update or an exception, so the job state is
             // always cleared.

@@ -15,11 +15,6 @@ using System.IO.IsolatedStorage;
 using System.Threading;
 using log4net;
 using log4net.Config;
-using Core.Exceptions;
-using Core.Environment.Constant;
-using Core.Environment;
-using Core.AudioConversion;
-using Core.TaskRunner;
 using Core.AutoSync;
 using System.Runtime;
 
@@ -33,34 +28,6 @@ namespace Core
         /// declared with one of them passes exactly these values, so changing a signature breaks
         /// every handler that uses it.
         /// </summary>
-        public delegate void LoadEventHandler();
-        public delegate void TrackListClearedEventHandler(TrackListType trackListType);
-        public delegate void PlaylistChangedEventHandler(SollavanAPI.Playlist playlist);
-        public delegate void CleanupProgressEventHandler(String progress);
-        public delegate void JobFrameUpdateEventHandler(int jobFrame);
-        public delegate void ShowMessageEventHandler(String message, String title);
-        public delegate void ShowNotificationMessageEventHandler(String message, String subMessage, String title, bool autoHide);
-        public delegate void DownloadCompleteEventHandler(SollavanAPI.Track track, bool fromStorage);
-        public delegate void DownloadProgressEventHandler(SollavanAPI.Track track, int progress);
-        public delegate void PlayNextTrackEventHandler();
-        public delegate void TracksAddedToPlaylistEventHandler(IList<SollavanAPI.Track> tracks, bool addToPlaylistApproved);
-        public delegate void TrackUpdateProgressEventHandler(SollavanAPI.Track track, String message);
-        public delegate void TrackRemovedFromPlaylistEventHandler(SollavanAPI.Track track, int position);
-        public delegate void TracksRemovedFromPlaylistEventHandler(IList<SollavanAPI.Track> tracks);
-        public delegate void TrackRemovedFromShortlistEventHandler(SollavanAPI.Track track, int position);
-        public delegate void TrackLikedEventHandler(SollavanAPI.Track track, bool like);
-        public delegate void TrackUpdatedEventHandler(SollavanAPI.Track track);
-        public delegate void PreloadProgressEventHandler(int preloadedCount, SollavanCoreAPI.SearchResultType resultType, string sourceUrl);
-        public delegate void PreloadFinishedEventHandler();
-        public delegate void RecheckPricesProgressEventHandler(int progressPercentage, string message);
-        public delegate void SearchTracksProgressEventHandler(string message);
-        public delegate void NotifyUserOfUpdateEventHandler();
-        public delegate void ApplicationExitEventHandler();
-        public delegate void UpdateJobLabelEventHandler(UIController.ProgressBarState state, string jobLabel, int jobsInQueue);
-        public delegate void UpdatePlaylistUIEventHandler();
-        public delegate void UpdateShortlistUIEventHandler();
-        public delegate void RedrawPlaylistUIEventHandler();
-        public delegate void AccountConnectionStateChangedEventHandler(FacebookManager.AccountConnection accountConnection);
         #endregion
 
         #region Events
@@ -90,6 +57,28 @@ namespace Core
         public event PreloadFinishedEventHandler PreloadFinishedEvent;
         public event RecheckPricesProgressEventHandler RecheckPricesProgressEvent;
         public event SearchTracksProgressEventHandler SearchTracksProgressEvent;
+        #endregion
+
+        #region Raisers' names for the events above
+        private LoadEventHandler h { get { return AppLoadEvent; } }
+        private TrackListClearedEventHandler i { get { return TrackListClearedEvent; } }
+        private CleanupProgressEventHandler j { get { return CleanupProgressEvent; } }
+        private JobFrameUpdateEventHandler k { get { return JobFrameUpdateEvent; } }
+        private DownloadCompleteEventHandler o { get { return DownloadCompleteEvent; } }
+        private DownloadProgressEventHandler p { get { return DownloadProgressEvent; } }
+        private PlayNextTrackEventHandler q { get { return PlayNextTrackEvent; } }
+        private TracksAddedToPlaylistEventHandler r { get { return TracksAddedToPlaylistEvent; } }
+        private TrackUpdateProgressEventHandler t { get { return TrackUpdateProgressEvent; } }
+        private PlaylistChangedEventHandler u { get { return PlaylistChangedEvent; } }
+        private TrackRemovedFromPlaylistEventHandler v { get { return TrackRemovedFromPlaylistEvent; } }
+        private TracksRemovedFromPlaylistEventHandler w { get { return TracksRemovedFromPlaylistEvent; } }
+        private TrackRemovedFromShortlistEventHandler y { get { return TrackRemovedFromShortlistEvent; } }
+        private TrackLikedEventHandler z { get { return TrackLikedEvent; } }
+        private TrackUpdatedEventHandler aa { get { return TrackUpdatedEvent; } }
+        private PreloadProgressEventHandler ab { get { return PreloadProgressEvent; } }
+        private PreloadFinishedEventHandler ac { get { return PreloadFinishedEvent; } }
+        private RecheckPricesProgressEventHandler ad { get { return RecheckPricesProgressEvent; } }
+        private SearchTracksProgressEventHandler ae { get { return SearchTracksProgressEvent; } }
         #endregion
 
         #region Properties
