@@ -724,7 +724,7 @@ namespace Core
 
             // The profile update and server fetch run before cleanup so they happen while
             // application state is still loaded.
-            UpdateApplicationProfileAndFetchServerData(1);
+            UpdateApplicationProfileAndFetchServerData(APICommon.PiggybackProfileUpdateContext.AppExit);
             CleanupApplication();
             return true;
         }

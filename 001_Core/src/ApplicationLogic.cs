@@ -86,7 +86,7 @@ namespace Core
         /// The private setter means that only this class, in any of its partial declarations, can
         /// replace the profile, while other code can only read it.
         /// </summary>
-        public SollavanAPI.ApplicationProfile RemoteAppProfile { get; private set; }
+        public APICommon.RemoteAppProfile RemoteAppProfile { get; private set; }
         /// <summary>
         /// Returns the same object held in _envSettings, so callers cannot swap it out but do see
         /// any change made to it.

@@ -4,9 +4,7 @@ namespace Core
     {
         None,
         Playlist,
-        Shortlist,
-        TrackListTypePlaylist = Playlist,
-        TrackListTypeShortList = Shortlist
+        Shortlist
     }
 
     /// <summary>

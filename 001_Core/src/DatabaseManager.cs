@@ -37,7 +37,9 @@ namespace Core
         {
             try
             {
-                _dbConnectionString = string.Format("URI=file:{0},Version=3,BusyTimeout=100", inputFile);
+                // The folder goes in through |DataDirectory|, as the connection string parser turns every ',' into ';'.
+                AppDomain.CurrentDomain.SetData("DataDirectory", System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(inputFile)));
+                _dbConnectionString = string.Format("Data Source=|DataDirectory|{0},Version=3,BusyTimeout=100", System.IO.Path.GetFileName(inputFile));
                 LogWriter.Debug("Connecting to database [" + _dbConnectionString + "]");
                 _databaseConnection = new SqliteConnection(_dbConnectionString);
                 _databaseConnection.Open();
@@ -98,6 +100,8 @@ namespace Core
                     catch (Exception exception)
                     {
                         LogWriter.Error("Failed committing transaction: " + APICommon.Common.ErrorHandler.ExtractExceptionInfo(exception));
+                        RollbackTransaction();
+                        return false;
                     }
                     _activeTransaction = null;
                     return true;

@@ -173,7 +173,7 @@ namespace Core
         // Strip invalid XML characters
         private static string RemoveInvalidXmlCharacters(string text)
         {
-            var valid = text.Where(ch => XmlConvert.IsXmlChar(ch)).ToArray();
+            var valid = text.Where(ch => XmlConvert.IsXmlChar(ch) || char.IsSurrogate(ch)).ToArray();
             return new string(valid);
         }
 

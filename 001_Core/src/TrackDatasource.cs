@@ -1657,6 +1657,7 @@ namespace Core
                 }
                 catch (Exception e)
                 {
+                    ErrorsEncountered = true;
                     LogWriter.Error("[" + GetName() + "] URL[" + url + "]" + ErrorHandler.ExtractExceptionInfo(e));
                 }
 
@@ -1793,7 +1794,8 @@ namespace Core
 
         /// <summary>
         /// With Full, the base price already covers lossless and is left unchanged. With
-        /// Additional, the weighting is added. With Fixed, the weighting replaces the price.
+        /// Additional (also PriceMargin, BytesFromEnd), the weighting is added. With Percent, the
+        /// weighting is a fraction of the price added. With Fixed, the weighting replaces the price.
         /// </summary>
         public double AddLosslessWeighting(double price, string currencyCode)
         {
@@ -1801,9 +1803,16 @@ namespace Core
             {
                 double lossless = GetLosslessWeighting(currencyCode, price);
 
-                if (LosslessChargeType.Equals(APICommon.Common.LosslessChargeType.Additional))
+                if (LosslessChargeType.Equals(APICommon.Common.LosslessChargeType.Additional) ||
+                    LosslessChargeType.Equals(APICommon.Common.LosslessChargeType.PriceMargin) ||
+                    LosslessChargeType.Equals(APICommon.Common.LosslessChargeType.BytesFromEnd))
                 {
                     price += lossless;
+                }
+
+                if (LosslessChargeType.Equals(APICommon.Common.LosslessChargeType.Percent))
+                {
+                    price += price * lossless;
                 }
 
                 if (LosslessChargeType.Equals(APICommon.Common.LosslessChargeType.Fixed))
@@ -1899,8 +1908,16 @@ namespace Core
             }
 
             LogWriter.Debug("About to extract track data from response");
-            TrackFetchResult trackFetchResult = ExtractTrackDataFromResponse(sourceUrl, responseData,
-                ignoreGenre, isSearch);
+            TrackFetchResult trackFetchResult;
+            try
+            {
+                trackFetchResult = ExtractTrackDataFromResponse(sourceUrl, responseData, ignoreGenre, isSearch);
+            }
+            catch (Exception e)
+            {
+                LogWriter.Error("[" + GetName() + "] URL[" + sourceUrl + "] " + ErrorHandler.ExtractExceptionInfo(e));
+                trackFetchResult = new TrackFetchResult(new List<DLL_Track>(), null, 0);
+            }
             LogWriter.Debug(string.Format("Extracted TrackCount[{0}] RawTrackCount[{1}]",
                 trackFetchResult.NoOfTracksFound(), trackFetchResult.GetNoOfRawTracksFound()));
 
@@ -2049,7 +2066,7 @@ namespace Core
         /// <summary>
         /// Stops at the first track on any page that matches the target, or after
         /// MaxSearchPagesToFetch pages or a pending stop. A fetch error propagates to the caller,
-        /// whereas SearchTrackData logs it and carries on.
+        /// whereas SearchTrackData logs it and stops searching.
         /// </summary>
         public virtual DLL_Track SearchRecheckPricesTrackData(DLL_Track trackToFind)
         {
@@ -2082,7 +2099,7 @@ namespace Core
                 if (trackFetchResult != null)
                 {
                     moreToFind = trackFetchResult.IsAnotherPageToFetch();
-                    url = trackFetchResult.GetNextPageUrl();
+                    url = EnsureURLIsComplete(trackFetchResult.GetNextPageUrl());
                 }
 
                 pageCounter++;
@@ -2138,14 +2155,13 @@ namespace Core
                 {
                     LogWriter.Error(ErrorHandler.ExtractExceptionInfo(e,
                         GetName() + " Failed extracting tracks from URL during Search"));
+                    break;
                 }
 
-                // After a failed fetch, moreToFind and url keep their previous values, so the same
-                // URL is retried until the page limit is reached.
                 if (trackFetchResult != null)
                 {
                     moreToFind = trackFetchResult.IsAnotherPageToFetch();
-                    url = trackFetchResult.GetNextPageUrl();
+                    url = EnsureURLIsComplete(trackFetchResult.GetNextPageUrl());
                 }
 
                 pageCounter++;

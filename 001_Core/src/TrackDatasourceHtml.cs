@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using HtmlAgilityPack;
 using APICommon.Common;
 using APICommon.TrackDatasourceConfig;
+using Core.TrackDatasourceConfiguration;
 
 namespace Core
 {
@@ -67,6 +68,8 @@ namespace Core
             CanGetLatest = configuration.CanGetLatest;
             FindFriendly = configuration.FindFriendly;
             MaxSearchPagesToFetch = configuration.MaxSearchPagesToFetch;
+            StopWhenOlderTrackFound = configuration.StopWhenOlderTrackFound;
+            CanUseShoppingCart = configuration.CanUseShoppingCart;
             UserAgent = configuration.UserAgent;
             if (!string.IsNullOrEmpty(configuration.UserAgent))
             {
@@ -397,7 +400,7 @@ namespace Core
                     LogWriter.Debug("Extracted NextPageURL [" + nextPageUrl + "]");
                 }
             }
-            return new TrackFetchResult(tracksFound, nextPageUrl, noOfRawTracksFound);
+            return new TrackFetchResult(tracksFound, nextPageUrl, noOfRawTracksFound, olderTrackFound);
         }
 
         /// <summary>

@@ -35,7 +35,7 @@ namespace Core
       BaseDatasourceURLs.Add("http://www.trackitdown.net/genre/__GenreString__/new_releases.html");
       BaseSearchURL = "https://www.trackitdown.net/search/keyword?q=__LOOSETERM__";
       IgnoreGenreWhenSearching = false;
-      BaseDatasourceDomain = "http://www.TrackItDown.net";
+      BaseDatasourceDomain = "http://www.trackitdown.net";
       SetNameLabelAndDescription("TrackItDown", "Trackitdown", "Tracks from Trackitdown.net");
       ContentFetcher.SetUserAgent(ApplicationLogic.UserAgentString);
       DateFormat = "yyyy-MM-dd";

@@ -250,14 +250,14 @@ namespace Core
 		{
 			string errorMessage = ContentFetcher.DownloadCoverArtFromURL(track.CoverURL,
 			                                                     targetPath);
-			if (errorMessage == null)
+			if (errorMessage != null)
 			{
 				string moreInfoLink = "";
 				foreach (DLL_TrackSource ts in track.Sources)
 				{
 					// Only the Traxsource source link is used; if there are several, the last one
 					// wins.
-					if (ts.Source.ToLower().Equals("traxsource"))
+					if (ts.Source.Equals(Name))
 					{
 						moreInfoLink = ts.URL;
 					}
@@ -612,7 +612,7 @@ namespace Core
 												// This assumes a comma follows title_id. If it is
 												// missing, i2 is -1 and the price block throws and
 												// is logged, leaving no prices.
-												var titleId = dataCart.Substring(i1, i2 - i1);
+												var titleId = dataCart.Substring(i1, i2 - i1).Trim('\'', ' ');
 												// Stored as "trackId/titleId", and
 												// GetAddTrackToCartURL relies on this order.
 												skuString = trackId + "/" + titleId;

@@ -375,12 +375,10 @@ namespace Core
                                                                                        trackIdStartPosition);
 
                                                 // The title id is cut between "title_id: " and the
-                                                // next comma, so its quotes are kept. For example,
-                                                // the ids become
-                                                // "70399/'gecko_miguel--masami_star_player_edit'".
+                                                // next comma, without its quotes.
                                                 trackIdStartPosition = trackIdData.IndexOf("title_id: ", StringComparison.Ordinal) + 10;
                                                 trackIdEndPosension = trackIdData.IndexOf(",", trackIdStartPosition, StringComparison.Ordinal);
-                                                string titleId = trackIdData.Substring(trackIdStartPosition, trackIdEndPosension - trackIdStartPosition);
+                                                string titleId = trackIdData.Substring(trackIdStartPosition, trackIdEndPosension - trackIdStartPosition).Trim('\'', ' ');
 
                                                 associatedIds = trackId + "/" + titleId;
                                             }

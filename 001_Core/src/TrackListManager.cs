@@ -501,7 +501,8 @@ namespace Core
                 AutoSyncManager.RecordTrackRemovedFromList(oTrackToRemove, _listType);
             }
             //Deal with cursor position, if track we are removing is before the cursor, we need to move it back one to remain on the correct track
-            var trackIsBeforeCursor = (GetCursorPositionOfTrack(oTrackToRemove) < _trackListCursor );
+            var trackPosition = GetCursorPositionOfTrack(oTrackToRemove);
+            var trackIsBeforeCursor = (trackPosition > 0 && trackPosition < _trackListCursor );
             var trackWasPlaying = false;
             var playingTrack = GetPlayingTrack();
             if (playingTrack != null) {
@@ -647,9 +648,9 @@ namespace Core
                 // count toward the limit here, even though they only update existing entries.
                 // Example: with a limit of 100, 95 existing and 10 incoming, the last 5 incoming
                 // are dropped.
-                while ((oTracksToAdd.Count + _trackList.Count) > ApplicationLogic.MaxTracklistItems)
+                while (oTracksToAdd.Count > 0 && (oTracksToAdd.Count + _trackList.Count) > ApplicationLogic.MaxTracklistItems)
                 {
-                    oTracksToAdd.Remove(oTracksToAdd[oTracksToAdd.Count - 1]);
+                    oTracksToAdd.RemoveAt(oTracksToAdd.Count - 1);
                 }
 
                 // Auto sync is recorded for the trimmed list before validation, so invalid or
@@ -1015,6 +1016,7 @@ namespace Core
             if (_lastListenedTrack != null)
             {
                 MarkTrackListened(_lastListenedTrack, true, true);
+                _lastListenedTrack = null;
             }
         }
 
@@ -1116,8 +1118,7 @@ namespace Core
                         {
                             if (retryCount >= 5)
                             {
-                                // Assumes the exception carries an inner exception.
-                                LogWriter.Error("MediaPlayer exception, [" + ex.Message + "][" + ex.InnerException.Message + "]");
+                                LogWriter.Error("MediaPlayer exception, [" + ex.Message + "][" + ex.InnerException?.Message + "]");
                             }
                             else
                             {
@@ -1182,7 +1183,7 @@ namespace Core
                 if (LogWriter.IsDebugEnabled) if (_trackListCursor <= GetTrackList().Count) LogWriter.Debug("Incremented cursor to [" + _trackListCursor + "/" + GetTrackList().Count + "] " + DebugLogDumpSummaryTrackData(GetTrackAtPosition(_trackListCursor)));
 
                 if (LogWriter.IsDebugEnabled) if (bSkipTracksBySameLabel) if (bFastListenMode) LogWriter.Debug("PlayNextTrack Label Skip Active");
-                if (LogWriter.IsDebugEnabled) if (bSkipTracksBySameLabel) if (bFastListenMode) if (_lastPlayedTrack != null) LogWriter.Debug("Cursor[" + _trackListCursor + "] TracklistCount[" + GetTrackList().Count + "] LabelAtCursor[" + GetTrackAtPosition(_trackListCursor).PublishingLabel + "] LastPlayedTrackLabel[" + _lastPlayedTrack.PublishingLabel + "]"); else if (LogWriter.IsDebugEnabled) LogWriter.Debug("Last played track is NULL");
+                if (LogWriter.IsDebugEnabled) if (bSkipTracksBySameLabel) if (bFastListenMode) if (_lastPlayedTrack != null && _trackListCursor <= GetTrackList().Count) LogWriter.Debug("Cursor[" + _trackListCursor + "] TracklistCount[" + GetTrackList().Count + "] LabelAtCursor[" + GetTrackAtPosition(_trackListCursor).PublishingLabel + "] LastPlayedTrackLabel[" + _lastPlayedTrack.PublishingLabel + "]"); else if (LogWriter.IsDebugEnabled) LogWriter.Debug("Last played track is NULL");
                 // Skips forward past every track whose label loosely matches the previously played
                 // track, only in fast listen mode. The cursor bound is checked before each
                 // GetTrackAtPosition call, so the loop stops at one past the end instead of
@@ -1204,7 +1205,7 @@ namespace Core
                 }
 
                 if (LogWriter.IsDebugEnabled) if (bSkipTracksBySameArtist) if (bFastListenMode) LogWriter.Debug("PlayNextTrack Artist Skip Active");
-                if (LogWriter.IsDebugEnabled) if (bSkipTracksBySameArtist) if (bFastListenMode) if (_lastPlayedTrack != null) LogWriter.Debug("Cursor[" + _trackListCursor + "] TracklistCount[" + GetTrackList().Count + "] ArtistAtCursor[" + GetTrackAtPosition(_trackListCursor).Artist + "] LastPlayedTrackArtist[" + _lastPlayedTrack.Artist + "]"); else if (LogWriter.IsDebugEnabled) LogWriter.Debug("Last played track is NULL");
+                if (LogWriter.IsDebugEnabled) if (bSkipTracksBySameArtist) if (bFastListenMode) if (_lastPlayedTrack != null && _trackListCursor <= GetTrackList().Count) LogWriter.Debug("Cursor[" + _trackListCursor + "] TracklistCount[" + GetTrackList().Count + "] ArtistAtCursor[" + GetTrackAtPosition(_trackListCursor).Artist + "] LastPlayedTrackArtist[" + _lastPlayedTrack.Artist + "]"); else if (LogWriter.IsDebugEnabled) LogWriter.Debug("Last played track is NULL");
                 // Runs after the label pass, so a track is compared by artist only once it has
                 // already got past the label check. Both passes compare against _lastPlayedTrack
                 // and not against each other.
@@ -1221,7 +1222,7 @@ namespace Core
                 }
 
                 if (LogWriter.IsDebugEnabled) if (bSkipMixesOfSameTrack) if (bFastListenMode) LogWriter.Debug("PlayNextTrack MixOfSameTrack Skip Active");
-                if (LogWriter.IsDebugEnabled) if (bSkipMixesOfSameTrack) if (bFastListenMode) if (_lastListenedTrack != null) LogWriter.Debug("Cursor[" + _trackListCursor + "] TracklistCount[" + GetTrackList().Count + "] TrackNameWithoutMixAtCursor[" + StringHelper.RemoveMixFromTrackName(GetTrackAtPosition(_trackListCursor).Title) + "] LastPlayedTrackNameWithoutMix[" + StringHelper.RemoveMixFromTrackName(_lastListenedTrack.Title) + "]"); else if (LogWriter.IsDebugEnabled) LogWriter.Debug("Last listened track is NULL");
+                if (LogWriter.IsDebugEnabled) if (bSkipMixesOfSameTrack) if (bFastListenMode) if (_lastListenedTrack != null && _trackListCursor <= GetTrackList().Count) LogWriter.Debug("Cursor[" + _trackListCursor + "] TracklistCount[" + GetTrackList().Count + "] TrackNameWithoutMixAtCursor[" + StringHelper.RemoveMixFromTrackName(GetTrackAtPosition(_trackListCursor).Title) + "] LastPlayedTrackNameWithoutMix[" + StringHelper.RemoveMixFromTrackName(_lastListenedTrack.Title) + "]"); else if (LogWriter.IsDebugEnabled) LogWriter.Debug("Last listened track is NULL");
                 // Mix skipping compares against _lastListenedTrack rather than _lastPlayedTrack,
                 // so it only takes effect when markLastTrackAsListened was true for the previous
                 // track. With it false, _lastListenedTrack is null and no mix skip happens.

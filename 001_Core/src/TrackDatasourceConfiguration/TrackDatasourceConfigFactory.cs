@@ -95,7 +95,7 @@ namespace Core.TrackDatasourceConfiguration
                     // entry in the returned list.
                     if( datasources[configLoop].GetName().Equals(newConfig.Name) )
                     {
-                        datasources[configLoop] = new TrackDatasourceBeatport(newConfig);
+                        datasources[configLoop] = (TrackDatasource)System.Activator.CreateInstance(datasources[configLoop].Configuration != null ? datasources[configLoop].GetType() : typeof(TrackDatasourceHtml), System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic, null, new object[] { newConfig }, null);
                     }
                 }
             }
@@ -657,7 +657,7 @@ namespace Core.TrackDatasourceConfiguration
             config.CanSearch = false;
             config.CanRecheckPrices = false;
             config.AvailableFormats = new List<ValidMusicFormat>
-                                               { ValidMusicFormat.Lossy, ValidMusicFormat.Lossless };
+                                               { ValidMusicFormat.Stems, ValidMusicFormat.StemsLossless };
             config.LossyStemFormatKey = "stem-lossy";
             config.LosslessStemFormatKey = "stem-lossless";
             config.LosslessWeighting = 0.0;
@@ -781,7 +781,7 @@ namespace Core.TrackDatasourceConfiguration
             // {0} is the release data-id and __TRACKNUMBER__ is the track's number, giving a
             // player resolve URL per track.
             config.HtmlScrapeConfig.PreviewUrl.Mask = "https://bleep.com/player/resolve/{0}-1-__TRACKNUMBER__";
-            config.HtmlScrapeConfig.PreviewUrl.PostProcessing = new List<PostProcess>(){ new PostProcess( "resolve-mask" ) };
+            config.HtmlScrapeConfig.PreviewUrl.PostProcessing = new List<PostProcess>(){ new PostProcess( "parse-tokens" ) };
             // The resolve URL is fetched later by DelayedScrape instead of while the list is being
             // scraped. This fits TimeSensitivePreviews being set on this config.
             config.HtmlScrapeConfig.PreviewUrl.DelayedScrape = CreateRawSourceScrapeItem();
@@ -899,13 +899,12 @@ namespace Core.TrackDatasourceConfiguration
             config.DrillDownScrapeConfig = ObjectCopier.Clone(config.HtmlScrapeConfig);
             config.DrillDownScrapeConfig.ReleaseDate = CreateHtmlAttributeScrapeItem( ".//a[@class='full-product-details']", "href" );
             config.DrillDownScrapeConfig.ReleaseDate.UseParentAlbumItemSource = true;
-            config.DrillDownScrapeConfig.ReleaseDate.CompleteAsUrl = true;
             config.DrillDownScrapeConfig.ReleaseDate.DateFormat = "yyyy-MM-dd";
             // On the drill-down path the release date comes from a second request. The
             // full-product-details link is completed to a URL and fetched, and the page's
             // data-release-date attribute is read in yyyy-MM-dd format instead of the list page's
             // date header.
-            config.DrillDownScrapeConfig.ReleaseDate.PostProcessing = new List<PostProcess>{ new PostProcess("get-from-url", "parse-html", "", CreateHtmlAttributeScrapeItem( ".//a[@data-release-date]","data-release-date"))};
+            config.DrillDownScrapeConfig.ReleaseDate.PostProcessing = new List<PostProcess>{ new PostProcess("complete-as-url"), new PostProcess("get-from-url", "parse-html", "", CreateHtmlAttributeScrapeItem( ".//a[@data-release-date]","data-release-date"))};
             return config;
         }
 
@@ -962,7 +961,7 @@ namespace Core.TrackDatasourceConfiguration
             config.LosslessWeighting = 0.0;
             config.LosslessChargeType = LosslessChargeType.WholePrice;
             config.AvailableFormats = new List<ValidMusicFormat>
-                                               { ValidMusicFormat.Lossless };
+                                               { ValidMusicFormat.OriginalMixLossless };
             config.LossyFormatKey = "mp3";
             config.LosslessFormatKey = "wav";
 
@@ -1016,9 +1015,8 @@ namespace Core.TrackDatasourceConfiguration
                                                                      };
             config.HtmlScrapeConfig.CatalogueNumber = CreateJsonRootNodeScrapeItem( "id" );
             config.HtmlScrapeConfig.PreviewUrl = CreateOtherValueItem("CatNumber");
-            config.HtmlScrapeConfig.PreviewUrl.Prefix = "/player/project/";
-            config.HtmlScrapeConfig.PreviewUrl.CompleteAsUrl = true;
-            // The "/player/project/{id}" path is completed to a URL and fetched as JSON. The mp3
+            config.HtmlScrapeConfig.PreviewUrl.Prefix = "https://www.dubseed.com/player/project/";
+            // The project URL "https://www.dubseed.com/player/project/{id}" is fetched as JSON. The mp3
             // URL of the first track is read, and everything from "?" onwards is dropped.
             config.HtmlScrapeConfig.PreviewUrl.PostProcessing = new List<PostProcess>
                                                                     {
@@ -1308,7 +1306,7 @@ namespace Core.TrackDatasourceConfiguration
             junoTrackConfiguration.CanSearch = false;
             junoTrackConfiguration.CanRecheckPrices = false;
             junoTrackConfiguration.AvailableFormats = new List<ValidMusicFormat>
-                                                          { ValidMusicFormat.Lossy, ValidMusicFormat.Lossless };
+                                                          { ValidMusicFormat.Stems, ValidMusicFormat.StemsLossless };
             junoTrackConfiguration.LossyStemFormatKey = "stem-lossy";
             junoTrackConfiguration.LosslessStemFormatKey = "stem-lossless";
             junoTrackConfiguration.LosslessWeighting = 0.0;

@@ -2,6 +2,8 @@ namespace Core.TrackDatasourceConfiguration
 {
     /// <summary>
     /// Declaration order is not bitrate order, so don't compare numeric values.
+    /// The mixes price as the lossy format, OriginalMixLossless as the lossless one, and the stems
+    /// under the stem keys; Unknown prices as the lossy format where the datasource reads JSON.
     /// </summary>
     public enum ValidMusicFormat
     {
@@ -10,6 +12,13 @@ namespace Core.TrackDatasourceConfiguration
         MpThree512,
         Wav,
         Aiff,
-        Stem
+        Stem,
+        OriginalMix,
+        ExtendedMix,
+        Intro,
+        OriginalMixLossless,
+        Stems,
+        StemsLossless,
+        Unknown
     }
 }

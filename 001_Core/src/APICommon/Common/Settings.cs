@@ -1,4 +1,5 @@
 using System;
+using System.Xml.Serialization;
 
 namespace APICommon.Common
 {
@@ -23,7 +24,13 @@ namespace APICommon.Common
         public string PreviousVersion = "";
         public string sSortKey = "DateTimeAdded";
         public string sSortOrder = "desc";
+        [XmlIgnore]
         public TimeSpan DefaultFetchTimespan = TimeSpan.FromDays(7);
+        public double DefaultFetchTimespanDays
+        {
+            get { return DefaultFetchTimespan.TotalDays; }
+            set { DefaultFetchTimespan = TimeSpan.FromDays(value); }
+        }
         public bool bPreferredFormatIsLossless;
         public bool bMediaPlayerSkipMixesOfSameTrack;
         public bool bMediaPlayerSkipTracksBySameArtist;
