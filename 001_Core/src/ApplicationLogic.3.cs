@@ -160,6 +160,15 @@ namespace Core
             RefreshExchangeRates();
             LogWriter.Info("Refreshed exchange rates");
 
+            // An instance ID is generated from the platform, the four-part version and a random
+            // 10-character string whenever the stored one is invalid, and saved.
+            if(ApiUtils.ApplicationInstanceIdIsValid(_appSettings.ApplicationInstanceId) == false)
+            {
+                var instanceEntity = new ApplicationInstanceEntity(PlatformIdentifier, GetCodeVersion().ToString(4), StringHelper.RandomString(10));
+                _appSettings.ApplicationInstanceId = ApiUtils.GenerateApplicationInstanceIdFromEntity(instanceEntity);
+                SaveApplicationSettings();
+            }
+
             //now get user agent string and cookie agent
             UserAgentString = MakeUserAgentString();
             RefererString = MakeRefererString();
@@ -447,10 +456,10 @@ namespace Core
             if (newAutoSyncState) 
                 //if we're switching it on, ask the user if they want to get data already on other devices onto this device
             {
-                // Cancel is the default, meaning no answer was passed in, so the user is asked. A
-                // caller can pass Yes or No to skip the prompt. When no handler is attached,
-                // RaiseShowMessageEvent returns Cancel, so AutoSync stays off.
-                if (userResponse == MessageResult.Cancel)
+                // Cancel (the default) or Default means no answer was passed in, so the user is
+                // asked. A caller can pass Yes or No to skip the prompt. When no handler is
+                // attached, RaiseShowMessageEvent returns Cancel, so AutoSync stays off.
+                if (userResponse == MessageResult.Cancel || userResponse == MessageResult.Default)
                 {
                     userResponse = RaiseShowMessageEvent("AutoSync",
                                                          "As you've just switched AutoSync on, would you like to pull the data that already exists on your other devices onto this device?",
@@ -475,10 +484,9 @@ namespace Core
                 AutoSyncManager.ClearLocalQueue();
             }
 
-            // On Cancel the timer is left as it was. Turning AutoSync off never prompts and keeps
-            // Cancel, so on that path the timer is stopped only by the explicit Stop in the enable
-            // path's else branch. Here it is skipped, and the timer is left as is.
-            if (userResponse != MessageResult.Cancel)//only change anything if the user didn't hit cancel
+            // On Cancel when switching on, the timer is left as it was. Turning AutoSync off always
+            // stops it.
+            if (userResponse != MessageResult.Cancel || !newAutoSyncState)//only change anything if the user didn't hit cancel
             {
                 SetAutoSyncTimer(newAutoSyncState);
             }
@@ -597,15 +605,6 @@ namespace Core
         internal bool UpdateApplicationProfileAndFetchServerData(PiggybackProfileUpdateContext context)
         {
             var appVersion = GetCodeVersion();
-
-            // An instance ID is generated from the platform, the four-part version and a random
-            // 10-character string whenever the stored one is invalid. The new ID is only held in
-            // memory here and is not saved.
-            if(ApiUtils.ApplicationInstanceIdIsValid(_appSettings.ApplicationInstanceId) == false)
-            {
-                var instanceEntity = new ApplicationInstanceEntity(PlatformIdentifier, appVersion.ToString(4), StringHelper.RandomString(10));
-                _appSettings.ApplicationInstanceId = ApiUtils.GenerateApplicationInstanceIdFromEntity(instanceEntity);
-            }
 
             var actionsToConsume = ActionManager.GetActionsToConsumeRemotely();
 

@@ -956,14 +956,17 @@ namespace Core {
 
         private void BackgroundDownloadUpdate()
         {
-            DownloadUpdate(UpdateManager.PackageUrl, _updateManager.UpdateTargetFileSystemPath);
-            if (o != null)
+            if (!DownloadUpdate(UpdateManager.PackageUrl, _updateManager.UpdateTargetFileSystemPath))
+            {
+                BackgroundJobManager.CleanupJob();
+            }
+            else if (o != null)
             {
                 o();
             }
         }
 
-        private void DownloadUpdate(string sourceUrl, string targetPath)
+        private bool DownloadUpdate(string sourceUrl, string targetPath)
         {
             try
             {
@@ -979,13 +982,13 @@ namespace Core {
                 using (Stream responseStream = client.OpenRead(new Uri(sourceUrl)))
                 using (Stream outputFile = new FileStream(targetPath, FileMode.Create, FileAccess.Write, FileShare.None))
                 {                   
-                    byte[] buffer = new byte[fileLength];
+                    byte[] buffer = new byte[81920];
                     int bytesRead;
                     while (responseStream != null && (bytesRead = responseStream.Read(buffer, 0, buffer.Length)) > 0)
                     {
                         outputFile.Write(buffer, 0, bytesRead);
                         bytesCompleted += bytesRead;
-                        var completedDivLength = (double)bytesCompleted / buffer.Length;
+                        var completedDivLength = fileLength > 0 ? (double)bytesCompleted / fileLength : 0;
                         var percentComplete = (int)(completedDivLength * 100);
                         if (p != null)
                         {
@@ -1000,7 +1003,9 @@ namespace Core {
             catch (Exception ex)
             {
                 LogWriter.Error(ErrorHandler.ExtractExceptionInfo(ex, "Failed downloading update"));
+                return false;
             }
+            return true;
         }
 
 

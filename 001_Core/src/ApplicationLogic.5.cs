@@ -762,7 +762,8 @@ namespace Core
                         {
                             recheckTrack.Prices.Remove(busted);
                         }
-                        _dataAccessManager.UpdateTrackInList(recheckTrack, TrackListType.Shortlist, "RecheckPrices");
+                        persistedTrack.Prices.RemoveAll(price => string.IsNullOrEmpty(price.Format));
+                        _dataAccessManager.UpdateTrackInList(persistedTrack, TrackListType.Shortlist, "RecheckPrices");
                     }
                 }
             }

@@ -112,9 +112,9 @@ namespace Core
                 BackgroundJobManager.UpdateGUIForJobState("Failed", 100, false);
                 LogWriter.Error(ErrorHandler.ExtractExceptionInfo(ex, "Update failed"));
             }
-            // Runs on every path, after success, no update or an exception, so the job state is
-            // always cleared.
-            BackgroundJobManager.CleanupJob();
+            // The job state is cleared unless the update download job was started; that job
+            // clears it when the download ends.
+            if (!appNeedsUpdating) BackgroundJobManager.CleanupJob();
             return appNeedsUpdating;
         }
 

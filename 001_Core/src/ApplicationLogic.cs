@@ -173,7 +173,7 @@ namespace Core
         private System.Timers.Timer _replayCurrentTrackTimer;
         private System.Timers.Timer _autoSyncTimer;
         private System.Timers.Timer _housekeepingTimer;
-        private bool _autoSyncRemoveFromPlaylistBy;
+        private bool _autoSyncRemoveFromPlaylistBy = true;
         private APICommon.Common.DLL_Settings _appSettings;
         private DataAccessManager _dataAccessManager;
         private StorageMigrator _storageMigrator;
