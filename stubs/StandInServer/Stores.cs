@@ -266,7 +266,12 @@ namespace StandInServer
             if (r.Path == "/scripts/playlist.php" && t != null)
                 return Response.Xml(T("<r><data>[{mp3: \"http://preview.traxsource.com/files/previews/{id}.mp3\", image: \"http://static.traxsource.com/files/images/{id}.jpg\"}]</data></r>", t, "*"));
             if (r.Path == "/scripts/shopcart.php") return CartAdd((r.Q("bitrate") ?? "").Contains("stem") ? "traxsourcestems" : "traxsource", r, new[] { r.Q("track_id") }, r.Q("bitrate"), true);
-            if (r.Path == "/cart" || r.Path == "/") return CartView("traxsource", r, "$");
+            if (r.Path == "/cart" || r.Path == "/")
+            {
+                var view = CartView("traxsource", r, "$");
+                view.Body = System.Text.Encoding.UTF8.GetBytes(System.Text.Encoding.UTF8.GetString(view.Body).Replace("<h1>", "<div class=\"user-dropdown\">My account</div><h1>"));
+                return view;
+            }
             if (r.Seg(0) == "track") return Detail(t, t == null ? "" : T("<link rel=\"image_src\" href=\"http://static.traxsource.com/files/images/{id}.jpg\">", t, "*"));
             List<CatalogueTrack> all;
             string store = r.Q("gf") == "28" ? "traxsourcestems" : "traxsource";
