@@ -139,9 +139,9 @@ namespace Core
         private const String SupportPageURL = "http://www.musicfinder.example/Support";
 
         // these may change between product versions so always point to the current editions
-        private const String PrivacyPolicyPageURL = "http://www.musicfinder.example/assets/legal/privacy.txt";
-        private const String TermsAndConditionsPageURL = "http://www.musicfinder.example/assets/legal/terms.txt";
-        private const String EULAPageURL = "http://www.musicfinder.example/assets/legal/eula.txt";
+        public const String PrivacyPolicyPageURL = "http://www.musicfinder.example/assets/legal/privacy.txt";
+        public const String TermsAndConditionsPageURL = "http://www.musicfinder.example/assets/legal/terms.txt";
+        public const String EULAPageURL = "http://www.musicfinder.example/assets/legal/eula.txt";
 
         /// <summary>
         /// The value is in seconds, so 300 is five minutes, and using it as a System.Timers.Timer

@@ -13,9 +13,7 @@ using System.ComponentModel;
 using System.Windows.Forms;
 
 using AxWMPLib;
-using Core.Properties;
 using LantaRel;
-using LantaRel.LantarelGUI;
 using APICommon.Common;
 using APICommon.InAppMessaging;
 using Core;
@@ -829,6 +827,7 @@ namespace LantaRel
                     {
                         _configWizardUI = new ConfigWizardGUI(_applicationController, true);
                         _configWizardUI.ShowDialog();
+                        _configWizardUI = null;
                     }
 
                     string whatsNewMessage = _applicationController.GetWhatsNewText(runBefore, true);
@@ -1022,6 +1021,7 @@ namespace LantaRel
 		/// </summary>
 		private void PlayNextTrackTimerTick()
 		{
+            if (InvokeRequired) { BeginInvoke(new MethodInvoker(PlayNextTrackTimerTick)); return; }
             _applicationController.EnablePlayNextTrackTimer(false);
 			
 			if (_applicationController.GetActiveTrackList().Equals(TrackListType.Playlist))

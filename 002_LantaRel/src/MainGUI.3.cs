@@ -5,8 +5,6 @@ using System.Drawing;
 using System.IO;
 using System.Windows.Forms;
 using Core;
-using Core.Properties;
-using Core.Settings;
 using Core.SyncLogic;
 using Core.WebDialog;
 using LantaRel.ShoppingCart;
@@ -194,15 +192,15 @@ namespace LantaRel
             else
             {
                 // The name is always written. The avatar is only loaded when the controller
-                // returns a non-empty file path; otherwise the picture is cleared.
+                // returns the path of an existing file; otherwise the picture is cleared.
                 var friendlyName = _applicationController.GetAutoSyncProfileFriendlyName();
                 AccountConnectionFriendlyName.Text = friendlyName;
 
-                if (!string.IsNullOrEmpty(_applicationController.GetAutoSyncProfileAvatar()))
+                if (File.Exists(_applicationController.GetAutoSyncProfileAvatar()))
                 {
                     var fileStream = new FileStream(_applicationController.GetAutoSyncProfileAvatar(), FileMode.Open,
                                                     FileAccess.Read);
-                    AccountConnectionAvatar.Image = Image.FromStream(fileStream);
+                    AccountConnectionAvatar.Image = new Bitmap(Image.FromStream(fileStream));
                     fileStream.Close();
                 }
                 else
@@ -419,8 +417,8 @@ namespace LantaRel
         /// <param name="message"></param>
         private void ShowNotificationMessage(string message)
         {
-            // Any failure here, such as a missing icon file, is written to the console and
-            // swallowed, so a notification can never break the caller.
+            // Any failure here is written to the console and swallowed, so a notification can
+            // never break the caller.
             try
             {
                 var shortMessage = message;
@@ -432,9 +430,7 @@ namespace LantaRel
                     shortMessage = message.Substring(0, 63);
                 }
 
-                // The icon path is relative, so it resolves against the process's current
-                // directory.
-                notifyIcon.Icon = new Icon(Path.GetFullPath(@"Resources\Trackhunter.ico"));
+                notifyIcon.Icon = Icon;
                 notifyIcon.Text = shortMessage;
                 notifyIcon.Visible = true;
                 notifyIcon.BalloonTipTitle = @"Trackhunter";
@@ -456,7 +452,7 @@ namespace LantaRel
         /// </summary>
         public void UpdateGUIForApplicationExit()
         {
-            ExitApplication();
+            BeginInvoke(new MethodInvoker(ExitApplication));
         }
 
         /// <summary>
@@ -754,10 +750,11 @@ namespace LantaRel
         private void ReleaseNotesToolStripMenuItemClick(object sender, EventArgs e)
         {
             // An empty string from the controller means there is no What's New text to show.
+            var previousVersion = _applicationController.GetApplicationSettings().PreviousVersion;
             var whatsNewText = _applicationController.GetWhatsNewText((true), false);
             if (!whatsNewText.Equals(""))
             {
-                var whatsNewGui = new WhatsNewGUI(whatsNewText, _applicationController.GetApplicationSettings().PreviousVersion);
+                var whatsNewGui = new WhatsNewGUI(whatsNewText, previousVersion);
                 whatsNewGui.ShowDialog();
             }
             else
@@ -775,8 +772,9 @@ namespace LantaRel
 
         private void WizardToolStripMenuItemClick(object sender, EventArgs e)
         {
-            var wizardGui = new ConfigWizardGUI(_applicationController, false);
-            wizardGui.ShowDialog();
+            _configWizardUI = new ConfigWizardGUI(_applicationController, false);
+            _configWizardUI.ShowDialog();
+            _configWizardUI = null;
         }
 
         private void ExitToolStripMenuItemClick(object sender, EventArgs e)
@@ -794,7 +792,7 @@ namespace LantaRel
                 {
                     _synchGUI = new SyncGUI();
                 }
-                _synchGUI.SetDirection(SyncDirection.SyncToRemote);
+                _synchGUI.SetDirection(SyncDirection.Send);
                 _synchGUI.ShowDialog();
             }
         }
@@ -811,7 +809,7 @@ namespace LantaRel
                     {
                         _synchGUI = new SyncGUI();
                     }
-                    _synchGUI.SetDirection(SyncDirection.SyncToLocal);
+                    _synchGUI.SetDirection(SyncDirection.Receive);
                     _synchGUI.ShowDialog();
                 }
             }
@@ -945,7 +943,7 @@ namespace LantaRel
                     {
                         pos = 0;
                     }
-                    if (pos > PlaylistTrackList.Items.Count)
+                    if (pos >= PlaylistTrackList.Items.Count)
                     {
                         pos = PlaylistTrackList.Items.Count - 1;
                     }
@@ -959,7 +957,7 @@ namespace LantaRel
                     {
                         pos = 0;
                     }
-                    if (pos > ShortlistTrackList.Items.Count)
+                    if (pos >= ShortlistTrackList.Items.Count)
                     {
                         pos = ShortlistTrackList.Items.Count - 1;
                     }

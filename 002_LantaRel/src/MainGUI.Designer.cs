@@ -104,6 +104,7 @@ namespace LantaRel
 
         private void UpdateSingleGUIPlaylistItem(int itemIndex, UpdateTracklistItemType updateType)
         {
+            if (itemIndex >= PlaylistTrackList.Items.Count) return;
             var listItem = PlaylistTrackList.Items[itemIndex];
             var track = listItem.Tag as DLL_Track;
             if (track != null)
@@ -183,6 +184,7 @@ namespace LantaRel
 
         private void UpdateSingleGUIShortlistItem(int itemIndex, UpdateTracklistItemType updateType)
         {
+            if (itemIndex >= ShortlistTrackList.Items.Count) return;
             var listItem = ShortlistTrackList.Items[itemIndex];
             if (updateType.Equals(UpdateTracklistItemType.UpdateItemPosition))
             {
@@ -255,6 +257,8 @@ namespace LantaRel
         public delegate bool PlaylistIsFocussedCallback();
 
         public delegate bool ShortlistIsFocussedCallback();
+
+        public enum UpdateTracklistItemType { UpdateItemHighlight, UpdateItemPosition }
 
         #endregion
 
@@ -367,21 +371,21 @@ namespace LantaRel
 
                     var filterMenu = new ToolStripMenuItem { Text = @"Follow" };
                     PlaylistContextMenuStrip.Items.Add(filterMenu);
-                    if (!track.Artist.Equals(""))
+                    if (!String.IsNullOrEmpty(track.Artist))
                     {
                         var artistFilter = new DLL_Filter("artist", "include", track.Artist, "contains");
                         var artistFilterButton = new ToolStripButton { Text = "Artist \"" + track.Artist + "\"", Tag = artistFilter };
                         artistFilterButton.Click += IncludeFilterMenuButtonClick;
                         filterMenu.DropDownItems.Add(artistFilterButton);
                     }
-                    if (!track.Remixer.Equals(""))
+                    if (!String.IsNullOrEmpty(track.Remixer))
                     {
                         var remixerFilter = new DLL_Filter("remixer", "include", track.Remixer, "contains");
                         var remixerFilterButton = new ToolStripButton { Text = "Remixer \"" + track.Remixer + "\"", Tag = remixerFilter };
                         remixerFilterButton.Click += IncludeFilterMenuButtonClick;
                         filterMenu.DropDownItems.Add(remixerFilterButton);
                     }
-                    if (!track.PublishingLabel.Equals(""))
+                    if (!String.IsNullOrEmpty(track.PublishingLabel))
                     {
                         var labelFilter = new DLL_Filter("label", "include", track.PublishingLabel, "contains");
                         var labelIncludeFilterButton = new ToolStripButton { Text = "Label \"" + track.PublishingLabel + "\"", Tag = labelFilter };
@@ -395,7 +399,7 @@ namespace LantaRel
                     var unfilterMenu = new ToolStripMenuItem { Text = @"Ignore" };
                     PlaylistContextMenuStrip.Items.Add(unfilterMenu);
 
-                    if (!track.Artist.Equals(""))
+                    if (!String.IsNullOrEmpty(track.Artist))
                     {
                         var artistFilter = new DLL_Filter("artist", "exclude", track.Artist, "contains");
                         var artistFilterButton = new ToolStripButton { Text = "Artist \"" + track.Artist + "\" (" + FilterManager.TestFilter(artistFilter, _applicationController.GetPlaylistArray()) + ")", Tag = artistFilter };
@@ -403,14 +407,14 @@ namespace LantaRel
                         unfilterMenu.DropDownItems.Add(artistFilterButton);
                     }
 
-                    if (!track.Remixer.Equals(""))
+                    if (!String.IsNullOrEmpty(track.Remixer))
                     {
                         var remixerFilter = new DLL_Filter("remixer", "exclude", track.Remixer, "contains");
                         var remixerFilterButton = new ToolStripButton { Text = "Remixer \"" + track.Remixer + "\" (" + FilterManager.TestFilter(remixerFilter, _applicationController.GetPlaylistArray()) + ")", Tag = remixerFilter };
                         remixerFilterButton.Click += ExcludeFilterMenuButtonClick;
                         unfilterMenu.DropDownItems.Add(remixerFilterButton);
                     }
-                    if (!track.PublishingLabel.Equals(""))
+                    if (!String.IsNullOrEmpty(track.PublishingLabel))
                     {
                         var labelFilter = new DLL_Filter("label", "exclude", track.PublishingLabel, "contains");
                         var labelFilterButton = new ToolStripButton { Text = "Label \"" + track.PublishingLabel + "\" (" + FilterManager.TestFilter(labelFilter, _applicationController.GetPlaylistArray()) + ")", Tag = labelFilter };
@@ -429,7 +433,7 @@ namespace LantaRel
                         }
                     }
 
-                    unfilterMenu.DropDownItems.Add(dummyButton);
+                    unfilterMenu.DropDownItems.Add(new ToolStripButton { Text = "DummyButton", Visible = false });
 
                     var seeItOnMenu = new ToolStripMenuItem { Text = @"See it on" };
                     PlaylistContextMenuStrip.Items.Add(seeItOnMenu);
@@ -441,7 +445,7 @@ namespace LantaRel
                             seeItOnButton.Click += SeeItOnMenuButtonClick;
                             seeItOnMenu.DropDownItems.Add(seeItOnButton);
                         }
-                        seeItOnMenu.DropDownItems.Add(dummyButton);
+                        seeItOnMenu.DropDownItems.Add(new ToolStripButton { Text = "DummyButton", Visible = false });
                     }
 
                     var findItOnMenu = new ToolStripMenuItem { Text = @"Find it on", AutoSize = true };
@@ -642,14 +646,14 @@ namespace LantaRel
         {
             switch (trackListType)
             {
-                case TrackListType.TrackListTypePlaylist:
+                case TrackListType.Playlist:
                     if (PlaylistTrackList.SelectedItems.Count > 0)
                     {
                         var item = PlaylistTrackList.SelectedItems[0];
                         return item.Tag as DLL_Track;
                     }
                     break;
-                case TrackListType.TrackListTypeShortList:
+                case TrackListType.Shortlist:
                     if (ShortlistTrackList.SelectedItems.Count > 0)
                     {
                         var item = ShortlistTrackList.SelectedItems[0];
@@ -671,7 +675,7 @@ namespace LantaRel
                 _applicationController.StopFastListenTimer();
                 if (PlaylistIsFocussed())
                 {
-                    DLL_Track nextTrack = GetTrackFromSelectedTrackListItem(TrackListType.TrackListTypePlaylist);
+                    DLL_Track nextTrack = GetTrackFromSelectedTrackListItem(TrackListType.Playlist);
                     if (nextTrack != null)
                     {
                         _applicationController.PlayFromPlaylistTrack(nextTrack);
@@ -685,7 +689,7 @@ namespace LantaRel
                 }
                 if (ShortlistIsFocussed())
                 {
-                    DLL_Track nextTrack = GetTrackFromSelectedTrackListItem(TrackListType.TrackListTypeShortList);
+                    DLL_Track nextTrack = GetTrackFromSelectedTrackListItem(TrackListType.Shortlist);
                     if (nextTrack != null)
                     {
                         _applicationController.PlayFromShortlistTrack(nextTrack);

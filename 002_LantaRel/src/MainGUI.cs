@@ -15,12 +15,10 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 using System.ComponentModel;
-using APICommon.Entities;
 using AxWMPLib;
 using LantaRel.ShoppingCart;
 using APICommon;
 using APICommon.Common;
-using APICommon.Entities.TrackCollections;
 using Core.AutoSync;
 namespace LantaRel
 {
@@ -59,7 +57,6 @@ namespace LantaRel
         ConfigWizardGUI _configWizardUI = null;
         #endregion
         #region controls
-        IContainer components;
         ContextMenuStrip PlaylistContextMenuStrip;
         ToolStripMenuItem playToolStripMenuItem;
         TabControl TrackListTabs;
@@ -189,6 +186,19 @@ namespace LantaRel
         CheckBox IgnoreArtistWhenSkippingCheckbox;
         CheckBox IgnoreLabelWhenSkippingCheckbox;
         ToolStripMenuItem digToolStripMenuItem;
+        #endregion
+        #region callbacks
+        delegate void ApplicationControllerTrackUpdatedEventCallback(DLL_Track track, TrackListType list);
+        delegate void ApplicationControllerPreloadsChangedEventCallback();
+        delegate void HandleApplicationControllerPlaylistChangedEventCallback();
+        delegate void HandleAutoSyncPollFinishedEventCallback();
+        delegate void HandleAutoSyncPollStartedEventCallback();
+        delegate void ApplicationControllerTrackListClearedEventCallback(ApplicationLogic l, TrackListType type);
+        delegate void SetJobLabelCallback(string text);
+        delegate void ShowCancelJobButtonCallback(bool show);
+        delegate void AddTrackToShortlistGUICallback(DLL_Track track);
+        delegate void AddTracksToPlaylistGUICallback(List<DLL_Track> tracks);
+        delegate void AddTracksToPlaylistCallback(List<DLL_Track> tracks);
         #endregion
         #region constructor
         /// <summary>
