@@ -559,6 +559,14 @@ namespace Core
                 }
                 RemoveTrackFromIndex(singleTrack);
                 _dataAccessManager.RemoveTrackFromList(singleTrack, _listType);
+                try
+                {
+                    singleTrack.CleanupPreloadedPreviewFile();
+                }
+                catch (UnauthorizedAccessException ex)
+                {
+                    LogWriter.Error("Failed cleaning up preloaded preview file [" + singleTrack.PreloadedPreviewURL + "] " + ErrorHandler.ExtractExceptionInfo(ex));
+                }
             }
             ResetCursor();
             if (recordForAutoSync)

@@ -55,12 +55,15 @@ namespace Core
                 }
                 try
                 {
-                    return ConfigurationManager.AppSettings[OutboundRequestBaseKey] ?? "";
+                    // Read once: under Mono the appSettings read back empty once System.Web has
+                    // been used.
+                    _outboundRequestBase = ConfigurationManager.AppSettings[OutboundRequestBaseKey] ?? "";
                 }
                 catch (Exception)
                 {
-                    return "";
+                    _outboundRequestBase = "";
                 }
+                return _outboundRequestBase;
             }
             set { _outboundRequestBase = value; }
         }
