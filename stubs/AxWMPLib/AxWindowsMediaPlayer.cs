@@ -126,7 +126,7 @@ namespace AxWMPLib
             set
             {
                 var old = Position;
-                _positionAtStart = Math.Max(0, Math.Min(value, _media.duration));
+                _positionAtStart = Math.Max(0, _media.duration > 0 ? Math.Min(value, _media.duration) : value);
                 _playStartedAt = DateTime.Now;
                 PositionChange?.Invoke(this, new _WMPOCXEvents_PositionChangeEvent(old, _positionAtStart));
             }

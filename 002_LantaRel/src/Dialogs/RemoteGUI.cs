@@ -29,6 +29,9 @@ namespace LantaRel
             MediaPlayerContainer.Controls.Add(MediaPlayer.GetPlayerObject());
             MediaPlayer.GetPlayerObject().Dock = DockStyle.Fill;
             ((ISupportInitialize)MediaPlayer.GetPlayerObject()).EndInit();
+            // Playback is handed over before the window is shown, and the player reports back
+            // through its handle, so the handle is made now.
+            IntPtr playerHandle = MediaPlayer.GetPlayerObject().Handle;
             MediaPlayer.ErrorEvent += _applicationController.MediaPlayerErrorHandler;
 
             FastListen.Checked = _applicationController.IsFastListenEnabled();
