@@ -280,7 +280,9 @@ namespace StandInServer
             else if (r.Path == "/scripts/search.php" || r.Path == "/search") all = Catalogue.Search(store, r.Q("term"));
             else return Response.NotFound();
             string label = store == "traxsource" ? "<a>{label}</a>" : "<div><a>{label}</a></div>";
-            return Response.Html("Traxsource", "<table class=\"ttl-trklist\">" + Rows(PageOf(all, r.Page(), PageSize, out more), store, "<tr data-trid=\"{id}\"><td><div><img src=\"http://static.traxsource.com/scripts/image.php/44x44/{id}.jpg\"></div></td>"
+            var page = PageOf(all, r.Page(), PageSize, out more);
+            if (page.Count == 0) return Response.Html("Traxsource", "<div class=\"no-results\">No tracks found</div>");
+            return Response.Html("Traxsource", "<table class=\"ttl-trklist\">" + Rows(page, store, "<tr data-trid=\"{id}\"><td><div><img src=\"http://static.traxsource.com/scripts/image.php/44x44/{id}.jpg\"></div></td>"
                 + "<td><a href=\"/track/{id}/{slug}\">{title}</a><span>{mix}</span></td><td><a>{artist}</a></td><td>" + label + "</td><td><div><a>{genre}</a></div></td><td>{date:yyyy-MM-dd}</td><td></td>"
                 + "<td><a class=\"buy\" data-cart=\"{item_id: track_{id}, discr: 'track_id', track_id: {id}, title_id: '{rid}', title_clean: '{slug}'}\"><span class=\"price\">{price:$}</span></a></td></tr>")
                 + "</table>" + (more ? "<div class=\"page-nums\"><a href=\"" + H(WithPage(r, r.Page() + 1)) + "\">" + (r.Page() + 1) + "</a></div>" : ""));
