@@ -335,7 +335,7 @@ namespace LantaRel.Tests
         public void AnInAppMessageShownIsMarkedReadAndNotOfferedAgain()
         {
             string id = "dialog-" + Guid.NewGuid().ToString("N");
-            string data = StandInHost.NewTempFolder();
+            string data = Path.Combine(StandInHost.NewTempFolder(), "LantaRel");
             using (Installation installation = new Installation(data, standIn =>
             {
                 string messages = Path.Combine(standIn, "vendor", "messages.xml");

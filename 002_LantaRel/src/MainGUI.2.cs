@@ -1004,13 +1004,18 @@ namespace LantaRel
         public delegate void HandleApplicationExit();
 
         /// <summary>
-        /// The window stays open whenever the controller's `CloseApplication` returns false.
+        /// The window stays open whenever the controller's `CloseApplication` returns false;
+        /// otherwise the tray icon goes while the window system is still there.
         /// </summary>
         private void MainGUIClosing(object sender, FormClosingEventArgs e)
         {
             if (!_applicationController.CloseApplication())
             {
                 e.Cancel = true;
+            }
+            else
+            {
+                notifyIcon.Dispose();
             }
         }
 

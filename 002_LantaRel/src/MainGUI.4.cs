@@ -114,6 +114,15 @@ namespace LantaRel {
 		}
 
 		protected override void Dispose(bool disposing) {
+			if (disposing)
+			{
+				BackgroundJobManager.UpdateGUIEvent -= UpdateGUIForBackgroundJob;
+				BackgroundJobManager.ShowMessageEvent -= HandleGUIMessage;
+				ApplicationLogic.UpdateJobLabelEvent -= UpdateGUIJobLabel;
+				ApplicationLogic.AutoSyncPollStarted -= HandleAutoSyncPollStartedEvent;
+				ApplicationLogic.AutoSyncPollFinished -= HandleAutoSyncPollFinishedEvent;
+				TaggingGUI.TrackTaggedEvent -= TaggingGUITrackTaggedEvent;
+			}
 			if (disposing && components != null)
 				components.Dispose();
 			base.Dispose(disposing);

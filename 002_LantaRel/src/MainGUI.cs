@@ -534,8 +534,8 @@ namespace LantaRel
         /// Reads the remote window's position and play state before anything is rebound, because
         /// stopping and rebinding would lose them. If it was playing, playback restarts from the
         /// playlist cursor on the main player and is sought back to the saved position. Volume is
-        /// copied over either way. The list is rebuilt from controller state before the window is
-        /// made visible again.
+        /// copied over either way. The window is made visible again before the list is rebuilt
+        /// from controller state, so the list lays out its column headers while shown.
         /// </summary>
         public void ReturnFromRemoteGUI(RemoteGUI remoteGUI)
         {
@@ -560,11 +560,10 @@ namespace LantaRel
             }
             _mediaPlayer.SetMediaVolume(remoteGUI.MediaPlayer.GetMediaVolume());
 
-
-            RebuildGUIPlaylist();
-            UpdateTabHeadings();
             //switch visibility state
             Visible = true;
+            RebuildGUIPlaylist();
+            UpdateTabHeadings();
         }
         /// <summary>
         /// Marshals to the UI thread if needed. Refresh repaints the label at once rather than

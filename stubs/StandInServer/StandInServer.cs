@@ -176,7 +176,7 @@ namespace StandInServer
         private Response Dispatch(Request r)
         {
             string host = r.Host.StartsWith("www.") ? r.Host.Substring(4) : r.Host;
-            if (host == "vendor-site.example") return Vendor(r);
+            if (host == "vendor-site.example" || host == "musicfinder.example") return Vendor(r);
             if (host.EndsWith("facebook.com")) return Facebook(r, host);
             string ext = System.IO.Path.GetExtension(r.Segments.LastOrDefault() ?? "").ToLowerInvariant();
             if (ext == ".mp3" || ext == ".jpg" || ext == ".jpeg" || ext == ".png") return Media(r, ext);

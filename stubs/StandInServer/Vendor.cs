@@ -158,6 +158,10 @@ namespace StandInServer
                     return Response.Xml("<Queued>true</Queued>");
                 case "/getfeedback": return VendorForm(r, "Feedback", "Tell us what you think", "EmailAddress", "Message");
                 case "/newslettersignup": return VendorForm(r, "Newsletter", "Sign up for the newsletter", "EmailAddress", "Name");
+                case "/support": return Response.Html("Support", "<h1>Support / FAQs</h1><p>Questions and answers about the program.</p>");
+                case "/assets/legal/eula.txt": return Response.Text("Licence agreement\n", "text/plain; charset=utf-8");
+                case "/assets/legal/privacy.txt": return Response.Text("Privacy policy\n", "text/plain; charset=utf-8");
+                case "/assets/legal/terms.txt": return Response.Text("Terms and conditions\n", "text/plain; charset=utf-8");
             }
             if (path.StartsWith("/api/update/package/"))
             {
@@ -230,7 +234,7 @@ namespace StandInServer
 
         private Response VendorForm(Request r, string title, string heading, params string[] fields)
         {
-            if (r.Method == "POST")
+            if (r.Method == "POST" && fields.Any(f => r.Form[f] != null))
             {
                 _formEntries.Add(title + ": " + string.Join(", ", fields.Select(f => f + "=" + r.Q(f))));
                 return Response.Html(title, "<h1>Thank you</h1><p class=\"result\">" + H(title) + " received (" + _formEntries.Count(e => e.StartsWith(title)) + ").</p>");

@@ -46,6 +46,18 @@ namespace LantaRel.Tests
         /// </summary>
         public bool KeepDataFolder { get; set; }
 
+        /// <summary>
+        /// Points the next EnvironmentSettings at a data folder named LantaRel. Under mono, once
+        /// System.Web's HttpUtility has run in the test domain (the in-process stand-in uses it)
+        /// ConfigurationManager.AppSettings reads empty, and EnvironmentSettings then falls back to
+        /// &lt;ApplicationData&gt;/LantaRel; XDG_CONFIG_HOME makes that the same folder.
+        /// </summary>
+        public static void UseDataFolder(string dataFolder)
+        {
+            Environment.SetEnvironmentVariable("LANTAREL_DATA", dataFolder);
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.GetDirectoryName(dataFolder));
+        }
+
         public Installation(string dataFolder = null, Action<string> prepareStandInData = null)
         {
             MessageResult = MessageResult.Yes;
@@ -69,11 +81,7 @@ namespace LantaRel.Tests
             }
             _ownsDataFolder = dataFolder == null;
             DataFolder = dataFolder ?? Path.Combine(StandInHost.NewTempFolder(), "LantaRel");
-            // Under mono, once System.Web's HttpUtility has run in the test domain (the in-process
-            // stand-in uses it) ConfigurationManager.AppSettings reads empty, and EnvironmentSettings
-            // then falls back to <ApplicationData>/LantaRel; XDG_CONFIG_HOME makes that this folder too.
-            Environment.SetEnvironmentVariable("LANTAREL_DATA", DataFolder);
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.GetDirectoryName(DataFolder));
+            UseDataFolder(DataFolder);
             BackgroundJobManager.ShowMessageEvent += Answer;
 
             Exception failure = null;
