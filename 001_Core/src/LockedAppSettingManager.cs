@@ -9,7 +9,7 @@ namespace Core
         {
             // Replaces the list by reference rather than copying it, so later changes to the
             // caller's list take effect.
-            _lockedAppSettings = lockedAppSettings ?? new List<LockedAppSetting>();
+            _lockedAppSettings = lockedAppSettings;
         }
 
         public static APICommon.Common.DLL_Settings ParseAppSettings(APICommon.Common.DLL_Settings settings)

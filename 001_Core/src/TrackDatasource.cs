@@ -1794,8 +1794,8 @@ namespace Core
 
         /// <summary>
         /// With Full, the base price already covers lossless and is left unchanged. With
-        /// Additional (also PriceMargin, BytesFromEnd), the weighting is added. With Percent, the
-        /// weighting is a fraction of the price added. With Fixed, the weighting replaces the price.
+        /// Additional, the weighting is added. With Percent, the weighting is a fraction of the
+        /// price added. With Fixed, the weighting replaces the price.
         /// </summary>
         public double AddLosslessWeighting(double price, string currencyCode)
         {
@@ -1803,9 +1803,7 @@ namespace Core
             {
                 double lossless = GetLosslessWeighting(currencyCode, price);
 
-                if (LosslessChargeType.Equals(APICommon.Common.LosslessChargeType.Additional) ||
-                    LosslessChargeType.Equals(APICommon.Common.LosslessChargeType.PriceMargin) ||
-                    LosslessChargeType.Equals(APICommon.Common.LosslessChargeType.BytesFromEnd))
+                if (LosslessChargeType.Equals(APICommon.Common.LosslessChargeType.Additional))
                 {
                     price += lossless;
                 }
