@@ -76,16 +76,13 @@ namespace LantaRel.Tests
             db.AddTrackToList(new DLL_Track("Stored Tune", "Stored Artist", "", "", new[] { "House" }, DateTime.Today.AddDays(-30),
                 "http://assets.boomkat.com/previews/101.mp3", ""), TrackListType.Playlist);
 
-            Thread ui = new Thread(() =>
+            Installation.OnSharedUiThread(() =>
             {
                 SplashScreen.ShowScreen();
                 MainGUI window = new MainGUI();
                 window.HandleCreated += (s, e) => _window = window;
-                Application.Run(window);
-            });
-            ui.SetApartmentState(ApartmentState.STA);
-            ui.IsBackground = true;
-            ui.Start();
+                window.Show();
+            }, false);
             try
             {
                 Assert.True(Installation.WaitFor(() => _window != null, 60), "the main window did not open");
@@ -110,7 +107,7 @@ namespace LantaRel.Tests
                 if (_window != null)
                 {
                     _window.BeginInvoke(new MethodInvoker(_window.Close));
-                    Installation.WaitFor(() => { try { CloseDialogs(); } catch (Exception) { } return !ui.IsAlive; }, 60);
+                    Installation.WaitFor(() => { try { CloseDialogs(); } catch (Exception) { } return _window.IsDisposed; }, 60);
                 }
             }
         }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -24,7 +25,9 @@ namespace LantaRel.Tests
     public sealed class Installation : IDisposable
     {
         private readonly bool _ownsDataFolder;
-        private readonly Thread _uiThread;
+        private static readonly object UiThreadLock = new object();
+        private static Control _uiPump;
+        private static readonly List<Form> LiveHosts = new List<Form>();
         private readonly StandIn _privateStandIn;
         private readonly string _previousOutboundBase;
         private readonly string _previousConfigHome = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
@@ -85,12 +88,12 @@ namespace LantaRel.Tests
             BackgroundJobManager.ShowMessageEvent += Answer;
 
             Exception failure = null;
-            ManualResetEvent ready = new ManualResetEvent(false);
-            _uiThread = new Thread(() =>
+            OnSharedUiThread(() =>
             {
                 try
                 {
                     _host = new Form { ShowInTaskbar = false, Width = 400, Height = 300 };
+                    LiveHosts.Add(_host);
                     Player = new WinMediaPlayer("MainWindowsMediaPlayer", 1);
                     Control control = Player.GetPlayerObject();
                     control.Dock = DockStyle.Fill;
@@ -111,20 +114,51 @@ namespace LantaRel.Tests
                 {
                     failure = ex;
                 }
-                ready.Set();
-                if (failure == null)
-                {
-                    Application.Run();
-                }
             });
-            _uiThread.SetApartmentState(ApartmentState.STA);
-            _uiThread.IsBackground = true;
-            _uiThread.Start();
-            ready.WaitOne();
             if (failure != null)
             {
                 Dispose();
                 throw new InvalidOperationException("The installation did not start: " + failure.Message, failure);
+            }
+        }
+
+        /// <summary>
+        /// Runs an action on the one UI thread of the test process, which is started on first use.
+        /// Under mono every thread that pumps messages handles the paint events of every window,
+        /// racing with the thread that owns the window, so all windows of the tests (installations
+        /// and the main window) live on this thread. A message loop ended by Application.Exit is
+        /// started again. Without wait it returns at once (for a window that opens modal dialogs).
+        /// </summary>
+        public static void OnSharedUiThread(Action action, bool wait = true)
+        {
+            lock (UiThreadLock)
+            {
+                if (_uiPump == null)
+                {
+                    ManualResetEvent ready = new ManualResetEvent(false);
+                    Thread thread = new Thread(() =>
+                    {
+                        _uiPump = new Control();
+                        _uiPump.Handle.ToInt64();
+                        ready.Set();
+                        while (true)
+                        {
+                            Application.Run();
+                        }
+                    });
+                    thread.SetApartmentState(ApartmentState.STA);
+                    thread.IsBackground = true;
+                    thread.Start();
+                    ready.WaitOne();
+                }
+            }
+            if (wait)
+            {
+                _uiPump.Invoke(new MethodInvoker(() => action()));
+            }
+            else
+            {
+                _uiPump.BeginInvoke(new MethodInvoker(() => action()));
             }
         }
 
@@ -187,20 +221,17 @@ namespace LantaRel.Tests
             {
                 Logic.ShowMessageEvent -= Answer;
             }
-            if (_host != null && _uiThread.IsAlive)
+            if (_host != null)
             {
-                try
+                OnSharedUiThread(() =>
                 {
-                    _host.BeginInvoke(new MethodInvoker(() =>
+                    LiveHosts.Remove(_host);
+                    foreach (Form form in Application.OpenForms.Cast<Form>().Where(f => !LiveHosts.Contains(f)).ToList())
                     {
-                        _host.Dispose();
-                        Application.ExitThread();
-                    }));
-                }
-                catch (InvalidOperationException)
-                {
-                }
-                _uiThread.Join(10000);
+                        form.Dispose();
+                    }
+                    _host.Dispose();
+                });
             }
             if (_privateStandIn != null)
             {
