@@ -15,8 +15,8 @@ namespace LantaRel.Tests
 {
     /// <summary>
     /// One installation of the program, built as MainGUI builds it: a WinMediaPlayer hosted on a
-    /// form, then ApplicationLogic with its EnvironmentSettings and WinAudioConverter, all on a UI
-    /// thread that pumps messages. The data folder is its own (a new temporary .../LantaRel) unless
+    /// form, then ApplicationLogic with its EnvironmentSettings and WinAudioConverter, all on the one
+    /// UI thread of the test process (OnSharedUiThread). The data folder is its own (a new temporary .../LantaRel) unless
     /// one named LantaRel is given. Messages from the controller and from background jobs are
     /// recorded and answered with MessageResult (or AnswerByTitle). With prepareStandInData a
     /// private stand-in is started on a copy of the stand-in data folder (after the callback has
@@ -154,11 +154,11 @@ namespace LantaRel.Tests
             }
             if (wait)
             {
-                _uiPump.Invoke(new MethodInvoker(() => action()));
+                _uiPump.Invoke(action);
             }
             else
             {
-                _uiPump.BeginInvoke(new MethodInvoker(() => action()));
+                _uiPump.BeginInvoke(action);
             }
         }
 
