@@ -31,7 +31,7 @@ namespace LantaRel
             if (_screen != null) return;
             _screen = new SplashScreen();
             _screen.Show();
-            _screen.Refresh();
+            Application.DoEvents();
         }
 
         public static void UpdateStatus(string status)
@@ -44,7 +44,7 @@ namespace LantaRel
                 return;
             }
             screen._statusLabel.Text = status;
-            screen.Refresh();
+            Application.DoEvents();
         }
 
         public static void CloseScreen()
