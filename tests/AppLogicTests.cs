@@ -99,6 +99,26 @@ namespace LantaRel.Tests
         }
 
         [Fact]
+        public void ListenOfflineSavesATrackInBothListsAsPreloadedInEach()
+        {
+            using (var installation = new Installation())
+            {
+                ApplicationLogic logic = installation.Logic;
+                Assert.True(logic.SearchForTracks(new SearchCriteria("Ravi Sen", "Monsoon Drift")));
+                Assert.True(Installation.WaitForJobs());
+                Assert.True(logic.LikePlaylistTrack(logic.GetPlaylistArray()[0], true));
+
+                // The playlist pass preloads the shared track first; the shortlist pass copies its local file.
+                logic.PreloadTracks();
+                Assert.True(Installation.WaitForJobs());
+                logic.LoadTrackListData();
+                Assert.True(Installation.WaitForJobs());
+                Assert.Equal(0, logic.GetTotalNonPreloadedTracks());
+                Assert.True(File.Exists(logic.GetShortlistArray().Single().PreloadedPreviewURL));
+            }
+        }
+
+        [Fact]
         public void FindsDownloadsAndMarksTheUpdateForInstall()
         {
             byte[] package = Enumerable.Range(0, 100000).Select(i => (byte)i).ToArray();
