@@ -207,14 +207,23 @@ namespace LantaRel.Tests
 
                 Use(b);
                 b.Logic.LikePlaylistTrack(Track("Receiver", "Kept"), false);
+                var shownInShortlist = new List<DLL_Track>();
+                b.Logic.TrackLikedEvent += shownInShortlist.Add;
                 Assert.True(SyncHelper.Synchronise(SyncDirection.Receive, SyncTransferMethod.Filesystem,
                                                    new List<SyncDataType> { SyncDataType.Shortlist, SyncDataType.Filters }, SynchWriteAction.Merge, folder));
                 Assert.Equal(new[] { "Kept", "Liked" }, Titles(b.Logic.GetShortlistArray()));
+                Assert.Equal(new[] { "Liked" }, Titles(shownInShortlist));
                 Assert.Empty(b.Logic.GetPlaylistArray());
                 Assert.Contains(b.Logic.GetFilters(), f => f.Value == "Unwanted");
 
+                // A package without the chosen data fails and leaves the status strip idle.
+                var strip = new List<string>();
+                BackgroundJobManager.UpdateGUIEventHandler watch = (message, progress, showCancel) => strip.Add(message + progress + showCancel);
+                BackgroundJobManager.UpdateGUIEvent += watch;
                 Assert.Throws<SyncException>(() => SyncHelper.Synchronise(SyncDirection.Receive, SyncTransferMethod.Filesystem,
                                                                           new List<SyncDataType> { SyncDataType.History }, SynchWriteAction.Merge, folder));
+                BackgroundJobManager.UpdateGUIEvent -= watch;
+                Assert.Equal(new[] { "Receiving History..10True", "0False" }, strip);
             }
         }
     }

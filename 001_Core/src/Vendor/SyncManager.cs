@@ -213,10 +213,12 @@ namespace Core.SyncLogic
             }
             catch (SyncException)
             {
+                BackgroundJobManager.UpdateGUIForJobState("", 0, false);
                 throw;
             }
             catch (Exception ex)
             {
+                BackgroundJobManager.UpdateGUIForJobState("", 0, false);
                 LogWriter.Error(ErrorHandler.ExtractExceptionInfo(ex, "Sync receive failed"));
                 throw new SyncException("Receiving failed: " + ex.Message, ex);
             }
@@ -249,7 +251,7 @@ namespace Core.SyncLogic
                     {
                         appLogic.ClearShortlist();
                     }
-                    appLogic.GetShortlistManager().AddTracksToList(shortlistTracks, false);
+                    appLogic.GetShortlistManager().AddTracksToList(shortlistTracks, false).ForEach(appLogic.RaiseTrackLikedEvent);
                     appLogic.RaiseUpdateShortlistUIEvent();
                     break;
                 case SyncDataType.History:
