@@ -20,6 +20,17 @@ namespace LantaRel.Tests
             Assert.True(Installation.WaitForJobs(), "get latest still running");
         }
 
+        private static DLL_Track SearchAndShortlist(ApplicationLogic logic)
+        {
+            Assert.True(logic.SearchForTracks(new SearchCriteria("Ravi Sen", "Monsoon Drift")));
+            Assert.True(Installation.WaitForJobs());
+            DLL_Track found = logic.GetPlaylistArray().FirstOrDefault(t => t.Artist == "Ravi Sen" && t.Title.StartsWith("Monsoon Drift"));
+            Assert.NotNull(found);
+            Assert.True(logic.LikePlaylistTrack(found, true));
+            Assert.Equal(1, logic.GetShortlistTrackCount());
+            return logic.GetShortlistArray()[0];
+        }
+
         [Fact]
         public void StartsOnAnEmptyFolderAndDeliversTheInAppMessage()
         {
@@ -78,16 +89,9 @@ namespace LantaRel.Tests
             using (var installation = new Installation())
             {
                 ApplicationLogic logic = installation.Logic;
-                Assert.True(logic.SearchForTracks(new SearchCriteria("Ravi Sen", "Monsoon Drift")));
-                Assert.True(Installation.WaitForJobs());
-                DLL_Track found = logic.GetPlaylistArray().FirstOrDefault(t => t.Artist == "Ravi Sen" && t.Title.StartsWith("Monsoon Drift"));
-                Assert.NotNull(found);
+                DLL_Track shortlisted = SearchAndShortlist(logic);
+                Assert.NotEmpty(logic.GetCheapestPriceForTrackAsString(shortlisted));
 
-                Assert.True(logic.LikePlaylistTrack(found, true));
-                Assert.Equal(1, logic.GetShortlistTrackCount());
-                Assert.NotEmpty(logic.GetCheapestPriceForTrackAsString(logic.GetShortlistArray()[0]));
-
-                DLL_Track shortlisted = logic.GetShortlistArray()[0];
                 shortlisted.Prices.RemoveAll(p => p.Source != "JunoDownload");
                 logic.RecheckPrices();
                 Assert.True(Installation.WaitForJobs());
@@ -104,9 +108,7 @@ namespace LantaRel.Tests
             using (var installation = new Installation())
             {
                 ApplicationLogic logic = installation.Logic;
-                Assert.True(logic.SearchForTracks(new SearchCriteria("Ravi Sen", "Monsoon Drift")));
-                Assert.True(Installation.WaitForJobs());
-                Assert.True(logic.LikePlaylistTrack(logic.GetPlaylistArray()[0], true));
+                SearchAndShortlist(logic);
 
                 // The playlist pass preloads the shared track first; the shortlist pass copies its local file.
                 logic.PreloadTracks();
