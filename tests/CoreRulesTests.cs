@@ -50,6 +50,9 @@ namespace LantaRel.Tests
             SerializableDictionary<string, DateTime> timesCopy = SerializerHelper.DeserializeFromXml<SerializableDictionary<string, DateTime>>(SerializerHelper.SerializeToXml(times));
             Assert.Equal(times["Beatport"], timesCopy["Beatport"]);
 
+            // An escaped line feed is a valid XML character and stays in the text.
+            Assert.Equal("Line one\nLine two", SerializerHelper.DeserializeFromXml<List<string>>("<ArrayOfString><string>Line one&#xA;Line two</string></ArrayOfString>")[0]);
+
             string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".dat");
             SerializerHelper.Serialize(file, new DLL_Settings { CurrencyCode = "EUR", DefaultFetchTimespan = TimeSpan.FromDays(14) });
             DLL_Settings settings = SerializerHelper.Deserialize<DLL_Settings>(file);

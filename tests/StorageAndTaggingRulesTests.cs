@@ -9,7 +9,7 @@ namespace LantaRel.Tests
     public class StorageAndTaggingRulesTests
     {
         [Fact]
-        public void DatabaseManagerHandsOutTheFirstFreeIdBelowAnExistingOneElseTheNextOne()
+        public void DatabaseManagerHandsOutTheFirstFreeIdBelowAnExistingOneElseTheNextOneAndReadsBlobs()
         {
             string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".s3db");
             DatabaseManager db = new DatabaseManager(file);
@@ -21,6 +21,10 @@ namespace LantaRel.Tests
                 Assert.Equal(3, db.GetNextId("items", "id"));
                 db.ExecuteNonQuery("delete from items where id = 1;");
                 Assert.Equal(1, db.GetNextId("items", "id"));
+
+                // Blobs come back as they were stored.
+                db.ExecuteNonQuery("create table files (data blob); insert into files values (x'00ff');");
+                Assert.Equal(new byte[] { 0, 255 }, db.GetDataTable("select data from files;").Rows[0]["data"]);
             }
             finally
             {

@@ -884,6 +884,7 @@ namespace Core {
                 _foregoundJobProgressBarStep = 100.0 / _playlistManager.GetUnlistenedCount();
                 _dataAccessManager.BulkOperationProgressEvent += MarkPlaylistListenedProgressUpdate;
                 _playlistManager.MarkAllAsListened(recordForAutoSync);
+                _dataAccessManager.BulkOperationProgressEvent -= MarkPlaylistListenedProgressUpdate;
 
                 BackgroundJobManager.UpdateGUIForJobState("", 0, false);
 

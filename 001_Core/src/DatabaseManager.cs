@@ -60,7 +60,7 @@ namespace Core
                 builder += string.Format("{0}={1}, ", kvp.Key, kvp.Value);
             }
 
-            builder = builder.Trim().Substring(0, builder.Length - 1);
+            builder = builder.Trim().TrimEnd(',');
 
             _dbConnectionString = builder;
             _databaseConnection = new SqliteConnection(_dbConnectionString);
@@ -200,102 +200,113 @@ namespace Core
         private static void FillDatatable(SqliteCommand command, DataTable dt)
         {
             var dr = command.ExecuteReader();
-            var fields = dr.FieldCount;
-            for (int i = 0; i < dr.FieldCount; i++)
+            try
             {
-                DataColumn dc = new DataColumn()
-                                    {
-                                        DataType = dr.GetFieldType(i),
-                                        ColumnName = dr.GetName(i)
-                                    };
-
-                dt.Columns.Add(dc);
-            }
-
-            while (dr.Read())
-            {
-                var newRow = dt.NewRow();
-                for (int i = 0; i < fields; i++)
+                var fields = dr.FieldCount;
+                for (int i = 0; i < dr.FieldCount; i++)
                 {
-                    if (!dr.IsDBNull(i))
+                    DataColumn dc = new DataColumn()
+                                        {
+                                            DataType = dr.GetFieldType(i),
+                                            ColumnName = dr.GetName(i)
+                                        };
+
+                    dt.Columns.Add(dc);
+                }
+
+                while (dr.Read())
+                {
+                    var newRow = dt.NewRow();
+                    for (int i = 0; i < fields; i++)
                     {
-                        try
+                        if (!dr.IsDBNull(i))
                         {
-                            if (dr.GetFieldType(i) == typeof(string))
+                            try
                             {
-                                newRow[dt.Columns[i].ColumnName] = dr.GetString(i);
+                                if (dr.GetFieldType(i) == typeof(string))
+                                {
+                                    newRow[dt.Columns[i].ColumnName] = dr.GetString(i);
+                                }
+                                else if (dr.GetFieldType(i) == typeof(short))
+                                {
+                                    newRow[dt.Columns[i].ColumnName] = dr.GetInt16(i);
+                                }
+                                else if (dr.GetFieldType(i) == typeof(int))
+                                {
+                                    newRow[dt.Columns[i].ColumnName] = dr.GetInt32(i);
+                                }
+                                else if (dr.GetFieldType(i) == typeof(long))
+                                {
+                                    newRow[dt.Columns[i].ColumnName] = dr.GetInt64(i);
+                                }
+                                else if (dr.GetFieldType(i) == typeof(bool))
+                                {
+                                    newRow[dt.Columns[i].ColumnName] = SafeCastToBoolean(dr.GetValue(i));
+                                }
+                                else if (dr.GetFieldType(i) == typeof(byte))
+                                {
+                                    newRow[dt.Columns[i].ColumnName] = dr.GetByte(i);
+                                }
+                                else if (dr.GetFieldType(i) == typeof(char))
+                                {
+                                    newRow[dt.Columns[i].ColumnName] = dr.GetChar(i);
+                                }
+                                else if (dr.GetFieldType(i) == typeof(DateTime))
+                                {
+                                    newRow[dt.Columns[i].ColumnName] = dr.GetDateTime(i);
+                                }
+                                else if (dr.GetFieldType(i) == typeof(decimal))
+                                {
+                                    newRow[dt.Columns[i].ColumnName] = dr.GetDecimal(i);
+                                }
+                                else if (dr.GetFieldType(i) == typeof(double))
+                                {
+                                    newRow[dt.Columns[i].ColumnName] = dr.GetDouble(i);
+                                }
+                                else if (dr.GetFieldType(i) == typeof(float))
+                                {
+                                    newRow[dt.Columns[i].ColumnName] = dr.GetFloat(i);
+                                }
+                                else if (dr.GetFieldType(i) == typeof(Guid))
+                                {
+                                    newRow[dt.Columns[i].ColumnName] = dr.GetGuid(i);
+                                }
+                                else
+                                {
+                                    newRow[dt.Columns[i].ColumnName] = dr.GetValue(i);
+                                }
                             }
-                            else if (dr.GetFieldType(i) == typeof(short))
+                            catch (Exception exception)
                             {
-                                newRow[dt.Columns[i].ColumnName] = dr.GetInt16(i);
+                                LogWriter.Error(APICommon.Common.ErrorHandler.ExtractExceptionInfo(exception));
+                                throw;
                             }
-                            else if (dr.GetFieldType(i) == typeof(int))
-                            {
-                                newRow[dt.Columns[i].ColumnName] = dr.GetInt32(i);
-                            }
-                            else if (dr.GetFieldType(i) == typeof(long))
-                            {
-                                newRow[dt.Columns[i].ColumnName] = dr.GetInt64(i);
-                            }
-                            else if (dr.GetFieldType(i) == typeof(bool))
-                            {
-                                newRow[dt.Columns[i].ColumnName] = SafeCastToBoolean(dr.GetValue(i));
-                            }
-                            else if (dr.GetFieldType(i) == typeof(byte))
-                            {
-                                newRow[dt.Columns[i].ColumnName] = dr.GetByte(i);
-                            }
-                            else if (dr.GetFieldType(i) == typeof(char))
-                            {
-                                newRow[dt.Columns[i].ColumnName] = dr.GetChar(i);
-                            }
-                            else if (dr.GetFieldType(i) == typeof(DateTime))
-                            {
-                                newRow[dt.Columns[i].ColumnName] = dr.GetDateTime(i);
-                            }
-                            else if (dr.GetFieldType(i) == typeof(decimal))
-                            {
-                                newRow[dt.Columns[i].ColumnName] = dr.GetDecimal(i);
-                            }
-                            else if (dr.GetFieldType(i) == typeof(double))
-                            {
-                                newRow[dt.Columns[i].ColumnName] = dr.GetDouble(i);
-                            }
-                            else if (dr.GetFieldType(i) == typeof(float))
-                            {
-                                newRow[dt.Columns[i].ColumnName] = dr.GetFloat(i);
-                            }
-                            else if (dr.GetFieldType(i) == typeof(Guid))
-                            {
-                                newRow[dt.Columns[i].ColumnName] = dr.GetGuid(i);
-                            }
-                        }
-                        catch (Exception exception)
-                        {
-                            LogWriter.Error(APICommon.Common.ErrorHandler.ExtractExceptionInfo(exception));
-                            throw;
                         }
                     }
+                    dt.Rows.Add(newRow);
                 }
-                dt.Rows.Add(newRow);
+                dt.EndLoadData();
             }
-            dt.EndLoadData();
-            dr.Close();
-            dr.Dispose();
+            finally
+            {
+                dr.Close();
+                dr.Dispose();
+            }
         }
 
         public int ExecuteNonQuery(string sql)
         {
             LogWriter.Info("ExecuteNonQuery[" + sql + "]");
-            var command = new SqliteCommand(sql, _databaseConnection);
-            if (_activeTransaction != null)
+            using (var command = new SqliteCommand(sql, _databaseConnection))
             {
-                command.Transaction = _activeTransaction;
+                if (_activeTransaction != null)
+                {
+                    command.Transaction = _activeTransaction;
+                }
+                int rowsaffected = command.ExecuteNonQuery();
+                LogWriter.Info("Rows effected[" + rowsaffected + "]");
+                return rowsaffected;
             }
-            int rowsaffected = command.ExecuteNonQuery();
-            command.Dispose();
-            LogWriter.Info("Rows effected[" + rowsaffected + "]");
-            return rowsaffected;
         }
 
         public int ExecutePreparedNonQuery(string key, Dictionary<string, object> parameters)
@@ -326,14 +337,16 @@ namespace Core
         public string ExecuteScalar(string sql)
         {
             LogWriter.Info("ExecuteScalar[" + sql + "]");
-            var command = new SqliteCommand(sql, _databaseConnection);
-            if (_activeTransaction != null)
+            object value;
+            using (var command = new SqliteCommand(sql, _databaseConnection))
             {
-                command.Transaction = _activeTransaction;
+                if (_activeTransaction != null)
+                {
+                    command.Transaction = _activeTransaction;
+                }
+                command.CommandText = sql;
+                value = command.ExecuteScalar();
             }
-            command.CommandText = sql;
-            object value = command.ExecuteScalar();
-            command.Dispose();
             if (value != null)
             {
                 LogWriter.Info("Result [" + value + "]");
@@ -398,6 +411,7 @@ namespace Core
                 else
                 {
                     LogWriter.Warn("Prepared statement [" + key + "][" + sql + "] already exists");
+                    command.Dispose();
                 }
             }
         }
@@ -479,11 +493,12 @@ namespace Core
             try
             {
                 DataTable tables = GetDataTable("select NAME from SQLITE_MASTER where type='table' order by NAME;");
+                var cleared = true;
                 foreach (DataRow table in tables.Rows)
                 {
-                    ClearTable(table["NAME"].ToString());
+                    cleared = ClearTable(table["NAME"].ToString()) && cleared;
                 }
-                return true;
+                return cleared;
             }
             catch
             {

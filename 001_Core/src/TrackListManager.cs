@@ -708,10 +708,12 @@ namespace Core
                     }
 
                     // A pending stop during a sync aborts the loop by throwing. Tracks already
-                    // added to memory in this call are not yet persisted, because storage writes
-                    // only happen after the loop.
+                    // added to memory in this call are written to storage first, so that memory
+                    // and storage still agree.
                     if (BackgroundJobManager.StopIsPending() && SyncManager.SynchInProgress)
                     {
+                        _dataAccessManager.AddTracksToList(addedTracks, _listType);
+                        _dataAccessManager.UpdateTracksInList(updatedTracks, _listType);
                         throw new SyncException("Synch cancelled");
                     }
 
@@ -739,16 +741,15 @@ namespace Core
         /// <param name="oTracksToAdd"></param>
         public void LoadTracksToList(List<DLL_Track> oTracksToAdd)
         {
-            // validTracks is filled but not returned. Invalid tracks are only counted for the log.
-            // Duplicates are appended to _trackList here even though the index keeps only the
-            // first instance.
+            // validTracks is filled but not returned. Invalid tracks, and tracks whose comparison
+            // key is already in the list, are only counted for the log.
             var validTracks = new List<DLL_Track>();
             LogWriter.Debug("Loading [" + oTracksToAdd.Count + "] tracks to list");
             var tracksAdded = 0;
             var tracksInvalid = 0;
             foreach (var track in oTracksToAdd)
             {
-                if (track.IsValid())
+                if (track.IsValid() && !IsTrackInList(track))
                 {
                     tracksAdded++;
                     _trackList.Add(track);
@@ -967,9 +968,11 @@ namespace Core
             //Copy from source
             try
             {
-                var webclient = new WebClientEx();
-                webclient.Headers["User-Agent"] = "Windows-Media-Player 11.0.5721.5145";
-                webclient.DownloadFile(sourceUrl, preloadFilepath);
+                using (var webclient = new WebClientEx())
+                {
+                    webclient.Headers["User-Agent"] = "Windows-Media-Player 11.0.5721.5145";
+                    webclient.DownloadFile(sourceUrl, preloadFilepath);
+                }
                 // A maximum of 0 or less means no limit. Larger downloads are truncated to the
                 // limit.
                 var maxPreviewFileSize = _datasourceManager.GetMaxPreviewSizeFromPreviewURL(sourceUrl);

@@ -586,8 +586,10 @@ namespace LantaRel
 				
 				DLL_Track selectedTrack = senderAsMenuItem.Tag as DLL_Track;
 
-                TaggingGUI tagGui = new TaggingGUI(selectedTrack, _applicationController);
-                tagGui.ShowDialog();
+                using (TaggingGUI tagGui = new TaggingGUI(selectedTrack, _applicationController))
+                {
+                    tagGui.ShowDialog();
+                }
 			}
 
 			ShortlistTrackList.SelectedItems.Clear();
@@ -1083,40 +1085,43 @@ namespace LantaRel
         /// </summary>
         private void GeneralToolStripMenuItemClick(object sender, EventArgs e)
         {
-            SettingsGUI win = new SettingsGUI(_applicationController);
-
-            win.ShowDialog();
-
-            if (win.FastPreviewSettingsChanged || win.PlayerSettingsChanged)
+            using (SettingsGUI win = new SettingsGUI(_applicationController))
             {
-                _applicationController.RecalculatePlaylistSkipBuffer();
+                win.ShowDialog();
 
-                int fastListenDelay = _applicationController.GetFastListenSkipDelay();
-				// The delay is scaled by 1000 before it is passed on as the interval, so a delay
-				// of 5 becomes 5000.
-				_applicationController.UpdateFastListenInterval(fastListenDelay * 1000);
+                if (win.FastPreviewSettingsChanged || win.PlayerSettingsChanged)
+                {
+                    _applicationController.RecalculatePlaylistSkipBuffer();
 
-				UpdateTabHeadings();
-            }
+                    int fastListenDelay = _applicationController.GetFastListenSkipDelay();
+    				// The delay is scaled by 1000 before it is passed on as the interval, so a delay
+    				// of 5 becomes 5000.
+    				_applicationController.UpdateFastListenInterval(fastListenDelay * 1000);
 
-            if (win.InternationalSettingsChanged)
-            {
-                _applicationController.SetupGeoLocation();
-                _applicationController.RefreshExchangeRates();
-            }
+    				UpdateTabHeadings();
+                }
 
-            if (win.MusicFormatSettingsChanged || win.InternationalSettingsChanged)
-            {
-                // The shortlist rows are rebuilt because the format and international settings
-                // both feed into what those rows display.
-                RebuildGUIShortlist();
+                if (win.InternationalSettingsChanged)
+                {
+                    _applicationController.SetupGeoLocation();
+                    _applicationController.RefreshExchangeRates();
+                }
+
+                if (win.MusicFormatSettingsChanged || win.InternationalSettingsChanged)
+                {
+                    // The shortlist rows are rebuilt because the format and international settings
+                    // both feed into what those rows display.
+                    RebuildGUIShortlist();
+                }
             }
         }
 
         private void FiltersToolStripMenuItemClick(object sender, EventArgs e)
         {
-            FiltersGUI win = new FiltersGUI(_applicationController);
-            win.ShowDialog();
+            using (FiltersGUI win = new FiltersGUI(_applicationController))
+            {
+                win.ShowDialog();
+            }
         }
 
         private void SourcesToolStripMenuItemClick(object sender, EventArgs e)

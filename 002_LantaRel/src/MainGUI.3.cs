@@ -198,10 +198,12 @@ namespace LantaRel
 
                 if (File.Exists(_applicationController.GetAutoSyncProfileAvatar()))
                 {
-                    var fileStream = new FileStream(_applicationController.GetAutoSyncProfileAvatar(), FileMode.Open,
-                                                    FileAccess.Read);
-                    AccountConnectionAvatar.Image = new Bitmap(Image.FromStream(fileStream));
-                    fileStream.Close();
+                    using (var fileStream = new FileStream(_applicationController.GetAutoSyncProfileAvatar(), FileMode.Open,
+                                                           FileAccess.Read))
+                    using (var avatar = Image.FromStream(fileStream))
+                    {
+                        AccountConnectionAvatar.Image = new Bitmap(avatar);
+                    }
                 }
                 else
                 {

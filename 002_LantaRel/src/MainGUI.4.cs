@@ -108,9 +108,10 @@ namespace LantaRel {
 		}
 
 		private void DigToolStripMenuItemClick(object sender, EventArgs e) {
-			var getMusicGui = new GetMusicGUI();
-			// ShowDialog is modal and blocks this handler until the window closes.
-			getMusicGui.ShowDialog();
+			using (var getMusicGui = new GetMusicGUI()) {
+				// ShowDialog is modal and blocks this handler until the window closes.
+				getMusicGui.ShowDialog();
+			}
 		}
 
 		protected override void Dispose(bool disposing) {
