@@ -4,10 +4,12 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Xml.Serialization;
 using APICommon.Common;
 using APICommon.TrackDatasourceConfig;
 using Core;
+using Core.ShoppingCartLogic;
 using Core.TrackDatasourceConfiguration;
 using StandInServer;
 using Xunit;
@@ -164,6 +166,51 @@ namespace LantaRel.Tests
             Assert.Equal(name, cheapest.Source);
             Assert.Equal(price, cheapest.Price, 2);
             Assert.Equal(currency, cheapest.Currency);
+        }
+
+        [Theory]
+        [InlineData("Beatport", "WAV", "320 MP3", "track")]
+        [InlineData("BeatportStems", "stem-lossless", "stem-lossy", "stem")]
+        public void ACartPayloadLeavesOutALastTrackWithoutThePriceOfTheFormat(string name, string lossless, string lossy, string type)
+        {
+            TrackDatasource datasource;
+            ManagerFor(name, out datasource);
+            ShoppingCartStore cart = (ShoppingCartStore)Activator.CreateInstance(typeof(ShoppingCartStore), BindingFlags.Instance | BindingFlags.NonPublic, null, new object[] { datasource, true, "USD" }, null);
+            foreach (PriceData price in new[] { new PriceData(2.49, "$", "USD", lossless, "101"), new PriceData(1.29, "$", "USD", lossy, "105") })
+            {
+                DLL_Track track = new DLL_Track("Track " + price.CatNumber, "Nadia Vell", "", "Lowlight Records", new[] { "House" }, DateTime.Today, "", "");
+                track.AddPrice(name, price);
+                cart.Items.Add(new ShoppingCartItem { Track = track, Price = track.Prices[0] });
+            }
+
+            Assert.Equal(new[] { "https://www.beatport.com/api/cart?{\"items\":[{\"type\":\"" + type + "\",\"id\":101}]}" }, cart.GetAddToCartURLs());
+        }
+
+        [Fact]
+        public void TheAlbumDatasourceReadsANonAlbumPageAndASearchAlbumPathOfJsonType()
+        {
+            TrackDatasourceConfig soundeo = NewDatasourceList().First(ds => ds.GetName() == "Soundeo").Configuration;
+            soundeo.AlbumScrapeConfig = new TrackDataAlbumScrapeConfig();
+            TrackDatasource rows = (TrackDatasource)Activator.CreateInstance(typeof(TrackDatasourceHtmlFromJsonBlob), BindingFlags.Instance | BindingFlags.NonPublic, null, new object[] { soundeo }, null);
+            Assert.Equal(Keys(Catalogue.Search("soundeo", "Kasimir Holt")), Keys(rows.SearchTrackData(new SearchCriteria("Kasimir Holt", ""))));
+
+            TrackDatasource bandcamp = NewDatasourceList().First(ds => ds.GetName() == "Bandcamp");
+            TrackDataAlbumScrapeConfig albums = bandcamp.Configuration.AlbumScrapeConfig;
+            albums.SearchRootAlbumsArrayPath = new TrackDataItemConfig { DataType = "json", Type = "Path", ElementPath = "results" };
+            albums.SearchAlbumBasedTrackInfoUrl = albums.AlbumBasedTrackInfoUrl;
+            string page = "<div id=\"pagedata\" data-blob=\"{&quot;results&quot;:[{&quot;url_hints&quot;:{&quot;subdomain&quot;:&quot;kasimirholt&quot;,&quot;slug&quot;:&quot;iron-bloom&quot;}}]}\"></div>";
+            TrackFetchResult found = bandcamp.ExtractTrackDataFromResponse("https://bandcamp.com/search?q=Kasimir+Holt", page, false, true);
+            Assert.Equal(Keys(Catalogue.ForStore("bandcamp").Where(t => t.Release == "Iron Bloom")), Keys(found.GetTracksFound()));
+        }
+
+        [Fact]
+        public void ThePagePatternGivesTheNextListingPageAndNoneForASearchPageWithoutIt()
+        {
+            TrackDatasource bleep = NewDatasourceList().First(ds => ds.GetName() == "Bleep");
+            MethodInfo nextPage = typeof(TrackDatasource).GetMethod("BuildNextPageURLUsingPattern", BindingFlags.Instance | BindingFlags.NonPublic);
+
+            Assert.Equal("https://bleep.com/stream/house/page/3", nextPage.Invoke(bleep, new object[] { "https://bleep.com/stream/house/page/2", "/page/__PAGENUMBER__", 200 }));
+            Assert.Null(nextPage.Invoke(bleep, new object[] { bleep.BuildTrackSearchURL(new SearchCriteria("Kasimir Holt", ""), 1), "/page/__PAGENUMBER__", 200 }));
         }
 
         [Fact]

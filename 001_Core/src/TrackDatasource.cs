@@ -1486,7 +1486,8 @@ namespace Core
         /// <summary>
         /// __PAGENUMBER__ in the pattern becomes a numeric capture, and the whole matched part is
         /// rewritten with the number plus one. For example, pattern "/page/__PAGENUMBER__" on
-        /// ".../page/3" gives ".../page/4". A maxPage of 0 means there is no limit.
+        /// ".../page/3" gives ".../page/4". A maxPage of 0 means there is no limit. A URL that
+        /// does not match the pattern gives null.
         /// </summary>
         protected string BuildNextPageURLUsingPattern(string url, string pattern, int maxPage)
         {
@@ -1496,9 +1497,8 @@ namespace Core
 
             Regex r = new Regex(regex, RegexOptions.IgnoreCase);
             Match match = r.Match(url);
-            // A regex Match always has group 0, so this check is always true. Without a match, the
-            // capture lookup below fails.
-            if (match.Groups.Count > 0)
+            // A URL without the pattern has no page number to raise, so no next URL is built.
+            if (match.Success)
             {
                 CaptureCollection captureCollection = match.Groups[match.Groups.Count - 1].Captures;
 
@@ -1506,7 +1506,7 @@ namespace Core
                 currentPageNumber = int.Parse(pageNumberString);
             }
 
-            if ((maxPage == 0) || (currentPageNumber <= maxPage))
+            if (match.Success && ((maxPage == 0) || (currentPageNumber <= maxPage)))
             {
                 currentPageNumber = currentPageNumber + 1;
                 nextPageUrl = r.Replace(url, pattern.Replace("__PAGENUMBER__", currentPageNumber.ToString()));

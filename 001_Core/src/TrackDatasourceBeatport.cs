@@ -32,13 +32,13 @@ namespace Core
                 }
                 if (!string.IsNullOrEmpty(trackID))
                 {
-                    addToCart += "{\"type\":\"track\",\"id\":" + trackID + "}";
-                    // The comma is decided by list position, so leaving out the last track leaves
-                    // a trailing comma after the previous item.
-                    if (i + 1 < tracks.Count)
+                    // A comma goes before every item but the first one added, so a track left out
+                    // leaves no stray comma.
+                    if (!addToCart.EndsWith("["))
                     {
                         addToCart += ",";
                     }
+                    addToCart += "{\"type\":\"track\",\"id\":" + trackID + "}";
                 }
             }
             addToCart += "]}";

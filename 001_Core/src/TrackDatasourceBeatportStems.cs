@@ -33,11 +33,11 @@ namespace Core
                 }
                 if (!string.IsNullOrEmpty(trackID))
                 {
-                    addToCart += "{\"type\":\"stem\",\"id\":" + trackID + "}";
-                    if (i + 1 < tracks.Count)
+                    if (!addToCart.EndsWith("["))
                     {
                         addToCart += ",";
                     }
+                    addToCart += "{\"type\":\"stem\",\"id\":" + trackID + "}";
                 }
             }
             addToCart += "]}";

@@ -84,13 +84,12 @@ namespace Core
                         albumBasedTrackInfoUrl = AlbumScrapeConfig.AlbumBasedTrackInfoUrl;
                         nextPagePath = AlbumScrapeConfig.RootAlbumsNextPageUrl;
                     }
-                    // The path is taken from the search settings or the normal settings, but JSON
-                    // extraction always reads RootAlbumsArrayPath. A missing value parses as an
-                    // empty string.
+                    // The path is taken from the search settings or the normal settings. A missing
+                    // value parses as an empty string.
                     if (rootAlbumsArrayPath.DataType.Equals("json"))
                     {
                         // JSON extraction
-                        string rootElement2 = GetValueFromConfiguredPath(rootJsonValue, AlbumScrapeConfig.RootAlbumsArrayPath,
+                        string rootElement2 = GetValueFromConfiguredPath(rootJsonValue, rootAlbumsArrayPath,
                                                                          "RootAlbums");
                         albumNodes = JsonArray.Load(
                             new MemoryStream(System.Text.Encoding.UTF8.GetBytes(rootElement2 ?? ""))) as JsonArray;
@@ -191,9 +190,8 @@ namespace Core
                 }
                 else
                 {
-                    // Non-album configurations pass an empty response. The base method then treats
-                    // an empty document as a single row and reads its next-page link from it.
-                    return base.ExtractTrackDataFromResponse(sourceUrl, "", ignoreGenre, isSearch);
+                    // Non-album configurations read the page with the plain row rules.
+                    return base.ExtractTrackDataFromResponse(sourceUrl, oResponseData, ignoreGenre, isSearch);
                 }
                 // The album loop left the last album page as the current page.
                 _currentUrl = sourceUrl;
