@@ -73,6 +73,34 @@ namespace LantaRel.Tests
             Assert.Equal(new[] { string.Format(urlPattern, 101), string.Format(urlPattern, 102) }, cart.GetAddToCartURLs().OrderBy(u => u));
         }
 
+        [Theory]
+        [InlineData("What People Play", "wpp", "107")]
+        [InlineData("WhatPeoplePlayStems", "wppstems", "132")]
+        public void AListingWithoutAPlayLinkIsSkippedAndTheRestOfThePageKept(string name, string store, string releaseId)
+        {
+            TrackDatasource datasource = Manager(name).GetRegisteredDatasourceByName(name);
+            string listing = "<div class=\"listItem \"><div class=\"headline\"><div class=\"headline_1\">" + DateTime.Today.ToString("dd-MM-yyyy") + "</div><div class=\"headline_3\">Techno</div></div>"
+                + "<div class=\"col_2\"><div><p><a href=\"/release/{0}\">release</a></p></div></div><div class=\"foot\"><div class=\"playaddalltoplayer\">{1}</div></div></div>";
+            string page = string.Format(listing, "1", "") + string.Format(listing, releaseId, "<a onclick=\"playRelease('" + releaseId + "');\">play</a>");
+
+            TrackFetchResult result = datasource.ExtractTrackDataFromResponse("https://www.whatpeopleplay.com/releases/search", page, false, true);
+
+            Assert.Equal(Catalogue.ReleaseOf(Catalogue.Find(releaseId), store).Select(t => t.Artist + " | " + t.FullTitle), result.GetTracksFound().Select(t => t.Artist + " | " + t.Title));
+        }
+
+        [Theory]
+        [InlineData("4", "House")]
+        [InlineData("16", "Minimal")]
+        [InlineData("20", "Techno")]
+        [InlineData("24", "Soulful House")]
+        public void TheTraxsourceGenreOfAListingUrlMatchesItsWholeId(string id, string genre)
+        {
+            TrackDatasource traxsource = Manager("TraxSource").GetRegisteredDatasourceByName("TraxSource");
+            MethodInfo genreOf = traxsource.GetType().GetMethod("GetGenreNameFromValueContainedInString", BindingFlags.Instance | BindingFlags.NonPublic);
+
+            Assert.Equal(genre, genreOf.Invoke(traxsource, new object[] { "http://www.traxsource.com/just-added?cn=tracks&ipp=100&ob=r_date&gf=" + id }));
+        }
+
         [Fact]
         public void StoresTheFilesOnlyNameAreListedButClaimNoCapability()
         {

@@ -115,8 +115,8 @@ namespace Core
 		{
 			foreach (KeyValuePair<string,string> kvp in GetAllGenres())
 			{
-				// Value is like "gf=1"
-				if (stringToInspect.ToLower().IndexOf("gf="+kvp.Value.ToLower(), StringComparison.Ordinal) > -1)
+				// Value is like "gf=1"; the "&" after it keeps "gf=1" from matching "gf=16".
+				if ((stringToInspect.ToLower() + "&").IndexOf("gf="+kvp.Value.ToLower()+"&", StringComparison.Ordinal) > -1)
 				{
 					return kvp.Key;
 				}
@@ -203,23 +203,22 @@ namespace Core
 							var mp3Pos = m4a.IndexOf("mp3:", StringComparison.Ordinal);
 							// Skips the six characters after the match, the four of "mp3:" plus
 							// two more, so the URL starts right after them. If "mp3:" is absent,
-							// IndexOf gives -1 and the substring starts at index 5.
-							var mp3sFromThisPos = m4a.Substring(mp3Pos + 6, m4a.Length - (mp3Pos + 6));
+							// the value is empty.
+							var mp3sFromThisPos = (mp3Pos > -1) ? m4a.Substring(mp3Pos + 6, m4a.Length - (mp3Pos + 6)) : "";
 							int l = mp3sFromThisPos.IndexOf("\"", StringComparison.Ordinal);
-							// Cuts at the next double quote. If there is no quote, l is -1 and
-							// Substring throws, which the ContentFetchException handler does not
-							// catch.
-							mp3sFromThisPos = mp3sFromThisPos.Substring(0, l);
+							// Cuts at the next double quote. If there is no quote, the value is
+							// empty.
+							mp3sFromThisPos = (l > -1) ? mp3sFromThisPos.Substring(0, l) : "";
 							if (!mp3sFromThisPos.Equals(""))
 							{
 								oTrackToResolve.PreviewURL = mp3sFromThisPos;
 							}
 							var imagePos = m4a.IndexOf("image:", StringComparison.Ordinal);
 							// Skips the eight characters after the match, the six of "image:" plus
-							// two more, the same layout as the mp3 field.
-							var imagesFromThisPos = m4a.Substring(imagePos + 8, m4a.Length - (imagePos + 8));
+							// two more, the same layout as the mp3 field, and is empty the same way.
+							var imagesFromThisPos = (imagePos > -1) ? m4a.Substring(imagePos + 8, m4a.Length - (imagePos + 8)) : "";
 							l = imagesFromThisPos.IndexOf("\"", StringComparison.Ordinal);
-							imagesFromThisPos = imagesFromThisPos.Substring(0, l);
+							imagesFromThisPos = (l > -1) ? imagesFromThisPos.Substring(0, l) : "";
 							if (!imagesFromThisPos.Equals(""))
 							{
 								oTrackToResolve.CoverURL = imagesFromThisPos;
@@ -705,8 +704,8 @@ namespace Core
 				}
 
 				// A value of 0 means no page limit. Otherwise pages keep being fetched up to
-				// MaxPagesToFetchOnGetLatest+1.
-				if (MaxPagesToFetchOnGetLatest == 0 || pageNo <= MaxPagesToFetchOnGetLatest)
+				// MaxPagesToFetchOnGetLatest.
+				if (MaxPagesToFetchOnGetLatest == 0 || pageNo < MaxPagesToFetchOnGetLatest)
 				{
 					LogWriter.Debug("Building next page link, current page [" + pageNo + "]");
 					pageNo++;

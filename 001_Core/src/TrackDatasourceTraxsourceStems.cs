@@ -471,9 +471,9 @@ namespace Core
                     {
                         currentPage = currentPageAsInt;
                     }
-                    // A limit of 0 means unlimited. Because the test uses <=, a limit of 3 still
-                    // builds the link from page 3 to page 4.
-                    if (MaxPagesToFetchOnGetLatest == 0 || currentPage <= MaxPagesToFetchOnGetLatest)
+                    // A limit of 0 means unlimited. With a limit of 3, page 3 builds no link to
+                    // page 4.
+                    if (MaxPagesToFetchOnGetLatest == 0 || currentPage < MaxPagesToFetchOnGetLatest)
                     {
                         TrackDatasource.LogWriter.Debug("Building next page link, current page [" + currentPage + "]");
                         currentPage = currentPage + 1;

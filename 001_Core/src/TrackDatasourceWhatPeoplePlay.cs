@@ -100,8 +100,8 @@ namespace Core {
                     List<string> genres = new List<string>();
                     string trackGenreValue = GetHtmlNodeValue(item, "./div[@class='headline']/div[@class='headline_3']") ?? "Unspecified";
                     foreach (string tGenre in trackGenreValue.Split(',')) {
-                        if (isSearch || ActiveGenres.Contains(tGenre))
-                            genres.Add(tGenre);
+                        if (isSearch || ActiveGenres.Contains(tGenre.Trim()))
+                            genres.Add(tGenre.Trim());
                     }
 
                     // Genre-filtered listings still count as raw tracks so that a page full of
@@ -164,12 +164,13 @@ namespace Core {
                     }
 
                     string productId = GetAttributeValue(item, "./div[@class='foot']/div[@class='playaddalltoplayer']/a[1]", searchName);
-                    // GetAttributeValue returns null when the link or attribute is absent, which
-                    // makes this Replace throw.
-                    productId = productId.Replace(removeHref, "").Replace(removeHref2, "");
+                    // GetAttributeValue returns null when the link or attribute is absent; that
+                    // counts as empty.
+                    productId = (productId ?? "").Replace(removeHref, "").Replace(removeHref2, "");
 
-                    // A non-numeric result means the wrapper text did not match, so the listing is
-                    // skipped rather than used to request a track list.
+                    // A non-numeric or empty result means the wrapper text did not match or the
+                    // play link was missing, so the listing is skipped rather than used to request
+                    // a track list.
                     if (!StringHelper.StringIsNumber(productId)) {
                         LogWriter.Warn("Failed to extract catalogue number");
                         continue;
@@ -439,13 +440,13 @@ namespace Core {
             string searchURL = base.BuildTrackSearchURL(searchCriteria, page);
             // Page 1 uses the base search URL; later pages use the
             // "/tunes/<term>/datum/desc/<page>" form, with the title preferred over the artist as
-            // the term.
+            // the term, URL-encoded like the first page's term.
             if (page > 1) {
                 searchURL += "/tunes";
                 if (searchCriteria.Title != null && !searchCriteria.Title.Equals("")) {
-                    searchURL += "/" + searchCriteria.Title;
+                    searchURL += "/" + StringHelper.URLEncode(searchCriteria.Title);
                 } else if (searchCriteria.Artist != null && !searchCriteria.Artist.Equals("")) {
-                    searchURL += "/" + searchCriteria.Artist;
+                    searchURL += "/" + StringHelper.URLEncode(searchCriteria.Artist);
                 }
 
                 searchURL += "/datum/desc/" + page;

@@ -84,8 +84,8 @@ namespace Core {
                     List<string> genres = new List<string>();
                     string trackGenreValue = GetHtmlNodeValue(item, "./div[@class='headline']/div[@class='headline_3']") ?? "Unspecified";
                     foreach (string tGenre in trackGenreValue.Split(',')) {
-                        if (isSearch || ActiveGenres.Contains(tGenre))
-                            genres.Add(tGenre);
+                        if (isSearch || ActiveGenres.Contains(tGenre.Trim()))
+                            genres.Add(tGenre.Trim());
                     }
 
                     if (genres.Count == 0) {
@@ -134,7 +134,7 @@ namespace Core {
                     }
 
                     string productId = GetAttributeValue(item, "./div[@class='foot']/div[@class='playaddalltoplayer']/a[1]", searchName);
-                    productId = productId.Replace(removeHref, "").Replace(removeHref2, "");
+                    productId = (productId ?? "").Replace(removeHref, "").Replace(removeHref2, "");
 
                     if (!StringHelper.StringIsNumber(productId)) {
                         LogWriter.Warn("Failed to extract catalogue number");
