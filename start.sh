@@ -9,7 +9,7 @@ mono stubs/StandInServer/bin/StandInServer.exe --port 8088 --data stubs/StandInS
 server=$!
 trap 'kill $server 2>/dev/null' EXIT
 if [ -z "${DISPLAY:-}" ]; then
-  xvfb-run -a -s "-screen 0 1280x900x24" mono 002_LantaRel/bin/Debug/net48/LantaRel.exe "$@"
+  xvfb-run -a -s "-screen 0 1280x900x24" mono LantaRel/bin/Debug/net48/LantaRel.exe "$@"
 else
-  mono 002_LantaRel/bin/Debug/net48/LantaRel.exe "$@"
+  mono LantaRel/bin/Debug/net48/LantaRel.exe "$@"
 fi
