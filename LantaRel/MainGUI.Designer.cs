@@ -1,773 +1,1417 @@
-using System;
-using System.Drawing;
-using System.Windows.Forms;
-using Core;
-using APICommon.Common;
-using System.Collections.Generic;
-using APICommon;
-
 namespace LantaRel
 {
-    public partial class MainGUI : Form
-    {
-        private ListViewItem FindShortlistGUIItemByTrack(DLL_Track trackToFind)
-        {
-            foreach (ListViewItem listItem in ShortlistTrackList.Items)
-            {
-                var track = listItem.Tag as DLL_Track;
-                if ((track != null) && track.Equals(trackToFind))
-                {
-                    return listItem;
-                }
-            }
-            return null;
-        }
+    public partial class MainGUI {
+        /// <summary>
+        /// Required designer variable.
+        /// </summary>
+        private System.ComponentModel.IContainer components = null;
+
+		#region Windows Form Designer generated code
+		
+		/// <summary>
+		/// This method is required for Windows Forms designer support.
+		/// Do not change the method contents inside the source code editor. The Forms designer might
+		/// not be able to load this method if it was changed manually.
+		/// </summary>
+		private void InitializeComponent()
+		{
+            this.components = new System.ComponentModel.Container();
+            System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(MainGUI));
+            this.menuStrip1 = new System.Windows.Forms.MenuStrip();
+            this.tracksToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
+            this.digToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
+            this.getLatestToolStripMenuItem1 = new System.Windows.Forms.ToolStripMenuItem();
+            this.sinceLastFetchToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
+            this.getLatestTwoDaysToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
+            this.getLatestOneWeekToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
+            this.getLatestTwoWeeksToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
+            this.getLatestOneMonthToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
+            this.getLatestThreeMonthsToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
+            this.getLatestFollowedToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
+            this.sinceLastFetchToolStripMenuItem1 = new System.Windows.Forms.ToolStripMenuItem();
+            this.getLatestFollowedTwoDaysToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
+            this.getLatestFollowedOneWeekToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
+            this.getLatestFollowedTwoWeeksToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
+            this.getLatestFollowedOneMonthToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
+            this.getLatestFollowedThreeMonthsToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
+            this.buyShortlistToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
+            this.searchToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
+            this.showToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
+            this.justTracksToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
+            this.justStemsToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
+            this.allToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
+            this.sortToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
+            this.byTitleToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
+            this.byArtistToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
+            this.byLabelToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
+            this.byGenreToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
+            this.byReleaseDateToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
+            this.byTimeAddedToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
+            this.preloadToolStripMenuItem1 = new System.Windows.Forms.ToolStripMenuItem();
+            this.recheckPricesToolStripMenuItem1 = new System.Windows.Forms.ToolStripMenuItem();
+            this.tagToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
+            this.clearListenedToolStripMenuItem1 = new System.Windows.Forms.ToolStripMenuItem();
+            this.clearPreloadsToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
+            this.markAllListenedToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
+            this.emptyPlaylistToolStripMenuItem1 = new System.Windows.Forms.ToolStripMenuItem();
+            this.playlistToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
+            this.shortlistToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
+            this.toolStripSeparator1 = new System.Windows.Forms.ToolStripSeparator();
+            this.exitToolStripMenuItem1 = new System.Windows.Forms.ToolStripMenuItem();
+            this.settingsToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
+            this.wizardToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
+            this.generalToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
+            this.filtersToolStripMenuItem1 = new System.Windows.Forms.ToolStripMenuItem();
+            this.networkToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
+            this.sourcesToolStripMenuItem1 = new System.Windows.Forms.ToolStripMenuItem();
+            this.SyncToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
+            this.SendToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
+            this.ReceiveToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
+            this.toolStripSeparator2 = new System.Windows.Forms.ToolStripSeparator();
+            this.autoSyncToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
+            this.syncNowToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
+            this.catchUpToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
+            this.accountToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
+            this.connectToFacebookToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
+            this.shareTrackhunterOnFacebookToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
+            this.disconnectFromFacebookToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
+            this.helpToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
+            this.aboutToolStripMenuItem1 = new System.Windows.Forms.ToolStripMenuItem();
+            this.newsletterSignupToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
+            this.discussTrackhunterOnFacebookToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
+            this.supportFAQsToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
+            this.releaseNotesToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
+            this.privacyToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
+            this.termsToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
+            this.toolStripSeparator3 = new System.Windows.Forms.ToolStripSeparator();
+            this.debugModeToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
+            this.createAppReportToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
+            this.FastListen = new System.Windows.Forms.CheckBox();
+            this.RemoteButton = new System.Windows.Forms.Button();
+            this.SkipButton = new System.Windows.Forms.Button();
+            this.JobReportingContainer = new System.Windows.Forms.Panel();
+            this.CancelJobButton = new System.Windows.Forms.Button();
+            this.JobNameLabel = new System.Windows.Forms.Label();
+            this.JobProgressBar = new LantaRel.ProgressBarEx();
+            this.LikeRemoveButton = new System.Windows.Forms.Button();
+            this.PreviousButton = new System.Windows.Forms.Button();
+            this.NextButton = new System.Windows.Forms.Button();
+            this.TrackListTabs = new System.Windows.Forms.TabControl();
+            this.PlaylistTab = new System.Windows.Forms.TabPage();
+            this.PlaylistLayoutPanel = new System.Windows.Forms.TableLayoutPanel();
+            this.RemoveByArtistButton = new System.Windows.Forms.Button();
+            this.RemoveByLabelButton = new System.Windows.Forms.Button();
+            this.RemoveByGenreButton = new System.Windows.Forms.Button();
+            this.RemoveByAgeButton = new System.Windows.Forms.Button();
+            this.RemoveBySourceButton = new System.Windows.Forms.Button();
+            this.PlaylistTrackList = new LantaRel.ListViewEx();
+            this.Formats = ((System.Windows.Forms.ColumnHeader)(new System.Windows.Forms.ColumnHeader()));
+            this.Title = ((System.Windows.Forms.ColumnHeader)(new System.Windows.Forms.ColumnHeader()));
+            this.Artist = ((System.Windows.Forms.ColumnHeader)(new System.Windows.Forms.ColumnHeader()));
+            this.Remixer = ((System.Windows.Forms.ColumnHeader)(new System.Windows.Forms.ColumnHeader()));
+            this.PublishingLabel = ((System.Windows.Forms.ColumnHeader)(new System.Windows.Forms.ColumnHeader()));
+            this.Genres = ((System.Windows.Forms.ColumnHeader)(new System.Windows.Forms.ColumnHeader()));
+            this.Date = ((System.Windows.Forms.ColumnHeader)(new System.Windows.Forms.ColumnHeader()));
+            this.PlaylistContextMenuStrip = new System.Windows.Forms.ContextMenuStrip(this.components);
+            this.playToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
+            this.filterToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
+            this.nkjnkToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
+            this.TrackTypeImageList = new System.Windows.Forms.ImageList(this.components);
+            this.ListenOfflinePlaylistButton = new System.Windows.Forms.Button();
+            this.ShortlistTab = new System.Windows.Forms.TabPage();
+            this.ShortlistLayoutPanel = new System.Windows.Forms.TableLayoutPanel();
+            this.RecheckPricesButton = new System.Windows.Forms.Button();
+            this.BuyShortlistButton = new System.Windows.Forms.Button();
+            this.ShortlistTrackList = new LantaRel.ListViewEx();
+            this.SLFormats = ((System.Windows.Forms.ColumnHeader)(new System.Windows.Forms.ColumnHeader()));
+            this.SLTitle = ((System.Windows.Forms.ColumnHeader)(new System.Windows.Forms.ColumnHeader()));
+            this.SLArtist = ((System.Windows.Forms.ColumnHeader)(new System.Windows.Forms.ColumnHeader()));
+            this.SLRemixer = ((System.Windows.Forms.ColumnHeader)(new System.Windows.Forms.ColumnHeader()));
+            this.SLDate = ((System.Windows.Forms.ColumnHeader)(new System.Windows.Forms.ColumnHeader()));
+            this.SLCheapest = ((System.Windows.Forms.ColumnHeader)(new System.Windows.Forms.ColumnHeader()));
+            this.ShortlistContextMenuStrip = new System.Windows.Forms.ContextMenuStrip(this.components);
+            this.ListenOfflineShortlistButton = new System.Windows.Forms.Button();
+            this.SaveUpdateFileDialog = new System.Windows.Forms.SaveFileDialog();
+            this.InterfaceLayout = new System.Windows.Forms.TableLayoutPanel();
+            this.MediaPlayerContainer = new System.Windows.Forms.Panel();
+            this.tableLayoutPanel1 = new System.Windows.Forms.TableLayoutPanel();
+            this.NextArtistButton = new System.Windows.Forms.Button();
+            this.NextLabelButton = new System.Windows.Forms.Button();
+            this.IgnoreArtistWhenSkippingCheckbox = new System.Windows.Forms.CheckBox();
+            this.IgnoreLabelWhenSkippingCheckbox = new System.Windows.Forms.CheckBox();
+            this.FacebookConnectionLayoutPanel = new System.Windows.Forms.TableLayoutPanel();
+            this.AccountConnectionFriendlyName = new System.Windows.Forms.Label();
+            this.AccountConnectionAvatar = new System.Windows.Forms.PictureBox();
+            this.FeedbackButton = new System.Windows.Forms.Button();
+            this.notifyIcon = new System.Windows.Forms.NotifyIcon(this.components);
+            this.playlistRemoveByXContextMenuStrip = new System.Windows.Forms.ContextMenuStrip(this.components);
+            this.removeByJuhnoToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
+            this.menuStrip1.SuspendLayout();
+            this.JobReportingContainer.SuspendLayout();
+            this.TrackListTabs.SuspendLayout();
+            this.PlaylistTab.SuspendLayout();
+            this.PlaylistLayoutPanel.SuspendLayout();
+            this.PlaylistContextMenuStrip.SuspendLayout();
+            this.ShortlistTab.SuspendLayout();
+            this.ShortlistLayoutPanel.SuspendLayout();
+            this.InterfaceLayout.SuspendLayout();
+            this.tableLayoutPanel1.SuspendLayout();
+            this.FacebookConnectionLayoutPanel.SuspendLayout();
+            ((System.ComponentModel.ISupportInitialize)(this.AccountConnectionAvatar)).BeginInit();
+            this.playlistRemoveByXContextMenuStrip.SuspendLayout();
+            this.SuspendLayout();
+            // 
+            // menuStrip1
+            // 
+            this.menuStrip1.Dock = System.Windows.Forms.DockStyle.None;
+            this.menuStrip1.Font = new System.Drawing.Font("Segoe UI", 11F);
+            this.menuStrip1.Items.AddRange(new System.Windows.Forms.ToolStripItem[] {
+            this.tracksToolStripMenuItem,
+            this.settingsToolStripMenuItem,
+            this.SyncToolStripMenuItem,
+            this.accountToolStripMenuItem,
+            this.helpToolStripMenuItem});
+            this.menuStrip1.Location = new System.Drawing.Point(0, 0);
+            this.menuStrip1.Name = "menuStrip1";
+            this.menuStrip1.Size = new System.Drawing.Size(415, 28);
+            this.menuStrip1.TabIndex = 1;
+            this.menuStrip1.Text = "menuStrip1";
+            // 
+            // tracksToolStripMenuItem
+            // 
+            this.tracksToolStripMenuItem.DropDownItems.AddRange(new System.Windows.Forms.ToolStripItem[] {
+            this.digToolStripMenuItem,
+            this.getLatestToolStripMenuItem1,
+            this.getLatestFollowedToolStripMenuItem,
+            this.buyShortlistToolStripMenuItem,
+            this.searchToolStripMenuItem,
+            this.showToolStripMenuItem,
+            this.sortToolStripMenuItem,
+            this.preloadToolStripMenuItem1,
+            this.recheckPricesToolStripMenuItem1,
+            this.tagToolStripMenuItem,
+            this.clearListenedToolStripMenuItem1,
+            this.clearPreloadsToolStripMenuItem,
+            this.markAllListenedToolStripMenuItem,
+            this.emptyPlaylistToolStripMenuItem1,
+            this.toolStripSeparator1,
+            this.exitToolStripMenuItem1});
+            this.tracksToolStripMenuItem.Name = "tracksToolStripMenuItem";
+            this.tracksToolStripMenuItem.Size = new System.Drawing.Size(62, 24);
+            this.tracksToolStripMenuItem.Text = "&Tracks";
+            this.tracksToolStripMenuItem.DropDownOpening += new System.EventHandler(this.TracksToolStripMenuItemDropDownOpening);
+            // 
+            // digToolStripMenuItem
+            // 
+            this.digToolStripMenuItem.Enabled = false;
+            this.digToolStripMenuItem.Name = "digToolStripMenuItem";
+            this.digToolStripMenuItem.Size = new System.Drawing.Size(222, 24);
+            this.digToolStripMenuItem.Text = "Dig!";
+            this.digToolStripMenuItem.Visible = false;
+            this.digToolStripMenuItem.Click += new System.EventHandler(this.DigToolStripMenuItemClick);
+            // 
+            // getLatestToolStripMenuItem1
+            // 
+            this.getLatestToolStripMenuItem1.DropDownItems.AddRange(new System.Windows.Forms.ToolStripItem[] {
+            this.sinceLastFetchToolStripMenuItem,
+            this.getLatestTwoDaysToolStripMenuItem,
+            this.getLatestOneWeekToolStripMenuItem,
+            this.getLatestTwoWeeksToolStripMenuItem,
+            this.getLatestOneMonthToolStripMenuItem,
+            this.getLatestThreeMonthsToolStripMenuItem});
+            this.getLatestToolStripMenuItem1.Name = "getLatestToolStripMenuItem1";
+            this.getLatestToolStripMenuItem1.Size = new System.Drawing.Size(222, 24);
+            this.getLatestToolStripMenuItem1.Text = "&Get Latest";
+            // 
+            // sinceLastFetchToolStripMenuItem
+            // 
+            this.sinceLastFetchToolStripMenuItem.Name = "sinceLastFetchToolStripMenuItem";
+            this.sinceLastFetchToolStripMenuItem.Size = new System.Drawing.Size(182, 24);
+            this.sinceLastFetchToolStripMenuItem.Text = "Since Last Fetch";
+            this.sinceLastFetchToolStripMenuItem.Click += new System.EventHandler(this.GetLatestToolStripMenuItemClick);
+            // 
+            // getLatestTwoDaysToolStripMenuItem
+            // 
+            this.getLatestTwoDaysToolStripMenuItem.Name = "getLatestTwoDaysToolStripMenuItem";
+            this.getLatestTwoDaysToolStripMenuItem.Size = new System.Drawing.Size(182, 24);
+            this.getLatestTwoDaysToolStripMenuItem.Text = "2 days";
+            this.getLatestTwoDaysToolStripMenuItem.Click += new System.EventHandler(this.GetLatestTwoDaysToolStripMenuItemClick);
+            // 
+            // getLatestOneWeekToolStripMenuItem
+            // 
+            this.getLatestOneWeekToolStripMenuItem.Name = "getLatestOneWeekToolStripMenuItem";
+            this.getLatestOneWeekToolStripMenuItem.Size = new System.Drawing.Size(182, 24);
+            this.getLatestOneWeekToolStripMenuItem.Text = "1 week";
+            this.getLatestOneWeekToolStripMenuItem.Click += new System.EventHandler(this.GetLatestOneWeekToolStripMenuItemClick);
+            // 
+            // getLatestTwoWeeksToolStripMenuItem
+            // 
+            this.getLatestTwoWeeksToolStripMenuItem.Name = "getLatestTwoWeeksToolStripMenuItem";
+            this.getLatestTwoWeeksToolStripMenuItem.Size = new System.Drawing.Size(182, 24);
+            this.getLatestTwoWeeksToolStripMenuItem.Text = "2 weeks";
+            this.getLatestTwoWeeksToolStripMenuItem.Click += new System.EventHandler(this.GetLatestTwoWeeksToolStripMenuItemClick);
+            // 
+            // getLatestOneMonthToolStripMenuItem
+            // 
+            this.getLatestOneMonthToolStripMenuItem.Name = "getLatestOneMonthToolStripMenuItem";
+            this.getLatestOneMonthToolStripMenuItem.Size = new System.Drawing.Size(182, 24);
+            this.getLatestOneMonthToolStripMenuItem.Text = "1 month";
+            this.getLatestOneMonthToolStripMenuItem.Click += new System.EventHandler(this.GetLatestOneMonthToolStripMenuItemClick);
+            // 
+            // getLatestThreeMonthsToolStripMenuItem
+            // 
+            this.getLatestThreeMonthsToolStripMenuItem.Name = "getLatestThreeMonthsToolStripMenuItem";
+            this.getLatestThreeMonthsToolStripMenuItem.Size = new System.Drawing.Size(182, 24);
+            this.getLatestThreeMonthsToolStripMenuItem.Text = "3 months";
+            this.getLatestThreeMonthsToolStripMenuItem.Click += new System.EventHandler(this.GetLatestThreeMonthsToolStripMenuItemClick);
+            // 
+            // getLatestFollowedToolStripMenuItem
+            // 
+            this.getLatestFollowedToolStripMenuItem.DropDownItems.AddRange(new System.Windows.Forms.ToolStripItem[] {
+            this.sinceLastFetchToolStripMenuItem1,
+            this.getLatestFollowedTwoDaysToolStripMenuItem,
+            this.getLatestFollowedOneWeekToolStripMenuItem,
+            this.getLatestFollowedTwoWeeksToolStripMenuItem,
+            this.getLatestFollowedOneMonthToolStripMenuItem,
+            this.getLatestFollowedThreeMonthsToolStripMenuItem});
+            this.getLatestFollowedToolStripMenuItem.Name = "getLatestFollowedToolStripMenuItem";
+            this.getLatestFollowedToolStripMenuItem.Size = new System.Drawing.Size(222, 24);
+            this.getLatestFollowedToolStripMenuItem.Text = "Get Latest (Followed)";
+            // 
+            // sinceLastFetchToolStripMenuItem1
+            // 
+            this.sinceLastFetchToolStripMenuItem1.Name = "sinceLastFetchToolStripMenuItem1";
+            this.sinceLastFetchToolStripMenuItem1.Size = new System.Drawing.Size(182, 24);
+            this.sinceLastFetchToolStripMenuItem1.Text = "Since Last Fetch";
+            this.sinceLastFetchToolStripMenuItem1.Click += new System.EventHandler(this.GetLatestFollowedToolStripMenuItemClick);
+            // 
+            // getLatestFollowedTwoDaysToolStripMenuItem
+            // 
+            this.getLatestFollowedTwoDaysToolStripMenuItem.Name = "getLatestFollowedTwoDaysToolStripMenuItem";
+            this.getLatestFollowedTwoDaysToolStripMenuItem.Size = new System.Drawing.Size(182, 24);
+            this.getLatestFollowedTwoDaysToolStripMenuItem.Text = "2 days";
+            this.getLatestFollowedTwoDaysToolStripMenuItem.Click += new System.EventHandler(this.GetLatestFollowedTwoDaysToolStripMenuItemClick);
+            // 
+            // getLatestFollowedOneWeekToolStripMenuItem
+            // 
+            this.getLatestFollowedOneWeekToolStripMenuItem.Name = "getLatestFollowedOneWeekToolStripMenuItem";
+            this.getLatestFollowedOneWeekToolStripMenuItem.Size = new System.Drawing.Size(182, 24);
+            this.getLatestFollowedOneWeekToolStripMenuItem.Text = "1 week";
+            this.getLatestFollowedOneWeekToolStripMenuItem.Click += new System.EventHandler(this.GetLatestFollowedOneWeekToolStripMenuItemClick);
+            // 
+            // getLatestFollowedTwoWeeksToolStripMenuItem
+            // 
+            this.getLatestFollowedTwoWeeksToolStripMenuItem.Name = "getLatestFollowedTwoWeeksToolStripMenuItem";
+            this.getLatestFollowedTwoWeeksToolStripMenuItem.Size = new System.Drawing.Size(182, 24);
+            this.getLatestFollowedTwoWeeksToolStripMenuItem.Text = "2 weeks";
+            this.getLatestFollowedTwoWeeksToolStripMenuItem.Click += new System.EventHandler(this.GetLatestFollowedTwoWeeksToolStripMenuItemClick);
+            // 
+            // getLatestFollowedOneMonthToolStripMenuItem
+            // 
+            this.getLatestFollowedOneMonthToolStripMenuItem.Name = "getLatestFollowedOneMonthToolStripMenuItem";
+            this.getLatestFollowedOneMonthToolStripMenuItem.Size = new System.Drawing.Size(182, 24);
+            this.getLatestFollowedOneMonthToolStripMenuItem.Text = "1 month";
+            this.getLatestFollowedOneMonthToolStripMenuItem.Click += new System.EventHandler(this.GetLatestFollowedOneMonthToolStripMenuItemClick);
+            // 
+            // getLatestFollowedThreeMonthsToolStripMenuItem
+            // 
+            this.getLatestFollowedThreeMonthsToolStripMenuItem.Name = "getLatestFollowedThreeMonthsToolStripMenuItem";
+            this.getLatestFollowedThreeMonthsToolStripMenuItem.Size = new System.Drawing.Size(182, 24);
+            this.getLatestFollowedThreeMonthsToolStripMenuItem.Text = "3 months";
+            this.getLatestFollowedThreeMonthsToolStripMenuItem.Click += new System.EventHandler(this.GetLatestFollowedThreeMonthsToolStripMenuItemClick);
+            // 
+            // buyShortlistToolStripMenuItem
+            // 
+            this.buyShortlistToolStripMenuItem.Name = "buyShortlistToolStripMenuItem";
+            this.buyShortlistToolStripMenuItem.Size = new System.Drawing.Size(222, 24);
+            this.buyShortlistToolStripMenuItem.Text = "&Buy Shortlist";
+            this.buyShortlistToolStripMenuItem.Click += new System.EventHandler(this.BuyToolStripMenuItemClick);
+            // 
+            // searchToolStripMenuItem
+            // 
+            this.searchToolStripMenuItem.Name = "searchToolStripMenuItem";
+            this.searchToolStripMenuItem.Size = new System.Drawing.Size(222, 24);
+            this.searchToolStripMenuItem.Text = "&Search";
+            this.searchToolStripMenuItem.Click += new System.EventHandler(this.SearchToolStripMenuItemClick);
+            // 
+            // showToolStripMenuItem
+            // 
+            this.showToolStripMenuItem.DropDownItems.AddRange(new System.Windows.Forms.ToolStripItem[] {
+            this.justTracksToolStripMenuItem,
+            this.justStemsToolStripMenuItem,
+            this.allToolStripMenuItem});
+            this.showToolStripMenuItem.Name = "showToolStripMenuItem";
+            this.showToolStripMenuItem.Size = new System.Drawing.Size(222, 24);
+            this.showToolStripMenuItem.Text = "Show";
+            // 
+            // justTracksToolStripMenuItem
+            // 
+            this.justTracksToolStripMenuItem.Name = "justTracksToolStripMenuItem";
+            this.justTracksToolStripMenuItem.Size = new System.Drawing.Size(203, 24);
+            this.justTracksToolStripMenuItem.Text = "Available as Tracks";
+            this.justTracksToolStripMenuItem.Click += new System.EventHandler(this.JustTracksToolStripMenuItemClick);
+            // 
+            // justStemsToolStripMenuItem
+            // 
+            this.justStemsToolStripMenuItem.Name = "justStemsToolStripMenuItem";
+            this.justStemsToolStripMenuItem.Size = new System.Drawing.Size(203, 24);
+            this.justStemsToolStripMenuItem.Text = "Available as Stems";
+            this.justStemsToolStripMenuItem.Click += new System.EventHandler(this.JustStemsToolStripMenuItemClick);
+            // 
+            // allToolStripMenuItem
+            // 
+            this.allToolStripMenuItem.Checked = true;
+            this.allToolStripMenuItem.CheckState = System.Windows.Forms.CheckState.Checked;
+            this.allToolStripMenuItem.Name = "allToolStripMenuItem";
+            this.allToolStripMenuItem.Size = new System.Drawing.Size(203, 24);
+            this.allToolStripMenuItem.Text = "All";
+            this.allToolStripMenuItem.Click += new System.EventHandler(this.AllToolStripMenuItemClick);
+            // 
+            // sortToolStripMenuItem
+            // 
+            this.sortToolStripMenuItem.DropDownItems.AddRange(new System.Windows.Forms.ToolStripItem[] {
+            this.byTitleToolStripMenuItem,
+            this.byArtistToolStripMenuItem,
+            this.byLabelToolStripMenuItem,
+            this.byGenreToolStripMenuItem,
+            this.byReleaseDateToolStripMenuItem,
+            this.byTimeAddedToolStripMenuItem});
+            this.sortToolStripMenuItem.Name = "sortToolStripMenuItem";
+            this.sortToolStripMenuItem.Size = new System.Drawing.Size(222, 24);
+            this.sortToolStripMenuItem.Text = "Sort";
+            // 
+            // byTitleToolStripMenuItem
+            // 
+            this.byTitleToolStripMenuItem.Name = "byTitleToolStripMenuItem";
+            this.byTitleToolStripMenuItem.Size = new System.Drawing.Size(185, 24);
+            this.byTitleToolStripMenuItem.Text = "by Title";
+            this.byTitleToolStripMenuItem.Click += new System.EventHandler(this.ByTitleToolStripMenuItemClick);
+            // 
+            // byArtistToolStripMenuItem
+            // 
+            this.byArtistToolStripMenuItem.Name = "byArtistToolStripMenuItem";
+            this.byArtistToolStripMenuItem.Size = new System.Drawing.Size(185, 24);
+            this.byArtistToolStripMenuItem.Text = "by Artist";
+            this.byArtistToolStripMenuItem.Click += new System.EventHandler(this.ByArtistToolStripMenuItemClick);
+            // 
+            // byLabelToolStripMenuItem
+            // 
+            this.byLabelToolStripMenuItem.Name = "byLabelToolStripMenuItem";
+            this.byLabelToolStripMenuItem.Size = new System.Drawing.Size(185, 24);
+            this.byLabelToolStripMenuItem.Text = "by Label";
+            this.byLabelToolStripMenuItem.Click += new System.EventHandler(this.ByLabelToolStripMenuItemClick);
+            // 
+            // byGenreToolStripMenuItem
+            // 
+            this.byGenreToolStripMenuItem.Name = "byGenreToolStripMenuItem";
+            this.byGenreToolStripMenuItem.Size = new System.Drawing.Size(185, 24);
+            this.byGenreToolStripMenuItem.Text = "by Genre";
+            this.byGenreToolStripMenuItem.Click += new System.EventHandler(this.ByGenreToolStripMenuItemClick);
+            // 
+            // byReleaseDateToolStripMenuItem
+            // 
+            this.byReleaseDateToolStripMenuItem.Name = "byReleaseDateToolStripMenuItem";
+            this.byReleaseDateToolStripMenuItem.Size = new System.Drawing.Size(185, 24);
+            this.byReleaseDateToolStripMenuItem.Text = "by Release Date";
+            this.byReleaseDateToolStripMenuItem.Click += new System.EventHandler(this.ByReleaseDateToolStripMenuItemClick);
+            // 
+            // byTimeAddedToolStripMenuItem
+            // 
+            this.byTimeAddedToolStripMenuItem.Name = "byTimeAddedToolStripMenuItem";
+            this.byTimeAddedToolStripMenuItem.Size = new System.Drawing.Size(185, 24);
+            this.byTimeAddedToolStripMenuItem.Text = "by Time Added";
+            this.byTimeAddedToolStripMenuItem.Click += new System.EventHandler(this.ByTimeAddedToolStripMenuItemClick);
+            // 
+            // preloadToolStripMenuItem1
+            // 
+            this.preloadToolStripMenuItem1.Name = "preloadToolStripMenuItem1";
+            this.preloadToolStripMenuItem1.Size = new System.Drawing.Size(222, 24);
+            this.preloadToolStripMenuItem1.Text = "Listen &Offline";
+            this.preloadToolStripMenuItem1.Click += new System.EventHandler(this.PreloadToolStripMenuItemClick);
+            // 
+            // recheckPricesToolStripMenuItem1
+            // 
+            this.recheckPricesToolStripMenuItem1.Name = "recheckPricesToolStripMenuItem1";
+            this.recheckPricesToolStripMenuItem1.Size = new System.Drawing.Size(222, 24);
+            this.recheckPricesToolStripMenuItem1.Text = "Recheck Prices";
+            this.recheckPricesToolStripMenuItem1.Click += new System.EventHandler(this.RecheckPricesToolStripMenuItemClick);
+            // 
+            // tagToolStripMenuItem
+            // 
+            this.tagToolStripMenuItem.Name = "tagToolStripMenuItem";
+            this.tagToolStripMenuItem.Size = new System.Drawing.Size(222, 24);
+            this.tagToolStripMenuItem.Text = "Tag";
+            this.tagToolStripMenuItem.Click += new System.EventHandler(this.TagToolStripMenuItemClick);
+            // 
+            // clearListenedToolStripMenuItem1
+            // 
+            this.clearListenedToolStripMenuItem1.Name = "clearListenedToolStripMenuItem1";
+            this.clearListenedToolStripMenuItem1.Size = new System.Drawing.Size(222, 24);
+            this.clearListenedToolStripMenuItem1.Text = "&Clear Listened";
+            this.clearListenedToolStripMenuItem1.Click += new System.EventHandler(this.ClearListenedToolStripMenuItemClick);
+            // 
+            // clearPreloadsToolStripMenuItem
+            // 
+            this.clearPreloadsToolStripMenuItem.Name = "clearPreloadsToolStripMenuItem";
+            this.clearPreloadsToolStripMenuItem.Size = new System.Drawing.Size(222, 24);
+            this.clearPreloadsToolStripMenuItem.Text = "Clear Offline Previews";
+            this.clearPreloadsToolStripMenuItem.Click += new System.EventHandler(this.ClearPreloadsToolStripMenuItemClick);
+            // 
+            // markAllListenedToolStripMenuItem
+            // 
+            this.markAllListenedToolStripMenuItem.Name = "markAllListenedToolStripMenuItem";
+            this.markAllListenedToolStripMenuItem.Size = new System.Drawing.Size(222, 24);
+            this.markAllListenedToolStripMenuItem.Text = "Mark All Listened";
+            this.markAllListenedToolStripMenuItem.Click += new System.EventHandler(this.MarkAllAsListenedToolStripMenuItemClick);
+            // 
+            // emptyPlaylistToolStripMenuItem1
+            // 
+            this.emptyPlaylistToolStripMenuItem1.DropDownItems.AddRange(new System.Windows.Forms.ToolStripItem[] {
+            this.playlistToolStripMenuItem,
+            this.shortlistToolStripMenuItem});
+            this.emptyPlaylistToolStripMenuItem1.Name = "emptyPlaylistToolStripMenuItem1";
+            this.emptyPlaylistToolStripMenuItem1.Size = new System.Drawing.Size(222, 24);
+            this.emptyPlaylistToolStripMenuItem1.Text = "Empty";
+            // 
+            // playlistToolStripMenuItem
+            // 
+            this.playlistToolStripMenuItem.Name = "playlistToolStripMenuItem";
+            this.playlistToolStripMenuItem.Size = new System.Drawing.Size(132, 24);
+            this.playlistToolStripMenuItem.Text = "Playlist";
+            this.playlistToolStripMenuItem.Click += new System.EventHandler(this.PlaylistToolStripMenuItemClick);
+            // 
+            // shortlistToolStripMenuItem
+            // 
+            this.shortlistToolStripMenuItem.Name = "shortlistToolStripMenuItem";
+            this.shortlistToolStripMenuItem.Size = new System.Drawing.Size(132, 24);
+            this.shortlistToolStripMenuItem.Text = "Shortlist";
+            this.shortlistToolStripMenuItem.Click += new System.EventHandler(this.ShortlistToolStripMenuItemClick);
+            // 
+            // toolStripSeparator1
+            // 
+            this.toolStripSeparator1.Name = "toolStripSeparator1";
+            this.toolStripSeparator1.Size = new System.Drawing.Size(219, 6);
+            // 
+            // exitToolStripMenuItem1
+            // 
+            this.exitToolStripMenuItem1.Name = "exitToolStripMenuItem1";
+            this.exitToolStripMenuItem1.Size = new System.Drawing.Size(222, 24);
+            this.exitToolStripMenuItem1.Text = "&Exit";
+            this.exitToolStripMenuItem1.Click += new System.EventHandler(this.ExitToolStripMenuItemClick);
+            // 
+            // settingsToolStripMenuItem
+            // 
+            this.settingsToolStripMenuItem.DropDownItems.AddRange(new System.Windows.Forms.ToolStripItem[] {
+            this.wizardToolStripMenuItem,
+            this.generalToolStripMenuItem,
+            this.filtersToolStripMenuItem1,
+            this.networkToolStripMenuItem,
+            this.sourcesToolStripMenuItem1});
+            this.settingsToolStripMenuItem.Name = "settingsToolStripMenuItem";
+            this.settingsToolStripMenuItem.Size = new System.Drawing.Size(74, 24);
+            this.settingsToolStripMenuItem.Text = "Settings";
+            // 
+            // wizardToolStripMenuItem
+            // 
+            this.wizardToolStripMenuItem.Name = "wizardToolStripMenuItem";
+            this.wizardToolStripMenuItem.Size = new System.Drawing.Size(134, 24);
+            this.wizardToolStripMenuItem.Text = "Wizard";
+            this.wizardToolStripMenuItem.Click += new System.EventHandler(this.WizardToolStripMenuItemClick);
+            // 
+            // generalToolStripMenuItem
+            // 
+            this.generalToolStripMenuItem.Name = "generalToolStripMenuItem";
+            this.generalToolStripMenuItem.Size = new System.Drawing.Size(134, 24);
+            this.generalToolStripMenuItem.Text = "General";
+            this.generalToolStripMenuItem.Click += new System.EventHandler(this.GeneralToolStripMenuItemClick);
+            // 
+            // filtersToolStripMenuItem1
+            // 
+            this.filtersToolStripMenuItem1.Name = "filtersToolStripMenuItem1";
+            this.filtersToolStripMenuItem1.Size = new System.Drawing.Size(134, 24);
+            this.filtersToolStripMenuItem1.Text = "Filters";
+            this.filtersToolStripMenuItem1.Click += new System.EventHandler(this.FiltersToolStripMenuItemClick);
+            // 
+            // networkToolStripMenuItem
+            // 
+            this.networkToolStripMenuItem.Name = "networkToolStripMenuItem";
+            this.networkToolStripMenuItem.Size = new System.Drawing.Size(134, 24);
+            this.networkToolStripMenuItem.Text = "Network";
+            this.networkToolStripMenuItem.Click += new System.EventHandler(this.NetworkToolStripMenuItemClick);
+            // 
+            // sourcesToolStripMenuItem1
+            // 
+            this.sourcesToolStripMenuItem1.Name = "sourcesToolStripMenuItem1";
+            this.sourcesToolStripMenuItem1.Size = new System.Drawing.Size(134, 24);
+            this.sourcesToolStripMenuItem1.Text = "Sources";
+            this.sourcesToolStripMenuItem1.Click += new System.EventHandler(this.SourcesToolStripMenuItemClick);
+            // 
+            // SyncToolStripMenuItem
+            // 
+            this.SyncToolStripMenuItem.DropDownItems.AddRange(new System.Windows.Forms.ToolStripItem[] {
+            this.SendToolStripMenuItem,
+            this.ReceiveToolStripMenuItem,
+            this.toolStripSeparator2,
+            this.autoSyncToolStripMenuItem,
+            this.syncNowToolStripMenuItem,
+            this.catchUpToolStripMenuItem});
+            this.SyncToolStripMenuItem.Name = "SyncToolStripMenuItem";
+            this.SyncToolStripMenuItem.Overflow = System.Windows.Forms.ToolStripItemOverflow.AsNeeded;
+            this.SyncToolStripMenuItem.Size = new System.Drawing.Size(51, 24);
+            this.SyncToolStripMenuItem.Text = "&Sync";
+            this.SyncToolStripMenuItem.DropDownOpening += new System.EventHandler(this.SyncToolStripMenuItemDropDownOpening);
+            // 
+            // SendToolStripMenuItem
+            // 
+            this.SendToolStripMenuItem.Name = "SendToolStripMenuItem";
+            this.SendToolStripMenuItem.Size = new System.Drawing.Size(143, 24);
+            this.SendToolStripMenuItem.Text = "&Send";
+            this.SendToolStripMenuItem.Click += new System.EventHandler(this.SendToolStripMenuItemClick);
+            // 
+            // ReceiveToolStripMenuItem
+            // 
+            this.ReceiveToolStripMenuItem.Name = "ReceiveToolStripMenuItem";
+            this.ReceiveToolStripMenuItem.Size = new System.Drawing.Size(143, 24);
+            this.ReceiveToolStripMenuItem.Text = "&Receive";
+            this.ReceiveToolStripMenuItem.Click += new System.EventHandler(this.ReceiveToolStripMenuItemClick);
+            // 
+            // toolStripSeparator2
+            // 
+            this.toolStripSeparator2.Name = "toolStripSeparator2";
+            this.toolStripSeparator2.Size = new System.Drawing.Size(140, 6);
+            // 
+            // autoSyncToolStripMenuItem
+            // 
+            this.autoSyncToolStripMenuItem.Name = "autoSyncToolStripMenuItem";
+            this.autoSyncToolStripMenuItem.Size = new System.Drawing.Size(143, 24);
+            this.autoSyncToolStripMenuItem.Text = "AutoSync";
+            this.autoSyncToolStripMenuItem.Click += new System.EventHandler(this.AutoSyncToolStripMenuItemClick);
+            // 
+            // syncNowToolStripMenuItem
+            // 
+            this.syncNowToolStripMenuItem.Name = "syncNowToolStripMenuItem";
+            this.syncNowToolStripMenuItem.Size = new System.Drawing.Size(143, 24);
+            this.syncNowToolStripMenuItem.Text = "Sync Now";
+            this.syncNowToolStripMenuItem.Click += new System.EventHandler(this.SyncNowToolStripMenuItemClick);
+            // 
+            // catchUpToolStripMenuItem
+            // 
+            this.catchUpToolStripMenuItem.Name = "catchUpToolStripMenuItem";
+            this.catchUpToolStripMenuItem.Size = new System.Drawing.Size(143, 24);
+            this.catchUpToolStripMenuItem.Text = "Catch Up";
+            this.catchUpToolStripMenuItem.Click += new System.EventHandler(this.CatchUpToolStripMenuItemClick);
+            // 
+            // accountToolStripMenuItem
+            // 
+            this.accountToolStripMenuItem.DropDownItems.AddRange(new System.Windows.Forms.ToolStripItem[] {
+            this.connectToFacebookToolStripMenuItem,
+            this.shareTrackhunterOnFacebookToolStripMenuItem,
+            this.disconnectFromFacebookToolStripMenuItem});
+            this.accountToolStripMenuItem.Name = "accountToolStripMenuItem";
+            this.accountToolStripMenuItem.Size = new System.Drawing.Size(75, 24);
+            this.accountToolStripMenuItem.Text = "Account";
+            this.accountToolStripMenuItem.DropDownOpening += new System.EventHandler(this.AccountToolStripMenuItemDropDownOpening);
+            // 
+            // connectToFacebookToolStripMenuItem
+            // 
+            this.connectToFacebookToolStripMenuItem.Name = "connectToFacebookToolStripMenuItem";
+            this.connectToFacebookToolStripMenuItem.Size = new System.Drawing.Size(285, 24);
+            this.connectToFacebookToolStripMenuItem.Text = "Connect to Facebook";
+            this.connectToFacebookToolStripMenuItem.Click += new System.EventHandler(this.ConnectToFacebookToolStripMenuItemClick);
+            // 
+            // shareTrackhunterOnFacebookToolStripMenuItem
+            // 
+            this.shareTrackhunterOnFacebookToolStripMenuItem.Name = "shareTrackhunterOnFacebookToolStripMenuItem";
+            this.shareTrackhunterOnFacebookToolStripMenuItem.Size = new System.Drawing.Size(285, 24);
+            this.shareTrackhunterOnFacebookToolStripMenuItem.Text = "Share Trackhunter on Facebook";
+            this.shareTrackhunterOnFacebookToolStripMenuItem.Click += new System.EventHandler(this.ShareTrackhunterOnFacebookToolStripMenuItemClick);
+            // 
+            // disconnectFromFacebookToolStripMenuItem
+            // 
+            this.disconnectFromFacebookToolStripMenuItem.Name = "disconnectFromFacebookToolStripMenuItem";
+            this.disconnectFromFacebookToolStripMenuItem.Size = new System.Drawing.Size(285, 24);
+            this.disconnectFromFacebookToolStripMenuItem.Text = "Disconnect from Facebook";
+            this.disconnectFromFacebookToolStripMenuItem.Click += new System.EventHandler(this.DisconnectFromFacebookToolStripMenuItemClick);
+            // 
+            // helpToolStripMenuItem
+            // 
+            this.helpToolStripMenuItem.DropDownItems.AddRange(new System.Windows.Forms.ToolStripItem[] {
+            this.aboutToolStripMenuItem1,
+            this.newsletterSignupToolStripMenuItem,
+            this.discussTrackhunterOnFacebookToolStripMenuItem,
+            this.supportFAQsToolStripMenuItem,
+            this.releaseNotesToolStripMenuItem,
+            this.privacyToolStripMenuItem,
+            this.termsToolStripMenuItem,
+            this.toolStripSeparator3,
+            this.debugModeToolStripMenuItem,
+            this.createAppReportToolStripMenuItem});
+            this.helpToolStripMenuItem.Name = "helpToolStripMenuItem";
+            this.helpToolStripMenuItem.Size = new System.Drawing.Size(53, 24);
+            this.helpToolStripMenuItem.Text = "&Help";
+            this.helpToolStripMenuItem.DropDownOpening += new System.EventHandler(this.HelpToolStripMenuItemDropDownOpening);
+            // 
+            // aboutToolStripMenuItem1
+            // 
+            this.aboutToolStripMenuItem1.Name = "aboutToolStripMenuItem1";
+            this.aboutToolStripMenuItem1.Size = new System.Drawing.Size(215, 24);
+            this.aboutToolStripMenuItem1.Text = "&About";
+            this.aboutToolStripMenuItem1.Click += new System.EventHandler(this.AboutToolStripMenuItemClick);
+            // 
+            // newsletterSignupToolStripMenuItem
+            // 
+            this.newsletterSignupToolStripMenuItem.Name = "newsletterSignupToolStripMenuItem";
+            this.newsletterSignupToolStripMenuItem.Size = new System.Drawing.Size(215, 24);
+            this.newsletterSignupToolStripMenuItem.Text = "Newsletter Signup";
+            this.newsletterSignupToolStripMenuItem.Click += new System.EventHandler(this.NewsletterSignupToolStripMenuItemClick);
+            // 
+            // discussTrackhunterOnFacebookToolStripMenuItem
+            // 
+            this.discussTrackhunterOnFacebookToolStripMenuItem.Name = "discussTrackhunterOnFacebookToolStripMenuItem";
+            this.discussTrackhunterOnFacebookToolStripMenuItem.Size = new System.Drawing.Size(215, 24);
+            this.discussTrackhunterOnFacebookToolStripMenuItem.Text = "&Discuss on Facebook";
+            this.discussTrackhunterOnFacebookToolStripMenuItem.Click += new System.EventHandler(this.DiscussTrackhunterOnFacebookToolStripMenuItemClick);
+            // 
+            // supportFAQsToolStripMenuItem
+            // 
+            this.supportFAQsToolStripMenuItem.Name = "supportFAQsToolStripMenuItem";
+            this.supportFAQsToolStripMenuItem.Size = new System.Drawing.Size(215, 24);
+            this.supportFAQsToolStripMenuItem.Text = "&Support / FAQs";
+            this.supportFAQsToolStripMenuItem.Click += new System.EventHandler(this.SupportFaQsToolStripMenuItemClick);
+            // 
+            // releaseNotesToolStripMenuItem
+            // 
+            this.releaseNotesToolStripMenuItem.Name = "releaseNotesToolStripMenuItem";
+            this.releaseNotesToolStripMenuItem.Size = new System.Drawing.Size(215, 24);
+            this.releaseNotesToolStripMenuItem.Text = "&Release Notes";
+            this.releaseNotesToolStripMenuItem.Click += new System.EventHandler(this.ReleaseNotesToolStripMenuItemClick);
+            // 
+            // privacyToolStripMenuItem
+            // 
+            this.privacyToolStripMenuItem.Name = "privacyToolStripMenuItem";
+            this.privacyToolStripMenuItem.Size = new System.Drawing.Size(215, 24);
+            this.privacyToolStripMenuItem.Text = "Privacy";
+            this.privacyToolStripMenuItem.Click += new System.EventHandler(this.PrivacyToolStripMenuItemClick);
+            // 
+            // termsToolStripMenuItem
+            // 
+            this.termsToolStripMenuItem.Name = "termsToolStripMenuItem";
+            this.termsToolStripMenuItem.Size = new System.Drawing.Size(215, 24);
+            this.termsToolStripMenuItem.Text = "Terms";
+            this.termsToolStripMenuItem.Click += new System.EventHandler(this.TermsToolStripMenuItemClick);
+            // 
+            // toolStripSeparator3
+            // 
+            this.toolStripSeparator3.Name = "toolStripSeparator3";
+            this.toolStripSeparator3.Size = new System.Drawing.Size(212, 6);
+            // 
+            // debugModeToolStripMenuItem
+            // 
+            this.debugModeToolStripMenuItem.Name = "debugModeToolStripMenuItem";
+            this.debugModeToolStripMenuItem.Size = new System.Drawing.Size(215, 24);
+            this.debugModeToolStripMenuItem.Text = "Debug Mode";
+            this.debugModeToolStripMenuItem.Click += new System.EventHandler(this.DebugModeToolStripMenuItemClick);
+            // 
+            // createAppReportToolStripMenuItem
+            // 
+            this.createAppReportToolStripMenuItem.Name = "createAppReportToolStripMenuItem";
+            this.createAppReportToolStripMenuItem.Size = new System.Drawing.Size(215, 24);
+            this.createAppReportToolStripMenuItem.Text = "Send App Report";
+            this.createAppReportToolStripMenuItem.Click += new System.EventHandler(this.CreateAppReportToolStripMenuItemClick);
+            // 
+            // FastListen
+            // 
+            this.FastListen.Anchor = System.Windows.Forms.AnchorStyles.None;
+            this.FastListen.AutoSize = true;
+            this.FastListen.Location = new System.Drawing.Point(191, 6);
+            this.FastListen.Name = "FastListen";
+            this.FastListen.Size = new System.Drawing.Size(77, 17);
+            this.FastListen.TabIndex = 9;
+            this.FastListen.Text = "Fast Listen";
+            this.FastListen.UseVisualStyleBackColor = true;
+            this.FastListen.CheckedChanged += new System.EventHandler(this.FastListenCheckedChanged);
+            // 
+            // RemoteButton
+            // 
+            this.RemoteButton.Anchor = System.Windows.Forms.AnchorStyles.None;
+            this.RemoteButton.Location = new System.Drawing.Point(100, 4);
+            this.RemoteButton.Name = "RemoteButton";
+            this.RemoteButton.Size = new System.Drawing.Size(75, 21);
+            this.RemoteButton.TabIndex = 8;
+            this.RemoteButton.Text = "Remote";
+            this.RemoteButton.UseVisualStyleBackColor = true;
+            this.RemoteButton.Click += new System.EventHandler(this.RemoteButtonClick);
+            // 
+            // SkipButton
+            // 
+            this.SkipButton.Anchor = System.Windows.Forms.AnchorStyles.Right;
+            this.SkipButton.Location = new System.Drawing.Point(382, 4);
+            this.SkipButton.Name = "SkipButton";
+            this.SkipButton.Size = new System.Drawing.Size(75, 21);
+            this.SkipButton.TabIndex = 7;
+            this.SkipButton.Text = "Skip >";
+            this.SkipButton.UseVisualStyleBackColor = true;
+            this.SkipButton.Click += new System.EventHandler(this.SkipButtonClick);
+            // 
+            // JobReportingContainer
+            // 
+            this.JobReportingContainer.BorderStyle = System.Windows.Forms.BorderStyle.FixedSingle;
+            this.InterfaceLayout.SetColumnSpan(this.JobReportingContainer, 3);
+            this.JobReportingContainer.Controls.Add(this.CancelJobButton);
+            this.JobReportingContainer.Controls.Add(this.JobNameLabel);
+            this.JobReportingContainer.Controls.Add(this.JobProgressBar);
+            this.JobReportingContainer.Dock = System.Windows.Forms.DockStyle.Fill;
+            this.JobReportingContainer.Location = new System.Drawing.Point(3, 462);
+            this.JobReportingContainer.Name = "JobReportingContainer";
+            this.JobReportingContainer.Padding = new System.Windows.Forms.Padding(2);
+            this.JobReportingContainer.Size = new System.Drawing.Size(919, 48);
+            this.JobReportingContainer.TabIndex = 6;
+            // 
+            // CancelJobButton
+            // 
+            this.CancelJobButton.Anchor = System.Windows.Forms.AnchorStyles.Right;
+            this.CancelJobButton.Font = new System.Drawing.Font("Microsoft Sans Serif", 5F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
+            this.CancelJobButton.Location = new System.Drawing.Point(858, 2);
+            this.CancelJobButton.Name = "CancelJobButton";
+            this.CancelJobButton.Size = new System.Drawing.Size(49, 15);
+            this.CancelJobButton.TabIndex = 2;
+            this.CancelJobButton.Text = "cancel";
+            this.CancelJobButton.UseVisualStyleBackColor = true;
+            this.CancelJobButton.Visible = false;
+            this.CancelJobButton.Click += new System.EventHandler(this.CancelJobButtonClick);
+            // 
+            // JobNameLabel
+            // 
+            this.JobNameLabel.BackColor = System.Drawing.Color.White;
+            this.JobNameLabel.Dock = System.Windows.Forms.DockStyle.Top;
+            this.JobNameLabel.Location = new System.Drawing.Point(2, 2);
+            this.JobNameLabel.Name = "JobNameLabel";
+            this.JobNameLabel.Size = new System.Drawing.Size(913, 21);
+            this.JobNameLabel.TabIndex = 1;
+            this.JobNameLabel.Text = "Loading..";
+            // 
+            // JobProgressBar
+            // 
+            this.JobProgressBar.Dock = System.Windows.Forms.DockStyle.Bottom;
+            this.JobProgressBar.ForeColor = System.Drawing.Color.Green;
+            this.JobProgressBar.Location = new System.Drawing.Point(2, 24);
+            this.JobProgressBar.Name = "JobProgressBar";
+            this.JobProgressBar.Size = new System.Drawing.Size(913, 20);
+            this.JobProgressBar.TabIndex = 0;
+            // 
+            // LikeRemoveButton
+            // 
+            this.LikeRemoveButton.Anchor = System.Windows.Forms.AnchorStyles.None;
+            this.LikeRemoveButton.Location = new System.Drawing.Point(279, 4);
+            this.LikeRemoveButton.Name = "LikeRemoveButton";
+            this.LikeRemoveButton.Size = new System.Drawing.Size(86, 21);
+            this.LikeRemoveButton.TabIndex = 5;
+            this.LikeRemoveButton.Text = "Add to Shortlist";
+            this.LikeRemoveButton.UseVisualStyleBackColor = true;
+            this.LikeRemoveButton.Click += new System.EventHandler(this.LikeRemoveButtonClick);
+            // 
+            // PreviousButton
+            // 
+            this.PreviousButton.Anchor = System.Windows.Forms.AnchorStyles.Left;
+            this.PreviousButton.Location = new System.Drawing.Point(3, 4);
+            this.PreviousButton.Name = "PreviousButton";
+            this.PreviousButton.Size = new System.Drawing.Size(75, 21);
+            this.PreviousButton.TabIndex = 4;
+            this.PreviousButton.Text = "<< Previous";
+            this.PreviousButton.UseVisualStyleBackColor = true;
+            this.PreviousButton.Click += new System.EventHandler(this.PreviousButtonClick);
+            // 
+            // NextButton
+            // 
+            this.NextButton.Anchor = System.Windows.Forms.AnchorStyles.Right;
+            this.NextButton.Location = new System.Drawing.Point(843, 4);
+            this.NextButton.Name = "NextButton";
+            this.NextButton.Size = new System.Drawing.Size(75, 21);
+            this.NextButton.TabIndex = 3;
+            this.NextButton.Text = "Next >>";
+            this.NextButton.UseVisualStyleBackColor = true;
+            this.NextButton.Click += new System.EventHandler(this.NextPlayButtonClick);
+            // 
+            // TrackListTabs
+            // 
+            this.InterfaceLayout.SetColumnSpan(this.TrackListTabs, 3);
+            this.TrackListTabs.Controls.Add(this.PlaylistTab);
+            this.TrackListTabs.Controls.Add(this.ShortlistTab);
+            this.TrackListTabs.Dock = System.Windows.Forms.DockStyle.Fill;
+            this.TrackListTabs.Location = new System.Drawing.Point(3, 35);
+            this.TrackListTabs.Name = "TrackListTabs";
+            this.TrackListTabs.SelectedIndex = 0;
+            this.TrackListTabs.Size = new System.Drawing.Size(919, 338);
+            this.TrackListTabs.TabIndex = 2;
+            this.TrackListTabs.SelectedIndexChanged += new System.EventHandler(this.TrackListTabsSelectedIndexChanged);
+            // 
+            // PlaylistTab
+            // 
+            this.PlaylistTab.Controls.Add(this.PlaylistLayoutPanel);
+            this.PlaylistTab.Location = new System.Drawing.Point(4, 22);
+            this.PlaylistTab.Name = "PlaylistTab";
+            this.PlaylistTab.Padding = new System.Windows.Forms.Padding(3);
+            this.PlaylistTab.Size = new System.Drawing.Size(911, 312);
+            this.PlaylistTab.TabIndex = 0;
+            this.PlaylistTab.Text = "Playlist";
+            this.PlaylistTab.UseVisualStyleBackColor = true;
+            // 
+            // PlaylistLayoutPanel
+            // 
+            this.PlaylistLayoutPanel.ColumnCount = 6;
+            this.PlaylistLayoutPanel.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.Percent, 100F));
+            this.PlaylistLayoutPanel.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.Absolute, 110F));
+            this.PlaylistLayoutPanel.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.Absolute, 110F));
+            this.PlaylistLayoutPanel.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.Absolute, 110F));
+            this.PlaylistLayoutPanel.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.Absolute, 110F));
+            this.PlaylistLayoutPanel.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.Absolute, 110F));
+            this.PlaylistLayoutPanel.Controls.Add(this.RemoveByArtistButton, 1, 2);
+            this.PlaylistLayoutPanel.Controls.Add(this.RemoveByLabelButton, 2, 2);
+            this.PlaylistLayoutPanel.Controls.Add(this.RemoveByGenreButton, 3, 2);
+            this.PlaylistLayoutPanel.Controls.Add(this.RemoveByAgeButton, 4, 2);
+            this.PlaylistLayoutPanel.Controls.Add(this.RemoveBySourceButton, 5, 2);
+            this.PlaylistLayoutPanel.Controls.Add(this.PlaylistTrackList, 0, 1);
+            this.PlaylistLayoutPanel.Controls.Add(this.ListenOfflinePlaylistButton, 0, 0);
+            this.PlaylistLayoutPanel.Dock = System.Windows.Forms.DockStyle.Fill;
+            this.PlaylistLayoutPanel.Location = new System.Drawing.Point(3, 3);
+            this.PlaylistLayoutPanel.Name = "PlaylistLayoutPanel";
+            this.PlaylistLayoutPanel.RowCount = 3;
+            this.PlaylistLayoutPanel.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.Absolute, 30F));
+            this.PlaylistLayoutPanel.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.Percent, 100F));
+            this.PlaylistLayoutPanel.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.Absolute, 30F));
+            this.PlaylistLayoutPanel.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.Absolute, 20F));
+            this.PlaylistLayoutPanel.Size = new System.Drawing.Size(905, 306);
+            this.PlaylistLayoutPanel.TabIndex = 2;
+            // 
+            // RemoveByArtistButton
+            // 
+            this.RemoveByArtistButton.Anchor = System.Windows.Forms.AnchorStyles.None;
+            this.RemoveByArtistButton.Font = new System.Drawing.Font("Microsoft Sans Serif", 6F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
+            this.RemoveByArtistButton.Location = new System.Drawing.Point(368, 279);
+            this.RemoveByArtistButton.Name = "RemoveByArtistButton";
+            this.RemoveByArtistButton.Size = new System.Drawing.Size(83, 23);
+            this.RemoveByArtistButton.TabIndex = 5;
+            this.RemoveByArtistButton.Text = "Remove by artist";
+            this.RemoveByArtistButton.UseVisualStyleBackColor = true;
+            this.RemoveByArtistButton.Click += new System.EventHandler(this.RemoveByArtistButtonClick);
+            // 
+            // RemoveByLabelButton
+            // 
+            this.RemoveByLabelButton.Anchor = System.Windows.Forms.AnchorStyles.None;
+            this.RemoveByLabelButton.Font = new System.Drawing.Font("Microsoft Sans Serif", 6F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
+            this.RemoveByLabelButton.Location = new System.Drawing.Point(478, 279);
+            this.RemoveByLabelButton.Name = "RemoveByLabelButton";
+            this.RemoveByLabelButton.Size = new System.Drawing.Size(83, 23);
+            this.RemoveByLabelButton.TabIndex = 4;
+            this.RemoveByLabelButton.Text = "Remove by label";
+            this.RemoveByLabelButton.UseVisualStyleBackColor = true;
+            this.RemoveByLabelButton.Click += new System.EventHandler(this.RemoveByLabelButtonClick);
+            // 
+            // RemoveByGenreButton
+            // 
+            this.RemoveByGenreButton.Anchor = System.Windows.Forms.AnchorStyles.None;
+            this.RemoveByGenreButton.Font = new System.Drawing.Font("Microsoft Sans Serif", 6F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
+            this.RemoveByGenreButton.Location = new System.Drawing.Point(588, 279);
+            this.RemoveByGenreButton.Name = "RemoveByGenreButton";
+            this.RemoveByGenreButton.Size = new System.Drawing.Size(83, 23);
+            this.RemoveByGenreButton.TabIndex = 3;
+            this.RemoveByGenreButton.Text = "Remove by genre";
+            this.RemoveByGenreButton.UseVisualStyleBackColor = true;
+            this.RemoveByGenreButton.Click += new System.EventHandler(this.RemoveByGenreButtonClick);
+            // 
+            // RemoveByAgeButton
+            // 
+            this.RemoveByAgeButton.Anchor = System.Windows.Forms.AnchorStyles.None;
+            this.RemoveByAgeButton.Font = new System.Drawing.Font("Microsoft Sans Serif", 6F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
+            this.RemoveByAgeButton.Location = new System.Drawing.Point(698, 279);
+            this.RemoveByAgeButton.Name = "RemoveByAgeButton";
+            this.RemoveByAgeButton.Size = new System.Drawing.Size(83, 23);
+            this.RemoveByAgeButton.TabIndex = 6;
+            this.RemoveByAgeButton.Text = "Remove by age";
+            this.RemoveByAgeButton.UseVisualStyleBackColor = true;
+            this.RemoveByAgeButton.Click += new System.EventHandler(this.RemoveByAgeButtonClick);
+            // 
+            // RemoveBySourceButton
+            // 
+            this.RemoveBySourceButton.Anchor = System.Windows.Forms.AnchorStyles.None;
+            this.RemoveBySourceButton.Font = new System.Drawing.Font("Microsoft Sans Serif", 6F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
+            this.RemoveBySourceButton.Location = new System.Drawing.Point(808, 279);
+            this.RemoveBySourceButton.Name = "RemoveBySourceButton";
+            this.RemoveBySourceButton.Size = new System.Drawing.Size(83, 23);
+            this.RemoveBySourceButton.TabIndex = 2;
+            this.RemoveBySourceButton.Text = "Remove by source";
+            this.RemoveBySourceButton.UseVisualStyleBackColor = true;
+            this.RemoveBySourceButton.Click += new System.EventHandler(this.RemoveBySourceButtonClick);
+            // 
+            // PlaylistTrackList
+            // 
+            this.PlaylistTrackList.Columns.AddRange(new System.Windows.Forms.ColumnHeader[] {
+            this.Formats,
+            this.Title,
+            this.Artist,
+            this.Remixer,
+            this.PublishingLabel,
+            this.Genres,
+            this.Date});
+            this.PlaylistLayoutPanel.SetColumnSpan(this.PlaylistTrackList, 6);
+            this.PlaylistTrackList.ContextMenuStrip = this.PlaylistContextMenuStrip;
+            this.PlaylistTrackList.Cursor = System.Windows.Forms.Cursors.Hand;
+            this.PlaylistTrackList.Dock = System.Windows.Forms.DockStyle.Fill;
+            this.PlaylistTrackList.Font = new System.Drawing.Font("Microsoft Sans Serif", 9F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
+            this.PlaylistTrackList.FullRowSelect = true;
+            this.PlaylistTrackList.HeaderStyle = System.Windows.Forms.ColumnHeaderStyle.Nonclickable;
+            this.PlaylistTrackList.LabelWrap = false;
+            this.PlaylistTrackList.Location = new System.Drawing.Point(3, 33);
+            this.PlaylistTrackList.Name = "PlaylistTrackList";
+            this.PlaylistTrackList.ShowItemToolTips = true;
+            this.PlaylistTrackList.Size = new System.Drawing.Size(899, 240);
+            this.PlaylistTrackList.SmallImageList = this.TrackTypeImageList;
+            this.PlaylistTrackList.TabIndex = 1;
+            this.PlaylistTrackList.UseCompatibleStateImageBehavior = false;
+            this.PlaylistTrackList.View = System.Windows.Forms.View.Details;
+            this.PlaylistTrackList.SelectedIndexChanged += new System.EventHandler(this.TrackListSelectedIndexChanged);
+            this.PlaylistTrackList.DoubleClick += new System.EventHandler(this.PlaylistTrackListDoubleClick);
+            // 
+            // Formats
+            // 
+            this.Formats.Text = "F";
+            this.Formats.Width = 33;
+            // 
+            // Title
+            // 
+            this.Title.Text = "Title";
+            this.Title.Width = 297;
+            // 
+            // Artist
+            // 
+            this.Artist.Text = "Artist";
+            this.Artist.Width = 177;
+            // 
+            // Remixer
+            // 
+            this.Remixer.Text = "Remixer";
+            this.Remixer.Width = 137;
+            // 
+            // PublishingLabel
+            // 
+            this.PublishingLabel.Text = "Label";
+            this.PublishingLabel.Width = 200;
+            // 
+            // Genres
+            // 
+            this.Genres.Text = "Genres";
+            this.Genres.Width = 166;
+            // 
+            // Date
+            // 
+            this.Date.Text = "Date";
+            this.Date.Width = 85;
+            // 
+            // PlaylistContextMenuStrip
+            // 
+            this.PlaylistContextMenuStrip.Items.AddRange(new System.Windows.Forms.ToolStripItem[] {
+            this.playToolStripMenuItem,
+            this.filterToolStripMenuItem});
+            this.PlaylistContextMenuStrip.Name = "TrackListContextMenuStrip";
+            this.PlaylistContextMenuStrip.Size = new System.Drawing.Size(101, 48);
+            this.PlaylistContextMenuStrip.Closed += new System.Windows.Forms.ToolStripDropDownClosedEventHandler(this.PlaylistContextMenuStripClosed);
+            this.PlaylistContextMenuStrip.Opening += new System.ComponentModel.CancelEventHandler(this.PlaylistContextMenuStripOpening);
+            // 
+            // playToolStripMenuItem
+            // 
+            this.playToolStripMenuItem.Name = "playToolStripMenuItem";
+            this.playToolStripMenuItem.Size = new System.Drawing.Size(100, 22);
+            this.playToolStripMenuItem.Text = "Play";
+            // 
+            // filterToolStripMenuItem
+            // 
+            this.filterToolStripMenuItem.DropDownItems.AddRange(new System.Windows.Forms.ToolStripItem[] {
+            this.nkjnkToolStripMenuItem});
+            this.filterToolStripMenuItem.Name = "filterToolStripMenuItem";
+            this.filterToolStripMenuItem.Size = new System.Drawing.Size(100, 22);
+            this.filterToolStripMenuItem.Text = "Filter";
+            // 
+            // nkjnkToolStripMenuItem
+            // 
+            this.nkjnkToolStripMenuItem.Name = "nkjnkToolStripMenuItem";
+            this.nkjnkToolStripMenuItem.Size = new System.Drawing.Size(103, 22);
+            this.nkjnkToolStripMenuItem.Text = "nkjnk";
+            // 
+            // TrackTypeImageList
+            // 
+            this.TrackTypeImageList.ImageStream = ((System.Windows.Forms.ImageListStreamer)(resources.GetObject("TrackTypeImageList.ImageStream")));
+            this.TrackTypeImageList.TransparentColor = System.Drawing.Color.Transparent;
+            this.TrackTypeImageList.Images.SetKeyName(0, "track-icon.png");
+            this.TrackTypeImageList.Images.SetKeyName(1, "stem-icon.png");
+            this.TrackTypeImageList.Images.SetKeyName(2, "track-and-stem-icon.png");
+            // 
+            // ListenOfflinePlaylistButton
+            // 
+            this.ListenOfflinePlaylistButton.Anchor = System.Windows.Forms.AnchorStyles.Left;
+            this.ListenOfflinePlaylistButton.Font = new System.Drawing.Font("Microsoft Sans Serif", 6F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
+            this.ListenOfflinePlaylistButton.Location = new System.Drawing.Point(3, 3);
+            this.ListenOfflinePlaylistButton.Name = "ListenOfflinePlaylistButton";
+            this.ListenOfflinePlaylistButton.Size = new System.Drawing.Size(90, 23);
+            this.ListenOfflinePlaylistButton.TabIndex = 7;
+            this.ListenOfflinePlaylistButton.Text = "Listen Offline (-)";
+            this.ListenOfflinePlaylistButton.UseVisualStyleBackColor = true;
+            this.ListenOfflinePlaylistButton.Click += new System.EventHandler(this.ListenOfflinePlaylistButtonClick);
+            // 
+            // ShortlistTab
+            // 
+            this.ShortlistTab.Controls.Add(this.ShortlistLayoutPanel);
+            this.ShortlistTab.Location = new System.Drawing.Point(4, 22);
+            this.ShortlistTab.Name = "ShortlistTab";
+            this.ShortlistTab.Padding = new System.Windows.Forms.Padding(3);
+            this.ShortlistTab.Size = new System.Drawing.Size(911, 312);
+            this.ShortlistTab.TabIndex = 1;
+            this.ShortlistTab.Text = "Shortlist";
+            this.ShortlistTab.UseVisualStyleBackColor = true;
+            // 
+            // ShortlistLayoutPanel
+            // 
+            this.ShortlistLayoutPanel.ColumnCount = 2;
+            this.ShortlistLayoutPanel.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.Percent, 100F));
+            this.ShortlistLayoutPanel.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.Absolute, 110F));
+            this.ShortlistLayoutPanel.Controls.Add(this.RecheckPricesButton, 0, 2);
+            this.ShortlistLayoutPanel.Controls.Add(this.BuyShortlistButton, 1, 2);
+            this.ShortlistLayoutPanel.Controls.Add(this.ShortlistTrackList, 0, 1);
+            this.ShortlistLayoutPanel.Controls.Add(this.ListenOfflineShortlistButton, 0, 0);
+            this.ShortlistLayoutPanel.Dock = System.Windows.Forms.DockStyle.Fill;
+            this.ShortlistLayoutPanel.Location = new System.Drawing.Point(3, 3);
+            this.ShortlistLayoutPanel.Name = "ShortlistLayoutPanel";
+            this.ShortlistLayoutPanel.RowCount = 3;
+            this.ShortlistLayoutPanel.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.Absolute, 30F));
+            this.ShortlistLayoutPanel.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.Percent, 100F));
+            this.ShortlistLayoutPanel.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.Absolute, 30F));
+            this.ShortlistLayoutPanel.Size = new System.Drawing.Size(905, 306);
+            this.ShortlistLayoutPanel.TabIndex = 3;
+            // 
+            // RecheckPricesButton
+            // 
+            this.RecheckPricesButton.Anchor = System.Windows.Forms.AnchorStyles.Right;
+            this.RecheckPricesButton.Location = new System.Drawing.Point(692, 279);
+            this.RecheckPricesButton.Name = "RecheckPricesButton";
+            this.RecheckPricesButton.Size = new System.Drawing.Size(100, 23);
+            this.RecheckPricesButton.TabIndex = 4;
+            this.RecheckPricesButton.Text = "Recheck Prices";
+            this.RecheckPricesButton.UseVisualStyleBackColor = true;
+            this.RecheckPricesButton.Click += new System.EventHandler(this.RecheckPricesButtonClick);
+            // 
+            // BuyShortlistButton
+            // 
+            this.BuyShortlistButton.Anchor = System.Windows.Forms.AnchorStyles.Right;
+            this.BuyShortlistButton.Location = new System.Drawing.Point(802, 279);
+            this.BuyShortlistButton.Name = "BuyShortlistButton";
+            this.BuyShortlistButton.Size = new System.Drawing.Size(100, 23);
+            this.BuyShortlistButton.TabIndex = 3;
+            this.BuyShortlistButton.Text = "Buy Shortlist";
+            this.BuyShortlistButton.UseVisualStyleBackColor = true;
+            this.BuyShortlistButton.Click += new System.EventHandler(this.BuyShortlistButtonClick);
+            // 
+            // ShortlistTrackList
+            // 
+            this.ShortlistTrackList.Columns.AddRange(new System.Windows.Forms.ColumnHeader[] {
+            this.SLFormats,
+            this.SLTitle,
+            this.SLArtist,
+            this.SLRemixer,
+            this.SLDate,
+            this.SLCheapest});
+            this.ShortlistLayoutPanel.SetColumnSpan(this.ShortlistTrackList, 2);
+            this.ShortlistTrackList.ContextMenuStrip = this.ShortlistContextMenuStrip;
+            this.ShortlistTrackList.Cursor = System.Windows.Forms.Cursors.Hand;
+            this.ShortlistTrackList.Dock = System.Windows.Forms.DockStyle.Fill;
+            this.ShortlistTrackList.Font = new System.Drawing.Font("Microsoft Sans Serif", 9F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
+            this.ShortlistTrackList.FullRowSelect = true;
+            this.ShortlistTrackList.HeaderStyle = System.Windows.Forms.ColumnHeaderStyle.Nonclickable;
+            this.ShortlistTrackList.LabelWrap = false;
+            this.ShortlistTrackList.Location = new System.Drawing.Point(3, 33);
+            this.ShortlistTrackList.Name = "ShortlistTrackList";
+            this.ShortlistTrackList.ShowItemToolTips = true;
+            this.ShortlistTrackList.Size = new System.Drawing.Size(899, 240);
+            this.ShortlistTrackList.SmallImageList = this.TrackTypeImageList;
+            this.ShortlistTrackList.TabIndex = 2;
+            this.ShortlistTrackList.UseCompatibleStateImageBehavior = false;
+            this.ShortlistTrackList.View = System.Windows.Forms.View.Details;
+            this.ShortlistTrackList.SelectedIndexChanged += new System.EventHandler(this.TrackListSelectedIndexChanged);
+            this.ShortlistTrackList.DoubleClick += new System.EventHandler(this.ShortlistTrackListDoubleClick);
+            // 
+            // SLFormats
+            // 
+            this.SLFormats.Text = "F";
+            this.SLFormats.Width = 33;
+            // 
+            // SLTitle
+            // 
+            this.SLTitle.Text = "Title";
+            this.SLTitle.Width = 310;
+            // 
+            // SLArtist
+            // 
+            this.SLArtist.Text = "Artist";
+            this.SLArtist.Width = 200;
+            // 
+            // SLRemixer
+            // 
+            this.SLRemixer.Text = "Remixer";
+            this.SLRemixer.Width = 137;
+            // 
+            // SLDate
+            // 
+            this.SLDate.Text = "Date";
+            this.SLDate.Width = 100;
+            // 
+            // SLCheapest
+            // 
+            this.SLCheapest.Text = "Cheapest";
+            this.SLCheapest.Width = 140;
+            // 
+            // ShortlistContextMenuStrip
+            // 
+            this.ShortlistContextMenuStrip.Name = "ShortlistContextMenuStrip";
+            this.ShortlistContextMenuStrip.Size = new System.Drawing.Size(61, 4);
+            this.ShortlistContextMenuStrip.Closed += new System.Windows.Forms.ToolStripDropDownClosedEventHandler(this.ShortlistContextMenuStripClosed);
+            this.ShortlistContextMenuStrip.Opening += new System.ComponentModel.CancelEventHandler(this.ShortlistContextMenuStripOpening);
+            // 
+            // ListenOfflineShortlistButton
+            // 
+            this.ListenOfflineShortlistButton.Anchor = System.Windows.Forms.AnchorStyles.Left;
+            this.ListenOfflineShortlistButton.Font = new System.Drawing.Font("Microsoft Sans Serif", 6F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
+            this.ListenOfflineShortlistButton.Location = new System.Drawing.Point(3, 3);
+            this.ListenOfflineShortlistButton.Name = "ListenOfflineShortlistButton";
+            this.ListenOfflineShortlistButton.Size = new System.Drawing.Size(90, 23);
+            this.ListenOfflineShortlistButton.TabIndex = 5;
+            this.ListenOfflineShortlistButton.Text = "Listen Offline (-)";
+            this.ListenOfflineShortlistButton.UseVisualStyleBackColor = true;
+            this.ListenOfflineShortlistButton.Click += new System.EventHandler(this.ListenOfflineShortlistButtonClick);
+            // 
+            // SaveUpdateFileDialog
+            // 
+            this.SaveUpdateFileDialog.FileName = "setup.exe";
+            this.SaveUpdateFileDialog.OverwritePrompt = false;
+            this.SaveUpdateFileDialog.Title = "Choose a location to save the update file";
+            // 
+            // InterfaceLayout
+            // 
+            this.InterfaceLayout.ColumnCount = 3;
+            this.InterfaceLayout.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.Percent, 100F));
+            this.InterfaceLayout.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.Absolute, 75F));
+            this.InterfaceLayout.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.Absolute, 300F));
+            this.InterfaceLayout.Controls.Add(this.TrackListTabs, 0, 1);
+            this.InterfaceLayout.Controls.Add(this.JobReportingContainer, 0, 4);
+            this.InterfaceLayout.Controls.Add(this.MediaPlayerContainer, 0, 2);
+            this.InterfaceLayout.Controls.Add(this.tableLayoutPanel1, 0, 3);
+            this.InterfaceLayout.Controls.Add(this.menuStrip1, 0, 0);
+            this.InterfaceLayout.Controls.Add(this.FacebookConnectionLayoutPanel, 2, 0);
+            this.InterfaceLayout.Controls.Add(this.FeedbackButton, 1, 0);
+            this.InterfaceLayout.Dock = System.Windows.Forms.DockStyle.Fill;
+            this.InterfaceLayout.Location = new System.Drawing.Point(0, 0);
+            this.InterfaceLayout.Margin = new System.Windows.Forms.Padding(2);
+            this.InterfaceLayout.Name = "InterfaceLayout";
+            this.InterfaceLayout.RowCount = 5;
+            this.InterfaceLayout.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.Absolute, 32F));
+            this.InterfaceLayout.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.Percent, 100F));
+            this.InterfaceLayout.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.Absolute, 49F));
+            this.InterfaceLayout.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.Absolute, 34F));
+            this.InterfaceLayout.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.Absolute, 54F));
+            this.InterfaceLayout.Size = new System.Drawing.Size(925, 513);
+            this.InterfaceLayout.TabIndex = 2;
+            // 
+            // MediaPlayerContainer
+            // 
+            this.InterfaceLayout.SetColumnSpan(this.MediaPlayerContainer, 3);
+            this.MediaPlayerContainer.Dock = System.Windows.Forms.DockStyle.Fill;
+            this.MediaPlayerContainer.Location = new System.Drawing.Point(2, 378);
+            this.MediaPlayerContainer.Margin = new System.Windows.Forms.Padding(2);
+            this.MediaPlayerContainer.Name = "MediaPlayerContainer";
+            this.MediaPlayerContainer.Size = new System.Drawing.Size(921, 45);
+            this.MediaPlayerContainer.TabIndex = 11;
+            // 
+            // tableLayoutPanel1
+            // 
+            this.tableLayoutPanel1.ColumnCount = 10;
+            this.InterfaceLayout.SetColumnSpan(this.tableLayoutPanel1, 3);
+            this.tableLayoutPanel1.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.Percent, 10F));
+            this.tableLayoutPanel1.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.Percent, 10F));
+            this.tableLayoutPanel1.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.Percent, 10F));
+            this.tableLayoutPanel1.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.Percent, 10F));
+            this.tableLayoutPanel1.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.Percent, 10F));
+            this.tableLayoutPanel1.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.Percent, 11.81744F));
+            this.tableLayoutPanel1.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.Percent, 8.06846F));
+            this.tableLayoutPanel1.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.Percent, 11.49144F));
+            this.tableLayoutPanel1.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.Percent, 8.394458F));
+            this.tableLayoutPanel1.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.Percent, 10F));
+            this.tableLayoutPanel1.Controls.Add(this.PreviousButton, 0, 0);
+            this.tableLayoutPanel1.Controls.Add(this.RemoteButton, 1, 0);
+            this.tableLayoutPanel1.Controls.Add(this.FastListen, 2, 0);
+            this.tableLayoutPanel1.Controls.Add(this.LikeRemoveButton, 3, 0);
+            this.tableLayoutPanel1.Controls.Add(this.SkipButton, 4, 0);
+            this.tableLayoutPanel1.Controls.Add(this.NextArtistButton, 5, 0);
+            this.tableLayoutPanel1.Controls.Add(this.NextButton, 9, 0);
+            this.tableLayoutPanel1.Controls.Add(this.NextLabelButton, 7, 0);
+            this.tableLayoutPanel1.Controls.Add(this.IgnoreArtistWhenSkippingCheckbox, 6, 0);
+            this.tableLayoutPanel1.Controls.Add(this.IgnoreLabelWhenSkippingCheckbox, 8, 0);
+            this.tableLayoutPanel1.Dock = System.Windows.Forms.DockStyle.Fill;
+            this.tableLayoutPanel1.Location = new System.Drawing.Point(2, 427);
+            this.tableLayoutPanel1.Margin = new System.Windows.Forms.Padding(2);
+            this.tableLayoutPanel1.Name = "tableLayoutPanel1";
+            this.tableLayoutPanel1.RowCount = 1;
+            this.tableLayoutPanel1.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.Percent, 100F));
+            this.tableLayoutPanel1.Size = new System.Drawing.Size(921, 30);
+            this.tableLayoutPanel1.TabIndex = 14;
+            // 
+            // NextArtistButton
+            // 
+            this.NextArtistButton.Anchor = System.Windows.Forms.AnchorStyles.Right;
+            this.NextArtistButton.Location = new System.Drawing.Point(492, 3);
+            this.NextArtistButton.Margin = new System.Windows.Forms.Padding(2);
+            this.NextArtistButton.Name = "NextArtistButton";
+            this.NextArtistButton.Size = new System.Drawing.Size(75, 23);
+            this.NextArtistButton.TabIndex = 12;
+            this.NextArtistButton.Text = "Artist >>";
+            this.NextArtistButton.UseVisualStyleBackColor = true;
+            this.NextArtistButton.Click += new System.EventHandler(this.NextArtistButtonClick);
+            // 
+            // NextLabelButton
+            // 
+            this.NextLabelButton.Anchor = System.Windows.Forms.AnchorStyles.Right;
+            this.NextLabelButton.Location = new System.Drawing.Point(672, 3);
+            this.NextLabelButton.Margin = new System.Windows.Forms.Padding(2);
+            this.NextLabelButton.Name = "NextLabelButton";
+            this.NextLabelButton.Size = new System.Drawing.Size(75, 23);
+            this.NextLabelButton.TabIndex = 13;
+            this.NextLabelButton.Text = "Label >>";
+            this.NextLabelButton.UseVisualStyleBackColor = true;
+            this.NextLabelButton.Click += new System.EventHandler(this.NextLabelButtonClick);
+            // 
+            // IgnoreArtistWhenSkippingCheckbox
+            // 
+            this.IgnoreArtistWhenSkippingCheckbox.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Left)));
+            this.IgnoreArtistWhenSkippingCheckbox.AutoSize = true;
+            this.IgnoreArtistWhenSkippingCheckbox.Location = new System.Drawing.Point(572, 10);
+            this.IgnoreArtistWhenSkippingCheckbox.Name = "IgnoreArtistWhenSkippingCheckbox";
+            this.IgnoreArtistWhenSkippingCheckbox.Size = new System.Drawing.Size(64, 17);
+            this.IgnoreArtistWhenSkippingCheckbox.TabIndex = 16;
+            this.IgnoreArtistWhenSkippingCheckbox.Text = "&& ignore";
+            this.IgnoreArtistWhenSkippingCheckbox.UseVisualStyleBackColor = true;
+            this.IgnoreArtistWhenSkippingCheckbox.CheckedChanged += new System.EventHandler(this.IgnoreArtistWhenSkippingCheckboxCheckedChanged);
+            // 
+            // IgnoreLabelWhenSkippingCheckbox
+            // 
+            this.IgnoreLabelWhenSkippingCheckbox.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Left)));
+            this.IgnoreLabelWhenSkippingCheckbox.AutoSize = true;
+            this.IgnoreLabelWhenSkippingCheckbox.Location = new System.Drawing.Point(752, 10);
+            this.IgnoreLabelWhenSkippingCheckbox.Name = "IgnoreLabelWhenSkippingCheckbox";
+            this.IgnoreLabelWhenSkippingCheckbox.Size = new System.Drawing.Size(64, 17);
+            this.IgnoreLabelWhenSkippingCheckbox.TabIndex = 17;
+            this.IgnoreLabelWhenSkippingCheckbox.Text = "&& ignore";
+            this.IgnoreLabelWhenSkippingCheckbox.UseVisualStyleBackColor = true;
+            this.IgnoreLabelWhenSkippingCheckbox.CheckedChanged += new System.EventHandler(this.IgnoreLabelWhenSkippingCheckboxCheckedChanged);
+            // 
+            // FacebookConnectionLayoutPanel
+            // 
+            this.FacebookConnectionLayoutPanel.ColumnCount = 2;
+            this.FacebookConnectionLayoutPanel.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.Absolute, 45F));
+            this.FacebookConnectionLayoutPanel.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.Percent, 100F));
+            this.FacebookConnectionLayoutPanel.Controls.Add(this.AccountConnectionFriendlyName, 1, 0);
+            this.FacebookConnectionLayoutPanel.Controls.Add(this.AccountConnectionAvatar, 0, 0);
+            this.FacebookConnectionLayoutPanel.Dock = System.Windows.Forms.DockStyle.Fill;
+            this.FacebookConnectionLayoutPanel.Location = new System.Drawing.Point(627, 2);
+            this.FacebookConnectionLayoutPanel.Margin = new System.Windows.Forms.Padding(2);
+            this.FacebookConnectionLayoutPanel.Name = "FacebookConnectionLayoutPanel";
+            this.FacebookConnectionLayoutPanel.RowCount = 1;
+            this.FacebookConnectionLayoutPanel.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.Percent, 100F));
+            this.FacebookConnectionLayoutPanel.Size = new System.Drawing.Size(296, 28);
+            this.FacebookConnectionLayoutPanel.TabIndex = 15;
+            // 
+            // AccountConnectionFriendlyName
+            // 
+            this.AccountConnectionFriendlyName.Anchor = System.Windows.Forms.AnchorStyles.Left;
+            this.AccountConnectionFriendlyName.AutoSize = true;
+            this.AccountConnectionFriendlyName.Font = new System.Drawing.Font("Microsoft Sans Serif", 7.8F, System.Drawing.FontStyle.Bold, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
+            this.AccountConnectionFriendlyName.Location = new System.Drawing.Point(47, 7);
+            this.AccountConnectionFriendlyName.Margin = new System.Windows.Forms.Padding(2, 0, 2, 0);
+            this.AccountConnectionFriendlyName.Name = "AccountConnectionFriendlyName";
+            this.AccountConnectionFriendlyName.Size = new System.Drawing.Size(11, 13);
+            this.AccountConnectionFriendlyName.TabIndex = 11;
+            this.AccountConnectionFriendlyName.Text = ".";
+            // 
+            // AccountConnectionAvatar
+            // 
+            this.AccountConnectionAvatar.Anchor = System.Windows.Forms.AnchorStyles.Right;
+            this.AccountConnectionAvatar.Location = new System.Drawing.Point(21, 2);
+            this.AccountConnectionAvatar.Margin = new System.Windows.Forms.Padding(2);
+            this.AccountConnectionAvatar.Name = "AccountConnectionAvatar";
+            this.AccountConnectionAvatar.Size = new System.Drawing.Size(22, 23);
+            this.AccountConnectionAvatar.SizeMode = System.Windows.Forms.PictureBoxSizeMode.StretchImage;
+            this.AccountConnectionAvatar.TabIndex = 12;
+            this.AccountConnectionAvatar.TabStop = false;
+            // 
+            // FeedbackButton
+            // 
+            this.FeedbackButton.Anchor = System.Windows.Forms.AnchorStyles.None;
+            this.FeedbackButton.Location = new System.Drawing.Point(553, 6);
+            this.FeedbackButton.Margin = new System.Windows.Forms.Padding(2);
+            this.FeedbackButton.Name = "FeedbackButton";
+            this.FeedbackButton.Size = new System.Drawing.Size(68, 20);
+            this.FeedbackButton.TabIndex = 16;
+            this.FeedbackButton.Text = "Feedback";
+            this.FeedbackButton.UseVisualStyleBackColor = true;
+            this.FeedbackButton.Click += new System.EventHandler(this.FeedbackButtonClick);
+            // 
+            // notifyIcon
+            // 
+            this.notifyIcon.Text = "notifyIcon1";
+            this.notifyIcon.Visible = true;
+            // 
+            // playlistRemoveByXContextMenuStrip
+            // 
+            this.playlistRemoveByXContextMenuStrip.Items.AddRange(new System.Windows.Forms.ToolStripItem[] {
+            this.removeByJuhnoToolStripMenuItem});
+            this.playlistRemoveByXContextMenuStrip.Name = "playlistRemoveByXContextMenuStrip";
+            this.playlistRemoveByXContextMenuStrip.Size = new System.Drawing.Size(169, 26);
+            this.playlistRemoveByXContextMenuStrip.Text = "Remove";
+            this.playlistRemoveByXContextMenuStrip.Opening += new System.ComponentModel.CancelEventHandler(this.PlaylistRemoveByXContextMenuStripOpening);
+            // 
+            // removeByJuhnoToolStripMenuItem
+            // 
+            this.removeByJuhnoToolStripMenuItem.Name = "removeByJuhnoToolStripMenuItem";
+            this.removeByJuhnoToolStripMenuItem.Size = new System.Drawing.Size(168, 22);
+            this.removeByJuhnoToolStripMenuItem.Text = "Remove by Juhno";
+            // 
+            // MainGUI
+            // 
+            this.AutoScaleDimensions = new System.Drawing.SizeF(6F, 13F);
+            this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
+            this.ClientSize = new System.Drawing.Size(925, 513);
+            this.Controls.Add(this.InterfaceLayout);
+            this.Icon = ((System.Drawing.Icon)(resources.GetObject("$this.Icon")));
+            this.MainMenuStrip = this.menuStrip1;
+            this.Name = "MainGUI";
+            this.Text = "Trackhunter - Digital underground music discovery and tracking";
+            this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.MainGUIClosing);
+            this.Shown += new System.EventHandler(this.MainGUIShown);
+            this.SizeChanged += new System.EventHandler(this.MainGUISizeChanged);
+            this.menuStrip1.ResumeLayout(false);
+            this.menuStrip1.PerformLayout();
+            this.JobReportingContainer.ResumeLayout(false);
+            this.TrackListTabs.ResumeLayout(false);
+            this.PlaylistTab.ResumeLayout(false);
+            this.PlaylistLayoutPanel.ResumeLayout(false);
+            this.PlaylistContextMenuStrip.ResumeLayout(false);
+            this.ShortlistTab.ResumeLayout(false);
+            this.ShortlistLayoutPanel.ResumeLayout(false);
+            this.InterfaceLayout.ResumeLayout(false);
+            this.InterfaceLayout.PerformLayout();
+            this.tableLayoutPanel1.ResumeLayout(false);
+            this.tableLayoutPanel1.PerformLayout();
+            this.FacebookConnectionLayoutPanel.ResumeLayout(false);
+            this.FacebookConnectionLayoutPanel.PerformLayout();
+            ((System.ComponentModel.ISupportInitialize)(this.AccountConnectionAvatar)).EndInit();
+            this.playlistRemoveByXContextMenuStrip.ResumeLayout(false);
+            this.ResumeLayout(false);
 
-        private void AddFullListToPlaylistGUI()
-        {
-            PlaylistTrackList.Items.Clear();
-            AddTracksToPlaylistGUI(_applicationController.GetPlaylistArray());
-        }
-
-        private void AddFullListToShortlistGUI()
-        {
-            ShortlistTrackList.Items.Clear();
-            foreach (var track in _applicationController.GetShortlistArray())
-            {
-                AddTrackToShortlistGUI(track);
-            }
-        }
-
-        public void UpdateProgressBar(int newValue)
-        {
-            if (newValue > JobProgressBar.Maximum)
-            {
-                newValue = JobProgressBar.Maximum;
-            }
-            if (newValue < JobProgressBar.Minimum)
-            {
-                newValue = JobProgressBar.Minimum;
-            }
-            if (InvokeRequired)
-            {
-                var progressBarCallback = new UpdateProgressBarCallback(UpdateProgressBar);
-                Invoke(progressBarCallback, new object[] { newValue });
-            }
-            else
-            {
-                JobProgressBar.Value = newValue;
-                JobProgressBar.Refresh();
-            }
-        }
-
-        public void SetProgressBarMaximum(int newValue)
-        {
-            if (InvokeRequired)
-            {
-                var progressBarMaximumCallback = new SetProgressBarMaximumCallback(SetProgressBarMaximum);
-                Invoke(progressBarMaximumCallback, new object[] { newValue });
-            }
-            else
-            {
-                JobProgressBar.Maximum = newValue;
-            }
-        }
-
-        #region Playlist
-
-        public void UpdatePlaylistGUI()
-        {
-            if (InvokeRequired)
-            {
-                var callback = new UpdatePlaylistGUICallback(UpdatePlaylistGUI);
-                Invoke(callback);
-                return;
-            }
-
-            var indexesToRedraw = _applicationController.GetPlaylistTrackItemsToRedraw();
-
-            foreach (var index in indexesToRedraw)
-            {
-                if (index > 0)
-                {
-                    UpdateSingleGUIPlaylistItem(index - 1, UpdateTracklistItemType.UpdateItemHighlight);
-                }
-            }
-
-            if (_applicationController.GetPlaylistCursor() > 0)
-            {
-                UpdateSingleGUIPlaylistItem(_applicationController.GetPlaylistCursor() - 1, UpdateTracklistItemType.UpdateItemPosition);
-            }
-
-            UpdateTabHeadings();
-        }
-
-        private void UpdateSingleGUIPlaylistItem(int itemIndex, UpdateTracklistItemType updateType)
-        {
-            if (itemIndex >= PlaylistTrackList.Items.Count) return;
-            var listItem = PlaylistTrackList.Items[itemIndex];
-            var track = listItem.Tag as DLL_Track;
-            if (track != null)
-            {
-                if (updateType.Equals(UpdateTracklistItemType.UpdateItemPosition))
-                {
-                    HighlightTrackListItem(listItem);
-                    PlaylistTrackList.EnsureVisible(listItem.Index);
-                    if ((listItem.Index + 4) < PlaylistTrackList.Items.Count)
-                    {
-                        PlaylistTrackList.EnsureVisible(listItem.Index + 4);
-                    }
-                }
-                if (updateType.Equals(UpdateTracklistItemType.UpdateItemHighlight))
-                {
-                    DeHighlightTrackListItem(listItem, track.Listened);
-                }
-            }
-        }
-
-        private void UpdateGUIPlaylistItem(string trackId, UpdateTracklistItemType updateType)
-        {
-            PlaylistTrackList.BeginUpdate();
-            foreach (ListViewItem listItem in PlaylistTrackList.Items)
-            {
-                var track = listItem.Tag as DLL_Track;
-                if ((track != null) && StringHelper.GetTrackID(track).Equals(trackId))
-                {
-                    if (updateType.Equals(UpdateTracklistItemType.UpdateItemPosition))
-                    {
-                        HighlightTrackListItem(listItem);
-                        PlaylistTrackList.EnsureVisible(listItem.Index);
-                        if ((listItem.Index + 4) < PlaylistTrackList.Items.Count)
-                        {
-                            PlaylistTrackList.EnsureVisible(listItem.Index + 4);
-                        }
-                    }
-                    if (updateType.Equals(UpdateTracklistItemType.UpdateItemHighlight))
-                    {
-                        DeHighlightTrackListItem(listItem, track.Listened);
-                    }
-                }
-            }
-            PlaylistTrackList.EndUpdate();
-        }
-
-        #endregion
-
-        #region Shortlist
-
-        public void UpdateShortlistGUI()
-        {
-            if (InvokeRequired)
-            {
-                var callback = new UpdateShortlistGUICallback(UpdateShortlistGUI);
-                Invoke(callback);
-                return;
-            }
-
-            var indexesToRedraw = _applicationController.GetShortlistTrackItemsToRedraw();
-
-            foreach (var index in indexesToRedraw)
-            {
-                if (index > 0)
-                {
-                    UpdateSingleGUIShortlistItem(index - 1, UpdateTracklistItemType.UpdateItemHighlight);
-                }
-            }
-
-            if (_applicationController.GetShortlistCursor() > 0)
-            {
-                UpdateSingleGUIShortlistItem(_applicationController.GetShortlistCursor() - 1, UpdateTracklistItemType.UpdateItemPosition);
-            }
-
-            UpdateShortlistBasedControls();
-        }
-
-        private void UpdateSingleGUIShortlistItem(int itemIndex, UpdateTracklistItemType updateType)
-        {
-            if (itemIndex >= ShortlistTrackList.Items.Count) return;
-            var listItem = ShortlistTrackList.Items[itemIndex];
-            if (updateType.Equals(UpdateTracklistItemType.UpdateItemPosition))
-            {
-                HighlightTrackListItem(listItem);
-                ShortlistTrackList.EnsureVisible(listItem.Index);
-                if ((listItem.Index + 4) < ShortlistTrackList.Items.Count)
-                {
-                    ShortlistTrackList.EnsureVisible(listItem.Index + 4);
-                }
-            }
-            if (updateType.Equals(UpdateTracklistItemType.UpdateItemHighlight))
-            {
-                DeHighlightTrackListItem(listItem, false);
-            }
-            listItem.SubItems[listItem.SubItems.Count - 1].Text = _applicationController.GetCheapestPriceForTrackAsString(listItem.Tag as DLL_Track);
-        }
-
-        public void RebuildGUIShortlist()
-        {
-            if (InvokeRequired)
-            {
-                var rebuildGUIShortlistCallback = new RebuildGUIShortlistCallback(RebuildGUIShortlist);
-                Invoke(rebuildGUIShortlistCallback);
-            }
-            else
-            {
-                AddFullListToShortlistGUI();
-                UpdateShortlistGUI();
-                UpdateTabHeadings();
-            }
-        }
-
-        #endregion
-
-        public void RebuildGUIPlaylist()
-        {
-            if (InvokeRequired)
-            {
-                var guiPlaylistCallback = new RebuildGUIPlaylistCallback(RebuildGUIPlaylist);
-                Invoke(guiPlaylistCallback);
-            }
-            else
-            {
-                AddFullListToPlaylistGUI();
-                UpdatePlaylistGUI();
-                UpdateTabHeadings();
-            }
-        }
-
-        #region Invoked
-
-        public delegate void UpdateProgressBarCallback(int newValue);
-
-        public delegate void SetProgressBarMaximumCallback(int newValue);
-
-        public delegate void UpdateProgressBarColourCallback(JobActionResult actionResult);
-
-        public delegate void RebuildGUIShortlistCallback();
-
-        public delegate void UpdatePlaylistGUICallback();
-
-        public delegate void RebuildGUIPlaylistCallback();
-
-        public delegate void UpdatePlaylistGUIItemCallback(string trackId, UpdateTracklistItemType updateType);
-
-        public delegate void UpdateShortlistGUICallback();
-
-        public delegate void UpdateShortlistGUIItemCallback(string trackId, UpdateTracklistItemType updateType);
-
-        public delegate bool PlaylistIsFocussedCallback();
-
-        public delegate bool ShortlistIsFocussedCallback();
-
-        public enum UpdateTracklistItemType { UpdateItemHighlight, UpdateItemPosition }
-
-        #endregion
-
-        public void UpdateProgressBarColour(JobActionResult actionResult)
-        {
-            if (InvokeRequired)
-            {
-                var progressBarColourCallback = new UpdateProgressBarColourCallback(UpdateProgressBarColour);
-                Invoke(progressBarColourCallback, new object[] { actionResult });
-            }
-            else
-            {
-                switch (actionResult)
-                {
-                    case JobActionResult.Error:
-                        JobProgressBar.ForeColor = _progressBarErrorColour;
-                        break;
-                    case JobActionResult.Warning:
-                        JobProgressBar.ForeColor = _progressBarWarnColour;
-                        break;
-                    default:
-                        JobProgressBar.ForeColor = _progressBarOkColour;
-                        break;
-                }
-                JobProgressBar.Refresh();
-            }
-        }
-
-        private void HighlightTrackListItem(ListViewItem listItem)
-        {
-            listItem.BackColor = _trackHighlightColor;
-            foreach (ListViewItem.ListViewSubItem subItem in listItem.SubItems)
-            {
-                subItem.BackColor = _trackHighlightColor;
-                subItem.ForeColor = Color.White;
-            }
-        }
-
-        private void DeHighlightTrackListItem(ListViewItem listItem, bool listened)
-        {
-            if (listItem != null)
-            {
-                listItem.BackColor = _trackNotFocusedBackColor;
-                listItem.ForeColor = listened ? _trackListenedColor : _trackNotListenedColor;
-                foreach (ListViewItem.ListViewSubItem subItem in listItem.SubItems)
-                {
-                    subItem.BackColor = _trackNotFocusedBackColor;
-                    subItem.ForeColor = listened ? _trackListenedColor : _trackNotListenedColor;
-                }
-            }
-        }
-
-        #region Context Menus
-
-        private void PlaylistContextMenuStripOpening(object sender, System.ComponentModel.CancelEventArgs e)
-        {
-            var listItem = sender as ListViewItem;
-            if (PlaylistTrackList.SelectedItems.Count > 0)
-            {
-                listItem = PlaylistTrackList.SelectedItems[0];
-            }
-
-            var selection = sender as ListView.SelectedListViewItemCollection;
-            if (PlaylistTrackList.SelectedItems.Count > 0)
-            {
-                selection = PlaylistTrackList.SelectedItems;
-            }
-
-            if (listItem != null)
-            {
-                PlaylistContextMenuStrip.Items.Clear();
-                var track = listItem.Tag as DLL_Track;
-
-                var tracks = new List<DLL_Track>();
-                if (selection != null)
-                {
-                    foreach (ListViewItem item in selection)
-                    {
-                        tracks.Add(item.Tag as DLL_Track);
-                    }
-                }
-                else
-                {
-                    tracks.Add(track);
-                }
-
-                if (track != null)
-                {
-                    var shareButton = new ToolStripButton { Text = @"Share", AutoSize = true, Tag = track };
-                    shareButton.Click += ShareMenuButtonClick;
-                    PlaylistContextMenuStrip.Items.Add(shareButton);
-
-                    var getMoreByMenu = new ToolStripMenuItem { Text = @"Get more by" };
-                    PlaylistContextMenuStrip.Items.Add(getMoreByMenu);
-                    if (!String.IsNullOrEmpty(track.Artist))
-                    {
-                        var moreByArtistButton = new ToolStripButton { Text = "Artist \"" + track.Artist + "\"", Tag = track };
-                        moreByArtistButton.Click += GetMoreByArtistMenuButtonClick;
-                        getMoreByMenu.DropDownItems.Add(moreByArtistButton);
-                    }
-                    if (!String.IsNullOrEmpty(track.PublishingLabel) && !track.PublishingLabel.Equals("Direct from artist") && !track.PublishingLabel.Equals("Soundcloud"))
-                    {
-                        var moreByLabelButton = new ToolStripButton { Text = "Label \"" + track.PublishingLabel + "\"", Tag = track };
-                        moreByLabelButton.Click += GetMoreByLabelMenuButtonClick;
-                        getMoreByMenu.DropDownItems.Add(moreByLabelButton);
-                    }
-
-                    var dummyButton = new ToolStripButton { Text = @"DummyButton", Visible = false };
-                    getMoreByMenu.DropDownItems.Add(dummyButton);
-
-                    var filterMenu = new ToolStripMenuItem { Text = @"Follow" };
-                    PlaylistContextMenuStrip.Items.Add(filterMenu);
-                    if (!String.IsNullOrEmpty(track.Artist))
-                    {
-                        var artistFilter = new DLL_Filter("artist", "include", track.Artist, "contains");
-                        var artistFilterButton = new ToolStripButton { Text = "Artist \"" + track.Artist + "\"", Tag = artistFilter };
-                        artistFilterButton.Click += IncludeFilterMenuButtonClick;
-                        filterMenu.DropDownItems.Add(artistFilterButton);
-                    }
-                    if (!String.IsNullOrEmpty(track.Remixer))
-                    {
-                        var remixerFilter = new DLL_Filter("remixer", "include", track.Remixer, "contains");
-                        var remixerFilterButton = new ToolStripButton { Text = "Remixer \"" + track.Remixer + "\"", Tag = remixerFilter };
-                        remixerFilterButton.Click += IncludeFilterMenuButtonClick;
-                        filterMenu.DropDownItems.Add(remixerFilterButton);
-                    }
-                    if (!String.IsNullOrEmpty(track.PublishingLabel))
-                    {
-                        var labelFilter = new DLL_Filter("label", "include", track.PublishingLabel, "contains");
-                        var labelIncludeFilterButton = new ToolStripButton { Text = "Label \"" + track.PublishingLabel + "\"", Tag = labelFilter };
-                        labelIncludeFilterButton.Click += IncludeFilterMenuButtonClick;
-                        filterMenu.DropDownItems.Add(labelIncludeFilterButton);
-                    }
-
-                    dummyButton = new ToolStripButton { Text = "DummyButton", Visible = false };
-                    filterMenu.DropDownItems.Add(dummyButton);
-
-                    var unfilterMenu = new ToolStripMenuItem { Text = @"Ignore" };
-                    PlaylistContextMenuStrip.Items.Add(unfilterMenu);
-
-                    if (!String.IsNullOrEmpty(track.Artist))
-                    {
-                        var artistFilter = new DLL_Filter("artist", "exclude", track.Artist, "contains");
-                        var artistFilterButton = new ToolStripButton { Text = "Artist \"" + track.Artist + "\" (" + FilterManager.TestFilter(artistFilter, _applicationController.GetPlaylistArray()) + ")", Tag = artistFilter };
-                        artistFilterButton.Click += ExcludeFilterMenuButtonClick;
-                        unfilterMenu.DropDownItems.Add(artistFilterButton);
-                    }
-
-                    if (!String.IsNullOrEmpty(track.Remixer))
-                    {
-                        var remixerFilter = new DLL_Filter("remixer", "exclude", track.Remixer, "contains");
-                        var remixerFilterButton = new ToolStripButton { Text = "Remixer \"" + track.Remixer + "\" (" + FilterManager.TestFilter(remixerFilter, _applicationController.GetPlaylistArray()) + ")", Tag = remixerFilter };
-                        remixerFilterButton.Click += ExcludeFilterMenuButtonClick;
-                        unfilterMenu.DropDownItems.Add(remixerFilterButton);
-                    }
-                    if (!String.IsNullOrEmpty(track.PublishingLabel))
-                    {
-                        var labelFilter = new DLL_Filter("label", "exclude", track.PublishingLabel, "contains");
-                        var labelFilterButton = new ToolStripButton { Text = "Label \"" + track.PublishingLabel + "\" (" + FilterManager.TestFilter(labelFilter, _applicationController.GetPlaylistArray()) + ")", Tag = labelFilter };
-                        labelFilterButton.Click += ExcludeFilterMenuButtonClick;
-                        unfilterMenu.DropDownItems.Add(labelFilterButton);
-                    }
-
-                    if (track.Genres.Count > 0)
-                    {
-                        foreach (string genre in track.Genres)
-                        {
-                            var genreFilter = new DLL_Filter("genre", "exclude", genre, "is only");
-                            var genreExcludeFilterButton = new ToolStripButton { Text = "Genre \"" + genre + "\" (" + FilterManager.TestFilter(genreFilter, _applicationController.GetPlaylistArray()) + ")", Tag = genreFilter };
-                            genreExcludeFilterButton.Click += ExcludeFilterMenuButtonClick;
-                            unfilterMenu.DropDownItems.Add(genreExcludeFilterButton);
-                        }
-                    }
-
-                    unfilterMenu.DropDownItems.Add(new ToolStripButton { Text = "DummyButton", Visible = false });
-
-                    var seeItOnMenu = new ToolStripMenuItem { Text = @"See it on" };
-                    PlaylistContextMenuStrip.Items.Add(seeItOnMenu);
-                    if (track.Sources != null)
-                    {
-                        foreach (var source in track.Sources)
-                        {
-                            var seeItOnButton = new ToolStripButton { Text = source.Source, Tag = _applicationController.BuildSeeItOnURL(source) };
-                            seeItOnButton.Click += SeeItOnMenuButtonClick;
-                            seeItOnMenu.DropDownItems.Add(seeItOnButton);
-                        }
-                        seeItOnMenu.DropDownItems.Add(new ToolStripButton { Text = "DummyButton", Visible = false });
-                    }
-
-                    var findItOnMenu = new ToolStripMenuItem { Text = @"Find it on", AutoSize = true };
-                    PlaylistContextMenuStrip.Items.Add(findItOnMenu);
-                    if (track.Sources != null)
-                    {
-                        var findItOnButton = new ToolStripButton { Text = _applicationController.GetCustomFindItOnLinks()[0].Label, Tag = _applicationController.GetCustomFindItOnLinks()[0].GetURL(track) };
-                        findItOnButton.Click += SeeItOnMenuButtonClick;
-                        findItOnMenu.DropDownItems.Add(findItOnButton);
-
-                        findItOnButton = new ToolStripButton { Text = _applicationController.GetCustomFindItOnLinks()[1].Label, Tag = _applicationController.GetCustomFindItOnLinks()[1].GetURL(track) };
-                        findItOnButton.Click += SeeItOnMenuButtonClick;
-                        findItOnMenu.DropDownItems.Add(findItOnButton);
-
-                        foreach (var trackDatasource in _applicationController.GetFindFriendlyDatasources())
-                        {
-                            findItOnButton = new ToolStripButton() { Text = trackDatasource.GetName(), Width = 80, AutoSize = true, Tag = trackDatasource.BuildFindItOnURL(track) };
-                            findItOnButton.Click += SeeItOnMenuButtonClick;
-                            findItOnMenu.DropDownItems.Add(findItOnButton);
-                        }
-
-                        for (int i = 2; i < _applicationController.GetCustomFindItOnLinks().Length; i++)
-                        {
-                            findItOnButton = new ToolStripButton { Text = _applicationController.GetCustomFindItOnLinks()[i].Label, Tag = _applicationController.GetCustomFindItOnLinks()[i].GetURL(track) };
-                            findItOnButton.Click += SeeItOnMenuButtonClick;
-                            findItOnMenu.DropDownItems.Add(findItOnButton);
-                        }
-                    }
-
-                    var playButton = new ToolStripButton { Text = @"Play from here", Tag = track };
-                    playButton.Click += PlayMenuButtonClick;
-                    PlaylistContextMenuStrip.Items.Add(playButton);
-
-                    var markUnlistenedButton = new ToolStripButton { Text = @"Mark as Not listened", Tag = tracks };
-                    markUnlistenedButton.Click += MarkUnlistenedMenuButtonClick;
-                    PlaylistContextMenuStrip.Items.Add(markUnlistenedButton);
-
-                    var clearPreloadButton = new ToolStripButton { Text = @"Clear offline preview", Tag = tracks };
-                    clearPreloadButton.Click += ClearPreloadMenuButtonClick;
-                    if (!track.IsPreloaded())
-                    {
-                        clearPreloadButton.Enabled = false;
-                    }
-                    PlaylistContextMenuStrip.Items.Add(clearPreloadButton);
-
-                    var removeButton = new ToolStripButton { Text = @"Remove", AutoSize = true, Tag = tracks };
-                    removeButton.Click += RemovePlaylistTrackMenuButtonClick;
-                    PlaylistContextMenuStrip.Items.Add(removeButton);
-
-                    var shortlistButton = new ToolStripButton { Text = @"Add to Shortlist", Tag = tracks };
-                    shortlistButton.Click += LikeMenuButtonClick;
-                    PlaylistContextMenuStrip.Items.Add(shortlistButton);
-                }
-                var cancel = new ToolStripButton { Text = @"Cancel" };
-                PlaylistContextMenuStrip.Items.Add(cancel);
-            }
-            else
-            {
-                e.Cancel = true;
-            }
-        }
-
-        private void RemovePlaylistTrackMenuButtonClick(object sender, EventArgs e)
-        {
-            var menuButton = sender as ToolStripButton;
-            if (menuButton != null)
-            {
-                var tracks = (menuButton.Tag as List<DLL_Track>);
-                if (tracks != null && tracks.Count > 0)
-                {
-                    if (tracks.Count == 1)
-                    {
-                        _applicationController.RemoveTrackFromPlaylist(tracks[0], true, true);
-                    }
-                    else
-                    {
-                        _applicationController.RemoveTracksFromPlaylist(tracks, true, true);
-                    }
-                }
-            }
-        }
-
-        private void MarkUnlistenedMenuButtonClick(object sender, EventArgs e)
-        {
-            var menuButton = sender as ToolStripButton;
-            if (menuButton != null)
-            {
-                var tracks = (menuButton.Tag as List<DLL_Track>);
-                if (tracks != null && tracks.Count > 0)
-                {
-                    _applicationController.MarkPlaylistTracksAsNotListened(tracks, true);
-                    foreach (DLL_Track track in tracks)
-                    {
-                        UpdateGUIPlaylistItem(StringHelper.GetTrackID(track), UpdateTracklistItemType.UpdateItemHighlight);
-                    }
-                }
-            }
-        }
-
-        private void ClearPreloadMenuButtonClick(object sender, EventArgs e)
-        {
-            var menuButton = sender as ToolStripButton;
-            if (menuButton != null)
-            {
-                var tracks = (menuButton.Tag as List<DLL_Track>);
-                if (tracks != null && tracks.Count > 0)
-                {
-                    _applicationController.ClearPreloads(tracks);
-                }
-            }
-        }
-
-        private void PlayMenuButtonClick(object sender, EventArgs e)
-        {
-            var menuButton = sender as ToolStripButton;
-
-            if (menuButton != null)
-            {
-                var track = menuButton.Tag as DLL_Track;
-
-                _applicationController.PlayFromPlaylistTrack(track);
-                UpdatePlaylistGUI();
-                UpdateTabHeadings();
-                UpdateTrackListGUIControls();
-            }
-
-            PlaylistTrackList.SelectedItems.Clear();
-        }
-
-        private void LikeMenuButtonClick(object sender, EventArgs e)
-        {
-            var menuButton = sender as ToolStripButton;
-            if (menuButton != null)
-            {
-                var tracks = (menuButton.Tag as List<DLL_Track>);
-                if (tracks != null)
-                {
-                    foreach (DLL_Track track in tracks)
-                    {
-                        _applicationController.LikePlaylistTrack(track, true);
-                    }
-                }
-            }
-            PlaylistTrackList.SelectedItems.Clear();
-        }
-
-        private void ExcludeFilterMenuButtonClick(object sender, EventArgs e)
-        {
-            if (!BackgroundJobManager.IsProcessing(true))
-            {
-                var menuButton = sender as ToolStripButton;
-                if (menuButton != null)
-                {
-                    var filter = menuButton.Tag as DLL_Filter;
-                    _applicationController.AddFilterAndFilterPlaylist(filter);
-                    RebuildGUIPlaylist();
-                }
-            }
-            PlaylistTrackList.SelectedItems.Clear();
-        }
-
-        private void IncludeFilterMenuButtonClick(object sender, EventArgs e)
-        {
-            if (!BackgroundJobManager.IsProcessing(true))
-            {
-                var menuButton = sender as ToolStripButton;
-                if (menuButton != null)
-                {
-                    var filter = menuButton.Tag as DLL_Filter;
-                    _applicationController.AddFilter(filter);
-                    RebuildGUIPlaylist();
-                }
-            }
-            PlaylistTrackList.SelectedItems.Clear();
-        }
-
-        private bool PlaylistIsFocussed()
-        {
-            if (InvokeRequired)
-            {
-                var playlistIsFocussedCallback = new PlaylistIsFocussedCallback(PlaylistIsFocussed);
-                return (Boolean)Invoke(playlistIsFocussedCallback);
-            }
-            return (TrackListTabs.SelectedTab == TrackListTabs.TabPages["PlaylistTab"]);
-        }
-
-        private bool ShortlistIsFocussed()
-        {
-            if (InvokeRequired)
-            {
-                var shortlistIsFocussedCallback = new ShortlistIsFocussedCallback(ShortlistIsFocussed);
-                return (Boolean)Invoke(shortlistIsFocussedCallback);
-            }
-            return (TrackListTabs.SelectedTab == TrackListTabs.TabPages["ShortlistTab"]);
-        }
-
-        private DLL_Track GetTrackFromSelectedTrackListItem(TrackListType trackListType)
-        {
-            switch (trackListType)
-            {
-                case TrackListType.Playlist:
-                    if (PlaylistTrackList.SelectedItems.Count > 0)
-                    {
-                        var item = PlaylistTrackList.SelectedItems[0];
-                        return item.Tag as DLL_Track;
-                    }
-                    break;
-                case TrackListType.Shortlist:
-                    if (ShortlistTrackList.SelectedItems.Count > 0)
-                    {
-                        var item = ShortlistTrackList.SelectedItems[0];
-                        return item.Tag as DLL_Track;
-                    }
-                    break;
-                default:
-                    break;
-            }
-            return null;
-        }
-
-        //Global controls
-
-        private void NextPlayButtonClick(object sender, EventArgs e)
-        {
-            if (!_applicationController.IsSkippingCurrentTrack())
-            {
-                _applicationController.StopFastListenTimer();
-                if (PlaylistIsFocussed())
-                {
-                    DLL_Track nextTrack = GetTrackFromSelectedTrackListItem(TrackListType.Playlist);
-                    if (nextTrack != null)
-                    {
-                        _applicationController.PlayFromPlaylistTrack(nextTrack);
-                        PlaylistTrackList.SelectedItems.Clear();
-                    }
-                    else
-                    {
-                        _applicationController.PlayNextPlaylistTrack();
-                    }
-                    UpdatePlaylistGUI();
-                }
-                if (ShortlistIsFocussed())
-                {
-                    DLL_Track nextTrack = GetTrackFromSelectedTrackListItem(TrackListType.Shortlist);
-                    if (nextTrack != null)
-                    {
-                        _applicationController.PlayFromShortlistTrack(nextTrack);
-                        ShortlistTrackList.SelectedItems.Clear();
-                    }
-                    else
-                    {
-                        _applicationController.PlayNextShortlistTrack();
-                    }
-                    UpdateShortlistGUI();
-                }
-                _applicationController.ResetFastListenTimer();
-                UpdateTabHeadings();
-                UpdateTrackListGUIControls();
-            }
-        }
-
-        private void PreviousButtonClick(object sender, EventArgs e)
-        {
-            if (!_applicationController.IsSkippingCurrentTrack())
-            {
-                _applicationController.StopFastListenTimer();
-                if (PlaylistIsFocussed())
-                {
-                    _applicationController.PlayPreviousPlaylistTrack();
-                    UpdatePlaylistGUI();
-                }
-                if (ShortlistIsFocussed())
-                {
-                    _applicationController.PlayPreviousShortlistTrack();
-                    UpdateShortlistGUI();
-                }
-                _applicationController.ResetFastListenTimer();
-                UpdateTrackListGUIControls();
-            }
-        }
-
-        private void LikeRemoveButtonClick(object sender, EventArgs e)
-        {
-            // The like button adds stuff to the shortlist
-            if (PlaylistIsFocussed())
-            {
-                if (PlaylistTrackList.SelectedItems.Count > 0)
-                {
-                    foreach (ListViewItem listItem in PlaylistTrackList.SelectedItems)
-                    {
-                        _applicationController.LikePlaylistTrack(listItem.Tag as DLL_Track, true);
-                    }
-                }
-                else
-                {
-                    _applicationController.LikeCurrentPlaylistTrack();
-                }
-            }
-            // The remove button removes shortlist items
-            if (ShortlistIsFocussed())
-            {
-                if (ShortlistTrackList.SelectedItems.Count > 0)
-                {
-                    var tracksToRemove = new List<DLL_Track>();
-                    foreach (ListViewItem listItem in ShortlistTrackList.SelectedItems)
-                    {
-                        tracksToRemove.Add(listItem.Tag as DLL_Track);
-                    }
-                    if (tracksToRemove.Count == 1)
-                    {
-                        _applicationController.RemoveTrackFromShortlist(tracksToRemove[0], false, true);
-                    }
-                    else
-                    {
-                        _applicationController.RemoveTracksFromShortlist(tracksToRemove, true, true);
-                    }
-                }
-                else
-                {
-                    _applicationController.RemoveTrackFromShortlist(_applicationController.GetCurrentShortlistTrack(), false, true);
-                }
-            }
         }
 
         #endregion
