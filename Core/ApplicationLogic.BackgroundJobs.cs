@@ -147,15 +147,15 @@ namespace Core
 
         internal void RaiseTracksAddedToPlaylistEvent(List<DLL_Track> tracksAdded)
         {
-            if (r != null)
-                r(tracksAdded);
+            if (TracksAddedToPlaylistEvent != null)
+                TracksAddedToPlaylistEvent(tracksAdded);
         }
 
         internal void RaiseTracksRemovedFromPlaylistEvent(List<DLL_Track> tracksRemoved)
         {
 
-            if (w != null)
-                w(tracksRemoved);
+            if (TracksRemovedFromPlaylistEvent != null)
+                TracksRemovedFromPlaylistEvent(tracksRemoved);
         }
 
         internal void RaiseUpdatePlaylistUIEvent()
@@ -178,14 +178,14 @@ namespace Core
 
         internal void RaiseTrackLikedEvent(DLL_Track track)
         {
-            if (z != null)
-                z(track);
+            if (TrackLikedEvent != null)
+                TrackLikedEvent(track);
         }
 
         internal void RaiseTrackUpdatedEvent(DLL_Track track, TrackListType list)
         {
-            if (aa != null)
-                aa(track, list);
+            if (TrackUpdatedEvent != null)
+                TrackUpdatedEvent(track, list);
         }
         #endregion
 
@@ -432,8 +432,8 @@ namespace Core
                     dbPacentageComplete += dbStep;
                     SaveApplicationSettings();
                 }
-                if (t != null)
-                    t((int)dbPacentageComplete, loopResult);
+                if (TrackUpdateProgressEvent != null)
+                    TrackUpdateProgressEvent((int)dbPacentageComplete, loopResult);
                 if (BackgroundJobManager.StopIsPending()) {
                     cancelled = true;
                     LogWriter.Info("Getting latest tracks cancelled");
@@ -482,20 +482,20 @@ namespace Core
 
         internal void RaisePreloadProgressEvent(int progress, JobActionResult jobActionResultType)
         {
-            if (ab != null)
-                ab(progress, jobActionResultType);
+            if (PreloadProgressEvent != null)
+                PreloadProgressEvent(progress, jobActionResultType);
         }
 
         internal void RaisePreloadFinishedEvent()
         {
-            if (ac != null)
-                ac();
+            if (PreloadFinishedEvent != null)
+                PreloadFinishedEvent();
         }
 
         internal void RaisePlaylistChangedEvent()
         {
-            if (u != null)
-                u();
+            if (PlaylistChangedEvent != null)
+                PlaylistChangedEvent();
         }
 
         private void BackgroundPreloadTracks(TrackListType listType)
@@ -732,8 +732,8 @@ namespace Core
                             resultOfCheck = JobActionResult.Warning;
                         }
                         progress += progressStep;
-                        if (ad != null)
-                            ad((int)progress, resultOfCheck);
+                        if (RecheckPricesProgressEvent != null)
+                            RecheckPricesProgressEvent((int)progress, resultOfCheck);
                         if (BackgroundJobManager.StopIsPending())
                             break;
                     }

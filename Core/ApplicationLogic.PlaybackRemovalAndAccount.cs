@@ -201,9 +201,9 @@ namespace Core
                         LogWriter.Debug("Removing track from playlist GUI [" + trackToRemove.Title +"]");
 
                         // v is called with the removed track only when it is not null.
-                        if (v != null)
+                        if (TrackRemovedFromPlaylistEvent != null)
                         {   
-                            v(trackToRemove);
+                            TrackRemovedFromPlaylistEvent(trackToRemove);
                         }
 
                         // The playlist changed event follows the per-track callback, so listeners
@@ -480,9 +480,9 @@ namespace Core
 
                             // y is called with each removed track only when it is not null; tracks
                             // the manager did not remove are skipped.
-                            if (y != null)
+                            if (TrackRemovedFromShortlistEvent != null)
                             {   
-                                y(trackToRemove);
+                                TrackRemovedFromShortlistEvent(trackToRemove);
                             }                        
                         }
                     }
@@ -526,9 +526,9 @@ namespace Core
             {
                 LogWriter.Debug("Removing track from shortlist GUI [" + trackToRemove.Title + "]");
 
-                if (y != null)
+                if (TrackRemovedFromShortlistEvent != null)
                 {
-                    y(trackToRemove);
+                    TrackRemovedFromShortlistEvent(trackToRemove);
                 }
                 return true;
             }
@@ -730,24 +730,24 @@ namespace Core
         }
 
         /// <summary>
-        /// k is called with the values only when it is not null.
+        /// JobFrameUpdateEvent is raised with the values only when it is not null.
         /// </summary>
         private void DoJobFrameUpdate(string message, int progress, JobActionResult jobActionResult, bool showCancelButton)
         {
-            if (k != null)
+            if (JobFrameUpdateEvent != null)
             {
-                k(message, progress, jobActionResult, showCancelButton);
+                JobFrameUpdateEvent(message, progress, jobActionResult, showCancelButton);
             }
         }
 
         /// <summary>
-        /// j is called with the values only when it is not null.
+        /// CleanupProgressEvent is raised with the values only when it is not null.
         /// </summary>
         private void DoCleanupProgressUpdate(int progress, JobActionResult jobActionResult)
         {
-            if (j != null)
+            if (CleanupProgressEvent != null)
             {
-                j(progress, jobActionResult);
+                CleanupProgressEvent(progress, jobActionResult);
             }
         }
 

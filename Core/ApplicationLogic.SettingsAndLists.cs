@@ -273,9 +273,9 @@ namespace Core {
         #region Event Raisers
         internal void RaiseSearchTracksProgressEvent(int progress, int newTrackCount)
         {
-            if (ae != null)
+            if (SearchTracksProgressEvent != null)
             {
-                ae(progress, newTrackCount);
+                SearchTracksProgressEvent(progress, newTrackCount);
             }
         }
 
@@ -905,9 +905,9 @@ namespace Core {
             StopPlaylistPlaying();
             _playlistManager.Clear();
             RecalculatePlaylistSkipBuffer();
-            if (i != null)
+            if (TrackListClearedEvent != null)
             {
-                i(this, TrackListType.Playlist);
+                TrackListClearedEvent(this, TrackListType.Playlist);
             }
             return true;
         }
@@ -915,9 +915,9 @@ namespace Core {
         public bool ClearShortlist()
         {
             _shortlistManager.Clear();
-            if (i != null)
+            if (TrackListClearedEvent != null)
             {
-                i(this, TrackListType.Shortlist);
+                TrackListClearedEvent(this, TrackListType.Shortlist);
             }
             return true;
         }
@@ -961,9 +961,9 @@ namespace Core {
             {
                 BackgroundJobManager.CleanupJob();
             }
-            else if (o != null)
+            else if (DownloadCompleteEvent != null)
             {
-                o();
+                DownloadCompleteEvent();
             }
         }
 
@@ -991,9 +991,9 @@ namespace Core {
                         bytesCompleted += bytesRead;
                         var completedDivLength = fileLength > 0 ? (double)bytesCompleted / fileLength : 0;
                         var percentComplete = (int)(completedDivLength * 100);
-                        if (p != null)
+                        if (DownloadProgressEvent != null)
                         {
-                            p(percentComplete);
+                            DownloadProgressEvent(percentComplete);
                         }
                     }
                     outputFile.Close();
@@ -1063,9 +1063,9 @@ namespace Core {
 
         private void PlayNextTrackTimerTick(object sender, System.Timers.ElapsedEventArgs e)
         {
-            if (q != null)
+            if (PlayNextTrackEvent != null)
             {
-                q();
+                PlayNextTrackEvent();
             }
         }
 

@@ -556,9 +556,9 @@ namespace Core
         private void FireAppLoadEvent(string message)
         {
             // The null check skips the call when nothing has subscribed.
-            if (h != null)
+            if (AppLoadEvent != null)
             {
-                h(this, message);
+                AppLoadEvent(this, message);
             }
         }
 

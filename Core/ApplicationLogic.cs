@@ -59,28 +59,6 @@ namespace Core
         public event SearchTracksProgressEventHandler SearchTracksProgressEvent;
         #endregion
 
-        #region Raisers' names for the events above
-        private LoadEventHandler h { get { return AppLoadEvent; } }
-        private TrackListClearedEventHandler i { get { return TrackListClearedEvent; } }
-        private CleanupProgressEventHandler j { get { return CleanupProgressEvent; } }
-        private JobFrameUpdateEventHandler k { get { return JobFrameUpdateEvent; } }
-        private DownloadCompleteEventHandler o { get { return DownloadCompleteEvent; } }
-        private DownloadProgressEventHandler p { get { return DownloadProgressEvent; } }
-        private PlayNextTrackEventHandler q { get { return PlayNextTrackEvent; } }
-        private TracksAddedToPlaylistEventHandler r { get { return TracksAddedToPlaylistEvent; } }
-        private TrackUpdateProgressEventHandler t { get { return TrackUpdateProgressEvent; } }
-        private PlaylistChangedEventHandler u { get { return PlaylistChangedEvent; } }
-        private TrackRemovedFromPlaylistEventHandler v { get { return TrackRemovedFromPlaylistEvent; } }
-        private TracksRemovedFromPlaylistEventHandler w { get { return TracksRemovedFromPlaylistEvent; } }
-        private TrackRemovedFromShortlistEventHandler y { get { return TrackRemovedFromShortlistEvent; } }
-        private TrackLikedEventHandler z { get { return TrackLikedEvent; } }
-        private TrackUpdatedEventHandler aa { get { return TrackUpdatedEvent; } }
-        private PreloadProgressEventHandler ab { get { return PreloadProgressEvent; } }
-        private PreloadFinishedEventHandler ac { get { return PreloadFinishedEvent; } }
-        private RecheckPricesProgressEventHandler ad { get { return RecheckPricesProgressEvent; } }
-        private SearchTracksProgressEventHandler ae { get { return SearchTracksProgressEvent; } }
-        #endregion
-
         #region Properties
         /// <summary>
         /// The private setter means that only this class, in any of its partial declarations, can
@@ -113,7 +91,7 @@ namespace Core
         /// </summary>
         public const String SkipAccountCreationMessage = "You can connect to Facebook using the Account menu at the top when you'd like to try out the account based features, they're all free.\n\nOr click Cancel to do it now.";
 
-        #region Constants and static variables (GCC bug workaround)
+        #region Static limits and identifiers
 
         /// <summary>
         /// Unlike the constants above, these are mutable statics with no initializer, so they start
