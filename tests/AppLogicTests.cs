@@ -9,7 +9,7 @@ using Xunit;
 namespace LantaRel.Tests
 {
     /// <summary>
-    /// The jobs of issue 7 driven through ApplicationLogic, built as the program builds it, against
+    /// The program's jobs driven through ApplicationLogic, built as the program builds it, against
     /// the stand-in server.
     /// </summary>
     public class AppLogicTests

@@ -20,9 +20,9 @@ using Xunit;
 namespace LantaRel.Tests
 {
     /// <summary>
-    /// The dialogs of issue 11 driven through their own controls on the program's ApplicationLogic, with the
-    /// stand-in running: tagging (J12), the remote window (J05), manual sync (J15), the cart (J11), the login
-    /// web dialog (J17) and the in-app message (J18).
+    /// The other dialogs driven through their own controls on the program's ApplicationLogic, with the
+    /// stand-in running: tagging, the remote window, manual sync, the cart, the login
+    /// web dialog and the in-app message.
     /// </summary>
     public class OtherDialogsTests
     {
@@ -73,7 +73,7 @@ namespace LantaRel.Tests
             return ms.ToArray();
         }
 
-        // J12
+        // Tagging
 
         [Theory]
         [InlineData("track.aiff")]
@@ -125,7 +125,7 @@ namespace LantaRel.Tests
             }
         }
 
-        // J05
+        // Remote window
 
         [Fact]
         public void TheRemoteWindowTakesPlaybackOverAndGivesItBackAtTheSamePosition()
@@ -183,7 +183,7 @@ namespace LantaRel.Tests
             }
         }
 
-        // J15
+        // Manual sync
 
         private static string Sync(Installation installation, SyncGUI gui, SyncDirection direction, string folder, SyncDataType dataType, bool merge)
         {
@@ -232,7 +232,7 @@ namespace LantaRel.Tests
             Directory.Delete(folder, true);
         }
 
-        // J11
+        // Shopping cart
 
         [Fact]
         public void TheCartOfTwoShortlistedTracksReachesTheStoreCart()
@@ -279,7 +279,7 @@ namespace LantaRel.Tests
             }
         }
 
-        // J17
+        // Login
 
         [Fact]
         public void TheLoginDialogConnectsTheAccountAtTheSuccessAddress()
@@ -329,7 +329,7 @@ namespace LantaRel.Tests
             }
         }
 
-        // J18
+        // In-app message
 
         [Fact]
         public void AnInAppMessageShownIsMarkedReadAndNotOfferedAgain()

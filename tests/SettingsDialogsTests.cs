@@ -10,8 +10,8 @@ using Xunit;
 namespace LantaRel.Tests
 {
     /// <summary>
-    /// The dialogs of issue 10 opened on the program's ApplicationLogic, filled in and accepted as
-    /// a user would, on the installation's UI thread.
+    /// The settings, filters, sources, network, wizard and search dialogs opened on the program's
+    /// ApplicationLogic, filled in and accepted as a user would, on the installation's UI thread.
     /// </summary>
     public class SettingsDialogsTests
     {

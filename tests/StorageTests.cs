@@ -40,7 +40,7 @@ namespace LantaRel.Tests
             return batches;
         }
 
-        // Settings (J01, J20)
+        // Settings
 
         [Fact]
         public void SettingsComeBackFromANewConnectionWithTheLockedSettingInForce()
@@ -64,7 +64,7 @@ namespace LantaRel.Tests
             }
         }
 
-        // Track lists (J01, J07)
+        // Track lists
 
         [Fact]
         public void SortedLoadRaisesBatchesInOrderAndTheStemsViewHoldsOnlyStems()
@@ -124,7 +124,7 @@ namespace LantaRel.Tests
             Assert.Equal(1, db.GetTrackListCount("Shortlist"));
         }
 
-        // History (J01, J07)
+        // History
 
         [Fact]
         public void HistoryCleanUpDropsOnlyEntriesOlderThanTheKeptPeriod()
@@ -155,7 +155,7 @@ namespace LantaRel.Tests
             Assert.False(history.RemoveTrackFromHistory(recent));
         }
 
-        // Datasource configurations (J01)
+        // Datasource configurations
 
         [Fact]
         public void StoredDatasourceConfigurationIsKeptOnlyWhileItsVersionIsHigher()
@@ -175,7 +175,7 @@ namespace LantaRel.Tests
             Assert.Null(db.LoadTrackDatasourceConfig("Nowhere"));
         }
 
-        // Storage migration (J21)
+        // Storage migration
 
         [Fact]
         public void MigrationMovesOldListAndHistoryFilesIntoTheDatabaseOnce()

@@ -17,8 +17,8 @@ using Xunit;
 namespace LantaRel.Tests
 {
     /// <summary>
-    /// Two installations on their own data folders: the account through the sign-in stand-in (J17), AutoSync
-    /// through the vendor stand-in's relay (J16) and the manual sync by package file (J15).
+    /// Two installations on their own data folders: the account through the sign-in stand-in, AutoSync
+    /// through the vendor stand-in's relay and the manual sync by package file.
     /// </summary>
     public class SyncAccountTests
     {
@@ -128,7 +128,7 @@ namespace LantaRel.Tests
             return tracks.Select(t => t.Title).OrderBy(t => t).ToList();
         }
 
-        // J17
+        // Account
 
         [Fact]
         public void LoginLinksTheProfileWithNameAndAvatarAndLogoutClearsIt()
@@ -149,7 +149,7 @@ namespace LantaRel.Tests
             }
         }
 
-        // J16
+        // AutoSync
 
         [Fact]
         public void ListChangesOnOneInstallationReachTheOtherAfterAPoll()
@@ -188,7 +188,7 @@ namespace LantaRel.Tests
             }
         }
 
-        // J15
+        // Manual sync
 
         [Fact]
         public void APackageFileSentByOneIsMergedByTheOther()
