@@ -16,9 +16,9 @@ namespace LantaRel
         const int FileNotFound = unchecked((int)0x80070002);
         readonly AxWindowsMediaPlayer _player;
 
-        public WinMediaPlayer(string name, int id)
+        public WinMediaPlayer(string name, int tabIndex)
         {
-            _player = new AxWindowsMediaPlayer { Name = name, TabIndex = id };
+            _player = new AxWindowsMediaPlayer { Name = name, TabIndex = tabIndex };
             _player.PlayStateChange += (sender, e) => RaisePlayStateChangedEvent((MediaPlayerPlayState)e.newState);
             _player.PositionChange += (sender, e) => RaisePositionChangedEvent();
             _player.Buffering += PlayerBuffering;
