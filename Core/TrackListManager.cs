@@ -15,7 +15,7 @@ namespace Core
     /// </summary>
     public class TrackListManager
     {
-        public delegate void ProgressEventHandler(TrackListManager l, string message, int percentComplete);
+        public delegate void ProgressEventHandler(TrackListManager trackListManager, string message, int percentComplete);
 
         public delegate void NotificationMessageEventHandler(NotificationMessage messageType, string message);
 
