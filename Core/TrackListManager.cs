@@ -240,10 +240,10 @@ namespace Core
         /// </summary>
         private void RemoveTrackFromIndex(DLL_Track track)
         {
-            var ti = TrackComparisonManager.BuildComparisonTrackKey(track);
-            if (_trackListIndex.ContainsKey(ti))
+            var trackKey = TrackComparisonManager.BuildComparisonTrackKey(track);
+            if (_trackListIndex.ContainsKey(trackKey))
             {
-                _trackListIndex.Remove(ti);
+                _trackListIndex.Remove(trackKey);
             }
         }
 
@@ -1037,7 +1037,7 @@ namespace Core
         /// <returns></returns>
         public int GetUnlistenedCount()
         {
-            var x = 0;
+            var unlistenedCount = 0;
 
             //Take a copy of list, avoid errors due to event handlers attached/raised causing "Collection Was Changed" exceptions to be thrown inside loop
             var copiedTracklist = GetTrackList().ToArray();
@@ -1046,10 +1046,10 @@ namespace Core
             {
                 if (!track.Listened)
                 {
-                    x++;
+                    unlistenedCount++;
                 }
             }
-            return x;
+            return unlistenedCount;
         }
 
         /// <summary>
