@@ -32,13 +32,13 @@ namespace Core
 
         public static object GetAppSetting(string key, object setting)
         {
-            foreach (LockedAppSetting n in _lockedAppSettings)
+            foreach (LockedAppSetting lockedSetting in _lockedAppSettings)
             {
                 // The first matching key wins, so duplicate keys after it are ignored. Matching is
                 // case-sensitive, and a null Key throws here.
-                if (n.Key.Equals(key))
+                if (lockedSetting.Key.Equals(key))
                 {
-                    return n.FixedValue;
+                    return lockedSetting.FixedValue;
                 }
             }
             return setting;
