@@ -124,9 +124,9 @@ namespace Core
         /// </summary>
         public static bool StringsLooselyMatch(string first, string second)
         {
-            string a = LooseForm(first);
-            string b = LooseForm(second);
-            return a.Length > 0 && a.Equals(b);
+            string looseFirst = LooseForm(first);
+            string looseSecond = LooseForm(second);
+            return looseFirst.Length > 0 && looseFirst.Equals(looseSecond);
         }
 
         internal static string LooseForm(string value)
