@@ -247,9 +247,9 @@ namespace Core
 		public override string DownloadTrackCoverArt(DLL_Track track,
 			string targetPath)
 		{
-			string errorMessage = ContentFetcher.DownloadCoverArtFromURL(track.CoverURL,
+			string savedPath = ContentFetcher.DownloadCoverArtFromURL(track.CoverURL,
 			                                                     targetPath);
-			if (errorMessage != null)
+			if (savedPath != null)
 			{
 				string moreInfoLink = "";
 				foreach (DLL_TrackSource ts in track.Sources)
@@ -273,9 +273,9 @@ namespace Core
 					if (imageSRCLinks != null)
 					{
 						LogWriter.Debug("image_src links found [" + imageSRCLinks.Count + "]");
-						foreach (HtmlNode l in imageSRCLinks)
+						foreach (HtmlNode imageSrcLink in imageSRCLinks)
 						{
-							var coverUrl = l.Attributes["href"].Value;
+							var coverUrl = imageSrcLink.Attributes["href"].Value;
 							// Only store-hosted image URLs replace the cover. The return value of
 							// the second download is ignored, so the first download's result is
 							// what gets returned.
@@ -290,7 +290,7 @@ namespace Core
 				}
 			}
 
-			return errorMessage;
+			return savedPath;
 		}
 
 		public override string BuildFindItOnURL(DLL_Track trackToFind)
