@@ -178,14 +178,14 @@ namespace Core
 							LogWriter.Error(ErrorHandler.ExtractExceptionInfo(x, "Failed parsing XML while resolving extended track data [" + oTraxResponseData+"]"));
 						}
 
-						string m4a = null;
+						string playlistData = null;
 						try
 						{
 							var dataSection =
 								oTraxResponseXML.SelectSingleNode(".//data");
 							if (dataSection != null)
 							{
-								m4a = dataSection.InnerText;
+								playlistData = dataSection.InnerText;
 							}
 						}
 						catch (Exception xx)
@@ -193,32 +193,32 @@ namespace Core
 							LogWriter.Error(ErrorHandler.ExtractExceptionInfo(xx, "Failed parsing JSON out of XML"));
 						}
 
-						if (m4a != null && !m4a.Equals(""))
+						if (playlistData != null && !playlistData.Equals(""))
 						{
-							m4a = m4a.Trim();
+							playlistData = playlistData.Trim();
 							// Drops the first and last characters of the trimmed payload, so the
 							// text needs at least two characters; a one-character value makes
 							// Substring throw. For "[x]" the result is "x".
-							m4a = m4a.Substring(1, m4a.Length - 2);
-							var mp3Pos = m4a.IndexOf("mp3:", StringComparison.Ordinal);
+							playlistData = playlistData.Substring(1, playlistData.Length - 2);
+							var mp3Pos = playlistData.IndexOf("mp3:", StringComparison.Ordinal);
 							// Skips the six characters after the match, the four of "mp3:" plus
 							// two more, so the URL starts right after them. If "mp3:" is absent,
 							// the value is empty.
-							var mp3sFromThisPos = (mp3Pos > -1) ? m4a.Substring(mp3Pos + 6, m4a.Length - (mp3Pos + 6)) : "";
-							int l = mp3sFromThisPos.IndexOf("\"", StringComparison.Ordinal);
+							var mp3sFromThisPos = (mp3Pos > -1) ? playlistData.Substring(mp3Pos + 6, playlistData.Length - (mp3Pos + 6)) : "";
+							int quotePos = mp3sFromThisPos.IndexOf("\"", StringComparison.Ordinal);
 							// Cuts at the next double quote. If there is no quote, the value is
 							// empty.
-							mp3sFromThisPos = (l > -1) ? mp3sFromThisPos.Substring(0, l) : "";
+							mp3sFromThisPos = (quotePos > -1) ? mp3sFromThisPos.Substring(0, quotePos) : "";
 							if (!mp3sFromThisPos.Equals(""))
 							{
 								oTrackToResolve.PreviewURL = mp3sFromThisPos;
 							}
-							var imagePos = m4a.IndexOf("image:", StringComparison.Ordinal);
+							var imagePos = playlistData.IndexOf("image:", StringComparison.Ordinal);
 							// Skips the eight characters after the match, the six of "image:" plus
 							// two more, the same layout as the mp3 field, and is empty the same way.
-							var imagesFromThisPos = (imagePos > -1) ? m4a.Substring(imagePos + 8, m4a.Length - (imagePos + 8)) : "";
-							l = imagesFromThisPos.IndexOf("\"", StringComparison.Ordinal);
-							imagesFromThisPos = (l > -1) ? imagesFromThisPos.Substring(0, l) : "";
+							var imagesFromThisPos = (imagePos > -1) ? playlistData.Substring(imagePos + 8, playlistData.Length - (imagePos + 8)) : "";
+							quotePos = imagesFromThisPos.IndexOf("\"", StringComparison.Ordinal);
+							imagesFromThisPos = (quotePos > -1) ? imagesFromThisPos.Substring(0, quotePos) : "";
 							if (!imagesFromThisPos.Equals(""))
 							{
 								oTrackToResolve.CoverURL = imagesFromThisPos;
