@@ -85,21 +85,21 @@ namespace Core
 
 		internal override string GetAddTrackToCartURL(DLL_Track track, bool lossless)
 		{
-			DLL_TrackPrice p = null;
+			DLL_TrackPrice sourcePrice = null;
 			// When several prices come from this source, the last one wins. Every price made here
 			// carries the same CatNumber, so it makes no difference which one is used.
-			foreach (DLL_TrackPrice tp in track.Prices)
+			foreach (DLL_TrackPrice trackPrice in track.Prices)
 			{
-				if (tp.Source.Equals(Name))
+				if (trackPrice.Source.Equals(Name))
 				{
-					p = tp;
+					sourcePrice = trackPrice;
 				}
 			}
-			if (p != null && !String.IsNullOrEmpty(p.CatNumber))
+			if (sourcePrice != null && !String.IsNullOrEmpty(sourcePrice.CatNumber))
 			{
 				// CatNumber is built as "trackId/titleId" when prices are extracted, so parts[0]
 				// fills __CATNO__ (the cart's track_id) and parts[1] fills __TITLEID__.
-				var parts = p.CatNumber.Split('/');
+				var parts = sourcePrice.CatNumber.Split('/');
 				if (parts.Length >= 2)
 				{
 					var url = AddToCartURL.Replace("__CATNO__", parts[0]);
