@@ -738,7 +738,7 @@ namespace Core
 				else
 				{
 					LogWriter.Warn(String.Format("Max GetLatestPages threshold[{0}] reached, current page [{1}]",
-					                               (object) MaxPagesToFetchOnGetLatest, (object) pageNo));
+					                               MaxPagesToFetchOnGetLatest, pageNo));
 				}
 
 			}
