@@ -83,7 +83,7 @@ namespace Core
             TrackDatasource.LogWriter.Debug("HTML loaded");
 
             List<DLL_Track> extracted = new List<DLL_Track>();
-            bool invalidFound = false;
+            bool olderTrackFound = false;
             int totalRows = 0;
             HtmlNode table = doc.DocumentNode.SelectSingleNode(".//table[@class='ttl-trklist']");
             if (table != null)
@@ -172,7 +172,7 @@ namespace Core
                                 // read before it are kept.
                                 if (rDate.Date < TrackReleaseDateStartThreshold.Date)
                                 {
-                                    invalidFound = true;
+                                    olderTrackFound = true;
                                     TrackDatasource.LogWriter.Debug("Older track found, stopping fetch TrackRDate[" +
                                                                 rDate.Date + "] FromDate[" +
                                                                 TrackReleaseDateStartThreshold.Date + "] Artist[" +
@@ -458,8 +458,8 @@ namespace Core
             // threshold.
             bool pageNumbersExist = doc.DocumentNode.SelectSingleNode(".//div[@class='page-nums']") != null;
             string nextURL = null;
-            TrackDatasource.LogWriter.Debug("More pages? OlderTrackFound[" + invalidFound + "] PageNumbersExist[" + pageNumbersExist + "]");
-            if (!invalidFound)
+            TrackDatasource.LogWriter.Debug("More pages? OlderTrackFound[" + olderTrackFound + "] PageNumbersExist[" + pageNumbersExist + "]");
+            if (!olderTrackFound)
             {
                 if (pageNumbersExist)
                 {
