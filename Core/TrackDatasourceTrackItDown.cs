@@ -180,8 +180,8 @@ namespace Core
               if (title.LastIndexOf(" - ", StringComparison.Ordinal) > -1)
               {
                 string trackpart = title.Substring(0, title.LastIndexOf(" - ", StringComparison.Ordinal));
-                string artistpart = title.Substring(title.LastIndexOf(" - ", StringComparison.Ordinal)+3, title.Length - (title.LastIndexOf(" - ", StringComparison.Ordinal) + 3));
-                title = trackpart + " (" + artistpart + ")";
+                string mixpart = title.Substring(title.LastIndexOf(" - ", StringComparison.Ordinal)+3, title.Length - (title.LastIndexOf(" - ", StringComparison.Ordinal) + 3));
+                title = trackpart + " (" + mixpart + ")";
               }
               title = title.Trim();
               LogWriter.Debug("DEBUG Title[" + title + "]");
