@@ -257,9 +257,9 @@ namespace Core
           {
             if (body.SelectSingleNode(".//a[@class='genreName']") != null)
             {
-              var g = StringHelper.DecodeHTMLEntities(body.SelectSingleNode(".//a[@class='genreName']").InnerText);
-              genre = new string[] { g };
-              LogWriter.Debug("DEBUG Genre[" + g + "]");
+              var genreName = StringHelper.DecodeHTMLEntities(body.SelectSingleNode(".//a[@class='genreName']").InnerText);
+              genre = new string[] { genreName };
+              LogWriter.Debug("DEBUG Genre[" + genreName + "]");
             }
           }
           catch (Exception ex)
