@@ -197,9 +197,9 @@ namespace Core
           {
             if (heading.SelectSingleNode(".//a") != null)
             {
-              var oMatches = heading.SelectSingleNode(".//a").Attributes;
+              var attributes = heading.SelectSingleNode(".//a").Attributes;
               // This takes the first attribute of the link and assumes it is href.
-              moreInfoUrl = "http://www.trackitdown.net" + oMatches[0].Value;
+              moreInfoUrl = "http://www.trackitdown.net" + attributes[0].Value;
               LogWriter.Debug("DEBUG MoreInfo[" + moreInfoUrl + "]");
             }
           }
@@ -305,10 +305,10 @@ namespace Core
           {
             if (heading.SelectSingleNode(".//a[2]") != null)
             {
-              var oMatches = heading.SelectSingleNode(".//a[2]").Attributes;
+              var attributes = heading.SelectSingleNode(".//a[2]").Attributes;
               // This takes the second attribute of the second link as the preview URL, so it
               // depends on the attribute order.
-              previewURL = oMatches[1].Value;
+              previewURL = attributes[1].Value;
               LogWriter.Debug("DEBUG PreviewURL[" + previewURL + "]");
             }
           }
@@ -380,8 +380,8 @@ namespace Core
           {
             if (body.SelectSingleNode(".//a/img") != null)
             {
-              var oMatches = body.SelectSingleNode(".//a/img").Attributes;
-              coverURL = oMatches["src"].Value;
+              var attributes = body.SelectSingleNode(".//a/img").Attributes;
+              coverURL = attributes["src"].Value;
               LogWriter.Debug("DEBUG CoverURL[" + coverURL + "]");
             }
           }
