@@ -316,9 +316,9 @@ namespace Core {
                 try {
                     var attr = track.SelectSingleNode(xpath).Attributes[attributeKey];
                     if (attr != null) {
-                        string catNum = StringHelper.DecodeHTMLEntities(attr.Value).Trim();
-                        LogWriter.Debug("Returning [" + catNum + "]");
-                        return catNum;
+                        string attributeValue = StringHelper.DecodeHTMLEntities(attr.Value).Trim();
+                        LogWriter.Debug("Returning [" + attributeValue + "]");
+                        return attributeValue;
                     }
                 } catch (Exception ex) {
                     LogWriter.Error("[" + Name + "] " + ErrorHandler.ExtractExceptionInfo(ex, "Failed extracting [" + xpath + "]"));
@@ -527,9 +527,9 @@ namespace Core {
                 try {
                     HtmlAttribute attr = track.SelectSingleNode(xpath).Attributes[attributeKey];
                     if (attr != null) {
-                        string catNum = StringHelper.DecodeHTMLEntities(attr.Value).Trim();
-                        LogWriter.Debug("Returning [" + catNum + "]");
-                        return catNum;
+                        string attributeValue = StringHelper.DecodeHTMLEntities(attr.Value).Trim();
+                        LogWriter.Debug("Returning [" + attributeValue + "]");
+                        return attributeValue;
                     }
                 } catch (Exception ex) {
                     LogWriter.Error("[" + Name + "] " + ErrorHandler.ExtractExceptionInfo(ex, "Failed extracting [" + xpath + "]"));
