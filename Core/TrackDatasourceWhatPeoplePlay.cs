@@ -238,8 +238,7 @@ namespace Core {
                 nextPageUrl = GetNextPageUrl(sourceUrl);
             }
 
-            TrackFetchResult responseRes = new TrackFetchResult(pageTracks, nextPageUrl, numRawTracks);
-            return responseRes;
+            return new TrackFetchResult(pageTracks, nextPageUrl, numRawTracks);
         }
         
         /// <summary>
