@@ -271,13 +271,13 @@ namespace Core {
 
                     XmlNodeList nodes = xRoot.SelectNodes(".//track");
                     if (nodes != null) {
-                        foreach (XmlNode xNd in nodes) {
+                        foreach (XmlNode trackNode in nodes) {
                             WPPTrack wppTrk = new WPPTrack();
-                            wppTrk.productId = GetAttributeValue(xNd, ".", "toaid");
-                            wppTrk.artist = GetAttributeValue(xNd, ".", "artist");
-                            wppTrk.title = GetAttributeValue(xNd, ".", "title");
-                            wppTrk.price = GetAttributeValue(xNd, ".", "price");
-                            wppTrk.mp3Sample = GetAttributeValue(xNd, "./split", "path");
+                            wppTrk.productId = GetAttributeValue(trackNode, ".", "toaid");
+                            wppTrk.artist = GetAttributeValue(trackNode, ".", "artist");
+                            wppTrk.title = GetAttributeValue(trackNode, ".", "title");
+                            wppTrk.price = GetAttributeValue(trackNode, ".", "price");
+                            wppTrk.mp3Sample = GetAttributeValue(trackNode, "./split", "path");
 
                             if (wppTrk.productId != null &&
                                 wppTrk.artist != null &&
