@@ -154,19 +154,19 @@ namespace Core {
                     // javascript:playRelease(123); search pages carry it in onclick as
                     // playRelease('123'); so the attribute and the wrapper text to strip both
                     // depend on isSearch.
-                    string searchName = "href";
-                    string removeHref = "javascript:playRelease(";
-                    string removeHref2 = ");";
+                    string playLinkAttribute = "href";
+                    string releaseIdPrefix = "javascript:playRelease(";
+                    string releaseIdSuffix = ");";
                     if (isSearch) {
-                        searchName = "onclick";
-                        removeHref = "playRelease('";
-                        removeHref2 = "');";
+                        playLinkAttribute = "onclick";
+                        releaseIdPrefix = "playRelease('";
+                        releaseIdSuffix = "');";
                     }
 
-                    string productId = GetAttributeValue(item, "./div[@class='foot']/div[@class='playaddalltoplayer']/a[1]", searchName);
+                    string productId = GetAttributeValue(item, "./div[@class='foot']/div[@class='playaddalltoplayer']/a[1]", playLinkAttribute);
                     // GetAttributeValue returns null when the link or attribute is absent; that
                     // counts as empty.
-                    productId = (productId ?? "").Replace(removeHref, "").Replace(removeHref2, "");
+                    productId = (productId ?? "").Replace(releaseIdPrefix, "").Replace(releaseIdSuffix, "");
 
                     // A non-numeric or empty result means the wrapper text did not match or the
                     // play link was missing, so the listing is skipped rather than used to request

@@ -124,17 +124,17 @@ namespace Core {
                     }
                     LogWriter.Debug("CoverURL[" + coverUrl + "]");
 
-                    string searchName = "href";
-                    string removeHref = "javascript:playRelease(";
-                    string removeHref2 = ");";
+                    string playLinkAttribute = "href";
+                    string releaseIdPrefix = "javascript:playRelease(";
+                    string releaseIdSuffix = ");";
                     if (isSearch) {
-                        searchName = "onclick";
-                        removeHref = "playRelease('";
-                        removeHref2 = "');";
+                        playLinkAttribute = "onclick";
+                        releaseIdPrefix = "playRelease('";
+                        releaseIdSuffix = "');";
                     }
 
-                    string productId = GetAttributeValue(item, "./div[@class='foot']/div[@class='playaddalltoplayer']/a[1]", searchName);
-                    productId = (productId ?? "").Replace(removeHref, "").Replace(removeHref2, "");
+                    string productId = GetAttributeValue(item, "./div[@class='foot']/div[@class='playaddalltoplayer']/a[1]", playLinkAttribute);
+                    productId = (productId ?? "").Replace(releaseIdPrefix, "").Replace(releaseIdSuffix, "");
 
                     if (!StringHelper.StringIsNumber(productId)) {
                         LogWriter.Warn("Failed to extract catalogue number");
