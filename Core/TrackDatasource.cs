@@ -1391,7 +1391,7 @@ namespace Core
         }
 
         /// <summary>
-        /// Despite its name, `valid` is set when data is missing. The method returns true only if
+        /// Returns true only if
         /// title (after removing mix text), artist, currency code, a non-negative price, the
         /// preview URL when required, and the more-info URL are all present.
         /// </summary>
@@ -1400,30 +1400,30 @@ namespace Core
         {
             string cleanedTitle = StringHelper.RemoveMixFromTrackName(title).Trim();
 
-            bool valid = false;
+            bool dataMissing = false;
             string invalidIndicators = "";
 
             if (cleanedTitle.Equals(""))
             {
-                valid = true;
+                dataMissing = true;
                 invalidIndicators += "Title";
             }
 
             if (string.IsNullOrEmpty(artist))
             {
-                valid = true;
+                dataMissing = true;
                 invalidIndicators += "Artist";
             }
 
             if (string.IsNullOrEmpty(priceData.CurrencyCode))
             {
-                valid = true;
+                dataMissing = true;
                 invalidIndicators += "CurrencyCode";
             }
 
             if (priceData.Price < 0)
             {
-                valid = true;
+                dataMissing = true;
                 invalidIndicators += "Price";
             }
 
@@ -1431,7 +1431,7 @@ namespace Core
             {
                 if (string.IsNullOrEmpty(previewURL))
                 {
-                    valid = true;
+                    dataMissing = true;
                     invalidIndicators += "PreviewURL";
                 }
             }
@@ -1442,18 +1442,18 @@ namespace Core
             {
                 if (!StringHelper.MediaIsValidPreview(previewURL))
                 {
-                    valid = true;
+                    dataMissing = true;
                     invalidIndicators += "InvalidMediaInPreviewURL";
                 }
             }
 
             if (string.IsNullOrEmpty(moreInfoURL))
             {
-                valid = true;
+                dataMissing = true;
                 invalidIndicators += "MoreInfoURL";
             }
 
-            if (valid)
+            if (dataMissing)
             {
                 LogWriter.Warn("Critical data missing [" + GetName() + "][" + invalidIndicators + "]");
                 return false;
