@@ -127,13 +127,13 @@ namespace Core
 
             if (genres != null)
             {
-                foreach (string s in genres)
+                foreach (string genre in genres)
                 {
-                    foreach (string k in Genres.Keys)
+                    foreach (string genreKey in Genres.Keys)
                     {
-                        if (k.ToLower().Equals(s.ToLower()))
+                        if (genreKey.ToLower().Equals(genre.ToLower()))
                         {
-                            genreFinal.Add(k);
+                            genreFinal.Add(genreKey);
                             break;
                         }
                     }
