@@ -1495,8 +1495,8 @@ namespace Core
             string regex = pattern.Replace("__PAGENUMBER__", "(\\d+)");
             int currentPageNumber = -1;
 
-            Regex r = new Regex(regex, RegexOptions.IgnoreCase);
-            Match match = r.Match(url);
+            Regex pageRegex = new Regex(regex, RegexOptions.IgnoreCase);
+            Match match = pageRegex.Match(url);
             // A URL without the pattern has no page number to raise, so no next URL is built.
             if (match.Success)
             {
@@ -1509,7 +1509,7 @@ namespace Core
             if (match.Success && ((maxPage == 0) || (currentPageNumber <= maxPage)))
             {
                 currentPageNumber = currentPageNumber + 1;
-                nextPageUrl = r.Replace(url, pattern.Replace("__PAGENUMBER__", currentPageNumber.ToString()));
+                nextPageUrl = pageRegex.Replace(url, pattern.Replace("__PAGENUMBER__", currentPageNumber.ToString()));
                 LogWriter.Debug("Built NextPageURL [" + nextPageUrl + "]");
             }
 
