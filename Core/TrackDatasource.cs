@@ -890,8 +890,7 @@ namespace Core
                     result = returnValue.ToString().Trim('"').Trim();
                 }
 
-                string result1 = StringHelper.DecodeHTMLEntities(result);
-                return result1;
+                return StringHelper.DecodeHTMLEntities(result);
             }
             catch (Exception e)
             {
@@ -927,16 +926,13 @@ namespace Core
 
                     if (valuesFound.Count > 0)
                     {
-                        string multiValue = string.Join(",", valuesFound.ToArray());
-                        return multiValue;
+                        return string.Join(",", valuesFound.ToArray());
                     }
                 }
 
                 if (htmlNode.SelectSingleNode(xPath) != null)
                 {
-                    string returnValue = StringHelper.DecodeHTMLEntities(htmlNode.SelectSingleNode(xPath).InnerText);
-
-                    return returnValue;
+                    return StringHelper.DecodeHTMLEntities(htmlNode.SelectSingleNode(xPath).InnerText);
                 }
             }
             catch (Exception e)
@@ -956,9 +952,7 @@ namespace Core
             {
                 if (htmlNode.SelectSingleNode(xPath) != null)
                 {
-                    string returnValue = StringHelper.DecodeHTMLEntities(htmlNode.SelectSingleNode(xPath).InnerText);
-
-                    return returnValue;
+                    return StringHelper.DecodeHTMLEntities(htmlNode.SelectSingleNode(xPath).InnerText);
                 }
             }
             catch (Exception e)
@@ -1003,9 +997,7 @@ namespace Core
                         {
                             if (!string.IsNullOrEmpty(htmlAttribute.Value))
                             {
-                                string returnValue = StringHelper.DecodeHTMLEntities(htmlAttribute.Value);
-
-                                return returnValue;
+                                return StringHelper.DecodeHTMLEntities(htmlAttribute.Value);
                             }
                         }
                     }
@@ -1044,8 +1036,7 @@ namespace Core
                 {
                     URLStructure urlStructure = Utils.GetStructureFromURL(url);
                     urlStructure.UpdateParameter(AffiliateTag, AffiliateId);
-                    string newUrl = urlStructure.GetUrl();
-                    return newUrl;
+                    return urlStructure.GetUrl();
                 }
             }
 
