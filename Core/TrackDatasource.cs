@@ -407,6 +407,10 @@ namespace Core
 
             foreach (PostProcess pp in processes)
             {
+                // Each post-process step substitutes the tokens in Match, Value and the running source
+                // with the current track counters before it acts. With _currentTrackNumber 3 and
+                // _tracksThisBatch 10, __ZEROBASEDTRACKNUMBER__ becomes "2", __TRACKNUMBER__ becomes
+                // "3" and __BATCHTRACKCOUNT__ becomes "10".
                 int currentTrackNumberZero = _currentTrackNumber - 1;
                 string substituteMatchToken = pp.Match.Replace("__ZEROBASEDTRACKNUMBER__",
                     currentTrackNumberZero.ToString(CultureInfo.InvariantCulture));
@@ -1504,10 +1508,6 @@ namespace Core
                 LogWriter.Debug("Built NextPageURL [" + nextPageUrl + "]");
             }
 
-            // Each post-process step substitutes the tokens in Match, Value and the running source
-            // with the current track counters before it acts. With _currentTrackNumber 3 and
-            // _tracksThisBatch 10, __ZEROBASEDTRACKNUMBER__ becomes "2", __TRACKNUMBER__ becomes
-            // "3" and __BATCHTRACKCOUNT__ becomes "10".
             return nextPageUrl;
         }
 
