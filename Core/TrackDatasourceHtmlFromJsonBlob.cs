@@ -89,10 +89,10 @@ namespace Core
                     if (rootAlbumsArrayPath.DataType.Equals("json"))
                     {
                         // JSON extraction
-                        string rootElement2 = GetValueFromConfiguredPath(rootJsonValue, rootAlbumsArrayPath,
+                        string rootAlbumsJson = GetValueFromConfiguredPath(rootJsonValue, rootAlbumsArrayPath,
                                                                          "RootAlbums");
                         albumNodes = JsonArray.Load(
-                            new MemoryStream(System.Text.Encoding.UTF8.GetBytes(rootElement2 ?? ""))) as JsonArray;
+                            new MemoryStream(System.Text.Encoding.UTF8.GetBytes(rootAlbumsJson ?? ""))) as JsonArray;
                         if (albumNodes != null)
                         {
                             rootAlbumsCount = (albumNodes as JsonArray).Count;
@@ -123,14 +123,14 @@ namespace Core
                         LogWriter.Debug("Album items extracted [" + rootAlbumsCount + "]");
                         for (int i = 0; i < rootAlbumsCount; i++)
                         {
-                            string scrapeConfig = "toplevel";
+                            string scrapeConfigName = "toplevel";
                             AlbumItemType = rootAlbumsArrayPath.DataType;
                             string trackInfoNodes;
                             if (AlbumItemType.Equals("json"))
                             {
-                                JsonValue aJsonValue = (albumNodes as JsonArray)[i];
-                                AlbumItem = aJsonValue;
-                                trackInfoNodes = GetValueFromConfiguredPath(aJsonValue, albumBasedTrackInfoUrl,
+                                JsonValue albumJson = (albumNodes as JsonArray)[i];
+                                AlbumItem = albumJson;
+                                trackInfoNodes = GetValueFromConfiguredPath(albumJson, albumBasedTrackInfoUrl,
                                                                             "AlbumBasedRootTracks");
                             }
                             else
@@ -152,7 +152,7 @@ namespace Core
                                                                                             "DrillDownTest");
                                     if (drillDownMatchValue.Equals(Configuration.DrillDownMatchValue))
                                     {
-                                        scrapeConfig = "drilldown";
+                                        scrapeConfigName = "drilldown";
                                     }
                                 }
                             }
@@ -166,7 +166,7 @@ namespace Core
                             }
 
                             TrackFetchResult loopResult;
-                            if (scrapeConfig.Equals("drilldown"))
+                            if (scrapeConfigName.Equals("drilldown"))
                             {
                                 loopResult = ExtractTrackDataFromResponse(Configuration.DrillDownScrapeConfig, loopUrl,
                                                                           trackInfoNodes, ignoreGenre, isSearch);
