@@ -88,14 +88,14 @@ namespace Core.TrackDatasourceConfiguration
                 _dataAccessManager.SaveTrackDatasourceConfig( newConfig );
 
                 // replace anything with this name with a new datasource using the new configuration object:
-                for( var configLoop = 0; configLoop < datasources.Count; configLoop++ )
+                for( var datasourceIndex = 0; datasourceIndex < datasources.Count; datasourceIndex++ )
                 {
                     // Matching is by exact, case-sensitive name against GetName(). A returned
                     // configuration whose name matches nothing is still saved, but it changes no
                     // entry in the returned list.
-                    if( datasources[configLoop].GetName().Equals(newConfig.Name) )
+                    if( datasources[datasourceIndex].GetName().Equals(newConfig.Name) )
                     {
-                        datasources[configLoop] = (TrackDatasource)System.Activator.CreateInstance(datasources[configLoop].Configuration != null ? datasources[configLoop].GetType() : typeof(TrackDatasourceHtml), System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic, null, new object[] { newConfig }, null);
+                        datasources[datasourceIndex] = (TrackDatasource)System.Activator.CreateInstance(datasources[datasourceIndex].Configuration != null ? datasources[datasourceIndex].GetType() : typeof(TrackDatasourceHtml), System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic, null, new object[] { newConfig }, null);
                     }
                 }
             }
