@@ -405,14 +405,14 @@ namespace Core
             // last one run. The steps after it only apply to compilations.
             bool singleProcess = false;
 
-            foreach (PostProcess pp in processes)
+            foreach (PostProcess postProcess in processes)
             {
                 // Each post-process step substitutes the tokens in Match, Value and the running source
                 // with the current track counters before it acts. With _currentTrackNumber 3 and
                 // _tracksThisBatch 10, __ZEROBASEDTRACKNUMBER__ becomes "2", __TRACKNUMBER__ becomes
                 // "3" and __BATCHTRACKCOUNT__ becomes "10".
                 int currentTrackNumberZero = _currentTrackNumber - 1;
-                string substituteMatchToken = pp.Match.Replace("__ZEROBASEDTRACKNUMBER__",
+                string substituteMatchToken = postProcess.Match.Replace("__ZEROBASEDTRACKNUMBER__",
                     currentTrackNumberZero.ToString(CultureInfo.InvariantCulture));
                 substituteMatchToken = substituteMatchToken.Replace("__TRACKNUMBER__",
                     _currentTrackNumber.ToString(CultureInfo.InvariantCulture)
@@ -421,7 +421,7 @@ namespace Core
                     _tracksThisBatch.ToString(CultureInfo.InvariantCulture)
                 );
 
-                string substituteValueToken = pp.Value.Replace("__ZEROBASEDTRACKNUMBER__",
+                string substituteValueToken = postProcess.Value.Replace("__ZEROBASEDTRACKNUMBER__",
                     currentTrackNumberZero.ToString(CultureInfo.InvariantCulture));
                 substituteValueToken =
                     substituteValueToken.Replace("__TRACKNUMBER__",
@@ -439,7 +439,7 @@ namespace Core
                 source = source.Replace("__BATCHTRACKCOUNT__",
                     _tracksThisBatch.ToString(CultureInfo.InvariantCulture));
 
-                switch (pp.Type.ToLower())
+                switch (postProcess.Type.ToLower())
                 {
                     case "capitalise":
                         source = StringHelper.Capitalise(source);
@@ -500,7 +500,7 @@ namespace Core
                     // "CompleteAsPerRequestUrl" or "PerRequestURL" step will then see this URL,
                     // not the earlier one.
                     case "get-from-url":
-                        source = PerformGetFromURL(substituteMatchToken, substituteValueToken, source, pp.ScrapeConfig);
+                        source = PerformGetFromURL(substituteMatchToken, substituteValueToken, source, postProcess.ScrapeConfig);
                         break;
                     case "math":
                         source = PerformMathsConversion(substituteMatchToken, substituteValueToken, source);
@@ -547,7 +547,7 @@ namespace Core
                         HtmlDocument htmlDocument = new HtmlDocument();
                         htmlDocument.LoadHtml(substituteMatchToken.Equals("context") ? CurrentRawContextSource : CurrentRawPageSource
                             );
-                        source = GetValueFromConfiguredPath(htmlDocument.DocumentNode, pp.ScrapeConfig, "PostProcessScrapeHtml");
+                        source = GetValueFromConfiguredPath(htmlDocument.DocumentNode, postProcess.ScrapeConfig, "PostProcessScrapeHtml");
                         break;
                     case "complete-as-url":
                         source = EnsureURLIsComplete(source);
@@ -555,7 +555,7 @@ namespace Core
                     case "parse-tokens":
                         break;
                     default:
-                        LogWriter.Error("Unknown PostProcessingType[" + pp.Type + "]");
+                        LogWriter.Error("Unknown PostProcessingType[" + postProcess.Type + "]");
                         break;
                 }
 
