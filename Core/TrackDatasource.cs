@@ -810,8 +810,7 @@ namespace Core
             {
                 if (jsonData[nodeName] != null)
                 {
-                    string returnValue = jsonData[nodeName].ToString().Trim('"').Trim();
-                    return StringHelper.DecodeHTMLEntities(returnValue);
+                    return StringHelper.DecodeHTMLEntities(jsonData[nodeName].ToString().Trim('"').Trim());
                 }
             }
             catch (Exception e)
