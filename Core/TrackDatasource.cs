@@ -1385,9 +1385,8 @@ namespace Core
         }
 
         /// <summary>
-        /// Returns true only if
-        /// title (after removing mix text), artist, currency code, a non-negative price, the
-        /// preview URL when required, and the more-info URL are all present.
+        /// Returns true only if title (after removing mix text), artist, currency code, a non-negative
+        /// price, the preview URL when required, and the more-info URL are all present.
         /// </summary>
         protected bool IsEnoughTrackData(string title, string artist, PriceData priceData, string previewURL,
                                          string moreInfoURL)
