@@ -409,13 +409,13 @@ namespace LantaRel
                     // Entries 0 and 1 of the custom link array are read without a length check, so
                     // at least two custom links must exist whenever the track has sources. Their
                     // URLs are built for the selected track at this point.
-                    ToolStripButton findItOnLantarelMenuButton = new ToolStripButton { Text = _applicationController.GetCustomFindItOnLinks()[0].Label, Tag = _applicationController.GetCustomFindItOnLinks()[0].GetURL(selectedTrack) };
-                    findItOnLantarelMenuButton.Click += SeeItOnMenuButtonClick;
-                    findItOnMenuItem.DropDownItems.Add(findItOnLantarelMenuButton);
+                    ToolStripButton findItOnSoundCloudMenuButton = new ToolStripButton { Text = _applicationController.GetCustomFindItOnLinks()[0].Label, Tag = _applicationController.GetCustomFindItOnLinks()[0].GetURL(selectedTrack) };
+                    findItOnSoundCloudMenuButton.Click += SeeItOnMenuButtonClick;
+                    findItOnMenuItem.DropDownItems.Add(findItOnSoundCloudMenuButton);
 
-                    ToolStripButton findItOnGoogleMenuButton = new ToolStripButton { Text = _applicationController.GetCustomFindItOnLinks()[1].Label, Tag = _applicationController.GetCustomFindItOnLinks()[1].GetURL(selectedTrack) };
-                    findItOnGoogleMenuButton.Click += SeeItOnMenuButtonClick;
-                    findItOnMenuItem.DropDownItems.Add(findItOnGoogleMenuButton);
+                    ToolStripButton findItOnYouTubeMenuButton = new ToolStripButton { Text = _applicationController.GetCustomFindItOnLinks()[1].Label, Tag = _applicationController.GetCustomFindItOnLinks()[1].GetURL(selectedTrack) };
+                    findItOnYouTubeMenuButton.Click += SeeItOnMenuButtonClick;
+                    findItOnMenuItem.DropDownItems.Add(findItOnYouTubeMenuButton);
                     
 
 					// The order is fixed: the first two custom links, then one entry for each
