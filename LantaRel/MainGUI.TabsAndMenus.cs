@@ -331,9 +331,9 @@ namespace LantaRel
 				if ((selectedTrack != null) && (String.IsNullOrEmpty(selectedTrack.PublishingLabel) == false) && 
                     selectedTrack.PublishingLabel.Equals("Direct from artist") == false && selectedTrack.PublishingLabel.Equals("Soundcloud") == false)
 				{
-					ToolStripButton getMoreByArtistMenuButton = new ToolStripButton { Text = "Label \"" + selectedTrack.PublishingLabel + "\"", Tag = selectedTrack };
-					getMoreByArtistMenuButton.Click += GetMoreByLabelMenuButtonClick;
-				 	getMoreByMenuItem.DropDownItems.Add (getMoreByArtistMenuButton);
+					ToolStripButton getMoreByLabelMenuButton = new ToolStripButton { Text = "Label \"" + selectedTrack.PublishingLabel + "\"", Tag = selectedTrack };
+					getMoreByLabelMenuButton.Click += GetMoreByLabelMenuButtonClick;
+				 	getMoreByMenuItem.DropDownItems.Add (getMoreByLabelMenuButton);
 				}
 
 				// dummy button to make as last item
