@@ -68,9 +68,7 @@ namespace LantaRel
                 return;
             }
 
-            int availableWidth = GetHorizontalSpaceAvailableForTracklist(PlaylistTrackList, 1);
-
-            PlaylistTrackList.Columns[1].Width = availableWidth;
+            PlaylistTrackList.Columns[1].Width = GetHorizontalSpaceAvailableForTracklist(PlaylistTrackList, 1);
         }
 
 
@@ -89,8 +87,7 @@ namespace LantaRel
                 return;
             }
 
-            int availableWidth = GetHorizontalSpaceAvailableForTracklist(ShortlistTrackList, 1);
-            ShortlistTrackList.Columns[1].Width = availableWidth;
+            ShortlistTrackList.Columns[1].Width = GetHorizontalSpaceAvailableForTracklist(ShortlistTrackList, 1);
             ShortlistTrackList.Refresh();
         }
 
@@ -101,17 +98,17 @@ namespace LantaRel
         /// gives 600 - 220 - 25 = 355. The result can be zero or negative if the other columns are
         /// wider than the list.
         /// </summary>
-        private int GetHorizontalSpaceAvailableForTracklist(ListView oContainer, int columnToResize)
+        private int GetHorizontalSpaceAvailableForTracklist(ListView trackList, int columnToResize)
         {
-            int availableWidth = oContainer.Width;
+            int availableWidth = trackList.Width;
 
             // The column being resized is skipped, so its current width does not count against
             // itself.
-            for (int lc = 0; lc < oContainer.Columns.Count; lc++)
+            for (int columnIndex = 0; columnIndex < trackList.Columns.Count; columnIndex++)
             {
-                if (lc != columnToResize)
+                if (columnIndex != columnToResize)
                 {
-                    availableWidth -= oContainer.Columns[lc].Width;
+                    availableWidth -= trackList.Columns[columnIndex].Width;
                 }
             }
 
