@@ -940,7 +940,7 @@ namespace LantaRel
                     // The view scrolls to four rows above the cursor so the playing track has some
                     // context above it. A negative result, such as cursor 2 giving -2, is clamped
                     // to 0.
-                    var pos = _applicationController.GetPlaylistCursor() - 4;
+                    var pos = _applicationController.GetPlaylistCursor() - TracklistEnsureVisibleOffset;
                     if (pos < 0)
                     {
                         pos = 0;
@@ -954,7 +954,7 @@ namespace LantaRel
 
                 if (_applicationController != null && ShortlistIsFocussed())
                 {
-                    var pos = _applicationController.GetShortlistCursor() - 4;
+                    var pos = _applicationController.GetShortlistCursor() - TracklistEnsureVisibleOffset;
                     if (pos < 0)
                     {
                         pos = 0;

@@ -113,9 +113,9 @@ namespace LantaRel
                 {
                     HighlightTrackListItem(listItem);
                     PlaylistTrackList.EnsureVisible(listItem.Index);
-                    if ((listItem.Index + 4) < PlaylistTrackList.Items.Count)
+                    if ((listItem.Index + TracklistEnsureVisibleOffset) < PlaylistTrackList.Items.Count)
                     {
-                        PlaylistTrackList.EnsureVisible(listItem.Index + 4);
+                        PlaylistTrackList.EnsureVisible(listItem.Index + TracklistEnsureVisibleOffset);
                     }
                 }
                 if (updateType.Equals(UpdateTracklistItemType.UpdateItemHighlight))
@@ -137,9 +137,9 @@ namespace LantaRel
                     {
                         HighlightTrackListItem(listItem);
                         PlaylistTrackList.EnsureVisible(listItem.Index);
-                        if ((listItem.Index + 4) < PlaylistTrackList.Items.Count)
+                        if ((listItem.Index + TracklistEnsureVisibleOffset) < PlaylistTrackList.Items.Count)
                         {
-                            PlaylistTrackList.EnsureVisible(listItem.Index + 4);
+                            PlaylistTrackList.EnsureVisible(listItem.Index + TracklistEnsureVisibleOffset);
                         }
                     }
                     if (updateType.Equals(UpdateTracklistItemType.UpdateItemHighlight))
@@ -190,9 +190,9 @@ namespace LantaRel
             {
                 HighlightTrackListItem(listItem);
                 ShortlistTrackList.EnsureVisible(listItem.Index);
-                if ((listItem.Index + 4) < ShortlistTrackList.Items.Count)
+                if ((listItem.Index + TracklistEnsureVisibleOffset) < ShortlistTrackList.Items.Count)
                 {
-                    ShortlistTrackList.EnsureVisible(listItem.Index + 4);
+                    ShortlistTrackList.EnsureVisible(listItem.Index + TracklistEnsureVisibleOffset);
                 }
             }
             if (updateType.Equals(UpdateTracklistItemType.UpdateItemHighlight))
