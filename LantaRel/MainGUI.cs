@@ -627,25 +627,25 @@ namespace LantaRel
         ListViewItem CreatePlaylistGUITrackItem(DLL_Track track)
         {
             //create
-            var temp = new ListViewItem("") {UseItemStyleForSubItems = false, Tag = track};
+            var listItem = new ListViewItem("") {UseItemStyleForSubItems = false, Tag = track};
             int listIconIndex = GetTrackTypeImageListIndex(track);
             // An index of -1 means the track has neither format, so the row gets no icon and no
             // tooltip.
             if (listIconIndex > -1)
             {
-                temp.ImageIndex = listIconIndex;
-                temp.ToolTipText = String.Format("Available as {0}", StringHelper.BuildTrackFormatFlagString(track));
+                listItem.ImageIndex = listIconIndex;
+                listItem.ToolTipText = String.Format("Available as {0}", StringHelper.BuildTrackFormatFlagString(track));
             }
-            temp.SubItems.Add(track.Title);
-            temp.SubItems.Add(track.Artist);
-            temp.SubItems.Add(track.Remixer);
-            temp.SubItems.Add(track.PublishingLabel);
-            temp.SubItems.Add(track.GetGenresString());
-            temp.SubItems.Add(track.ReleaseDate.ToShortDateString());
+            listItem.SubItems.Add(track.Title);
+            listItem.SubItems.Add(track.Artist);
+            listItem.SubItems.Add(track.Remixer);
+            listItem.SubItems.Add(track.PublishingLabel);
+            listItem.SubItems.Add(track.GetGenresString());
+            listItem.SubItems.Add(track.ReleaseDate.ToShortDateString());
             // Colours the row from the track's Listened flag, so tracks already heard show
             // differently from new ones.
-            DeHighlightTrackListItem(temp, track.Listened);
-            return temp;
+            DeHighlightTrackListItem(listItem, track.Listened);
+            return listItem;
         }
         /// <summary>
         /// Shortlist rows skip label and genre, add the cheapest price, and get no listened-state
@@ -654,21 +654,21 @@ namespace LantaRel
         ListViewItem CreateShortlistGUITrackItem(DLL_Track track)
         {
             //create
-            var temp = new ListViewItem("") { UseItemStyleForSubItems = false, Tag = track};
+            var listItem = new ListViewItem("") { UseItemStyleForSubItems = false, Tag = track};
             int listIconIndex = GetTrackTypeImageListIndex(track);
             if (listIconIndex > -1)
             {
-                temp.ImageIndex = listIconIndex;
-                temp.ToolTipText = String.Format("Available as {0}", StringHelper.BuildTrackFormatFlagString(track));
+                listItem.ImageIndex = listIconIndex;
+                listItem.ToolTipText = String.Format("Available as {0}", StringHelper.BuildTrackFormatFlagString(track));
             }
-            temp.SubItems.Add(track.Title);
-            temp.SubItems.Add(track.Artist);
-            temp.SubItems.Add(track.Remixer);
-            temp.SubItems.Add(track.ReleaseDate.ToShortDateString());
+            listItem.SubItems.Add(track.Title);
+            listItem.SubItems.Add(track.Artist);
+            listItem.SubItems.Add(track.Remixer);
+            listItem.SubItems.Add(track.ReleaseDate.ToShortDateString());
             // The price is read from the controller only when the row is built, so a later price
             // change shows only once the row is recreated.
-            temp.SubItems.Add(_applicationController.GetCheapestPriceForTrackAsString(track));
-            return temp;
+            listItem.SubItems.Add(_applicationController.GetCheapestPriceForTrackAsString(track));
+            return listItem;
         }
         /// <summary>
         /// Marshals to the UI thread if needed, then appends one shortlist row built from the
