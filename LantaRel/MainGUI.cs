@@ -193,7 +193,7 @@ namespace LantaRel
         delegate void HandleApplicationControllerPlaylistChangedEventCallback();
         delegate void HandleAutoSyncPollFinishedEventCallback();
         delegate void HandleAutoSyncPollStartedEventCallback();
-        delegate void ApplicationControllerTrackListClearedEventCallback(ApplicationLogic l, TrackListType type);
+        delegate void ApplicationControllerTrackListClearedEventCallback(ApplicationLogic sender, TrackListType type);
         delegate void SetJobLabelCallback(string text);
         delegate void ShowCancelJobButtonCallback(bool show);
         delegate void AddTrackToShortlistGUICallback(DLL_Track track);
@@ -209,7 +209,7 @@ namespace LantaRel
         public MainGUI()
         {
             
-            //setup组件
+            //setup components
             InitializeComponent();
             //setup default controls
             SplashScreen.UpdateStatus("Loading..");
@@ -495,11 +495,11 @@ namespace LantaRel
         /// and headings reset. A cleared shortlist also updates the controls that depend on
         /// shortlist contents. Either way the preload menu item is refreshed afterwards.
         /// </summary>
-        private void ApplicationControllerTrackListClearedEvent(ApplicationLogic l, TrackListType type)
+        private void ApplicationControllerTrackListClearedEvent(ApplicationLogic sender, TrackListType type)
         {
              if (InvokeRequired)
              {
-                 Invoke(new ApplicationControllerTrackListClearedEventCallback(ApplicationControllerTrackListClearedEvent), l, type);
+                 Invoke(new ApplicationControllerTrackListClearedEventCallback(ApplicationControllerTrackListClearedEvent), sender, type);
                  return;
              }
             //check the type 
@@ -524,7 +524,7 @@ namespace LantaRel
         /// <summary>
         /// Forwards controller loading messages to the splash screen text.
         /// </summary>
-        private void ApplicationControllerAppLoadEvent(ApplicationLogic l, string message)
+        private void ApplicationControllerAppLoadEvent(ApplicationLogic sender, string message)
         {
             SplashScreen.UpdateStatus(message);
 
