@@ -15,13 +15,11 @@ namespace LantaRel {
 		private void LabelMenuButtonClick(object sender, EventArgs e) {
 			// `as string` yields null when Tag holds no string, and that null is passed on
 			// unchanged.
-			var str = ((ToolStripButton) sender).Tag as string;
-			_applicationController.RemoveTracksFromPlaylistByLabel(str);
+			_applicationController.RemoveTracksFromPlaylistByLabel(((ToolStripButton) sender).Tag as string);
 		}
 
 		private void ArtistMenuButtonClick(object sender, EventArgs e) {
-			var str = ((ToolStripButton) sender).Tag as string;
-			_applicationController.RemoveTracksFromPlaylistByArtist(str);
+			_applicationController.RemoveTracksFromPlaylistByArtist(((ToolStripButton) sender).Tag as string);
 		}
 
 		private void RemoveBySourceButtonClick(object sender, EventArgs e) {

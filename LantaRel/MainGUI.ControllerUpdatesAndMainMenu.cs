@@ -1346,20 +1346,17 @@ namespace LantaRel
         private void SourceMenuButtonClick(object sender, EventArgs e)
         {
             // The key comes back from the button's Tag as stored when the menu was built.
-            var name = ((ToolStripButton) sender).Tag as string;
-            _applicationController.RemoveTracksFromPlaylistBySource(name);
+            _applicationController.RemoveTracksFromPlaylistBySource(((ToolStripButton) sender).Tag as string);
         }
 
         private void AgeMenuButtonClick(object sender, EventArgs e)
         {
-            var name = ((ToolStripButton) sender).Tag as string;
-            _applicationController.RemoveTracksFromPlaylistByAge(name);
+            _applicationController.RemoveTracksFromPlaylistByAge(((ToolStripButton) sender).Tag as string);
         }
 
         private void GenreMenuButtonClick(object sender, EventArgs e)
         {
-            var name = ((ToolStripButton) sender).Tag as string;
-            _applicationController.RemoveTracksFromPlaylistByGenre(name);
+            _applicationController.RemoveTracksFromPlaylistByGenre(((ToolStripButton) sender).Tag as string);
         }
         #endregion
     }
