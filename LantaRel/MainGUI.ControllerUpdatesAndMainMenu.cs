@@ -1022,10 +1022,10 @@ namespace LantaRel
             // DLL_Track silently does nothing.
             if (ShortlistIsFocussed() && ShortlistTrackList.SelectedItems.Count > 0)
             {
-                var selectedPlaylistItem = ShortlistTrackList.SelectedItems[0];
-                if (selectedPlaylistItem != null)
+                var selectedShortlistItem = ShortlistTrackList.SelectedItems[0];
+                if (selectedShortlistItem != null)
                 {
-                    var selectedTrack = selectedPlaylistItem.Tag as APICommon.Common.DLL_Track;
+                    var selectedTrack = selectedShortlistItem.Tag as APICommon.Common.DLL_Track;
                     if (selectedTrack != null)
                     {
                         var tagGui = new TaggingGUI(selectedTrack, _applicationController);
