@@ -193,8 +193,7 @@ namespace LantaRel
             {
                 // The name is always written. The avatar is only loaded when the controller
                 // returns the path of an existing file; otherwise the picture is cleared.
-                var friendlyName = _applicationController.GetAutoSyncProfileFriendlyName();
-                AccountConnectionFriendlyName.Text = friendlyName;
+                AccountConnectionFriendlyName.Text = _applicationController.GetAutoSyncProfileFriendlyName();
 
                 if (File.Exists(_applicationController.GetAutoSyncProfileAvatar()))
                 {
@@ -1335,8 +1334,7 @@ namespace LantaRel
                     }
             }
 
-            var cancelToolStripMenu = new ToolStripSeparator();
-            playlistRemoveByXContextMenuStrip.Items.Add(cancelToolStripMenu);
+            playlistRemoveByXContextMenuStrip.Items.Add(new ToolStripSeparator());
 
             // Cancel has no click handler. Clicking it only closes the menu.
             var cancelToolStripMenuItem = new ToolStripButton {Text = "Cancel", AutoSize = true};
