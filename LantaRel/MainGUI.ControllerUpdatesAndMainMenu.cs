@@ -44,8 +44,7 @@ namespace LantaRel
             // UI thread and blocks the caller until the list is cleared.
             if (InvokeRequired)
             {
-                var cb = new ClearPlaylistGUICallback(ClearPlaylistGUI);
-                Invoke(cb);
+                Invoke(new ClearPlaylistGUICallback(ClearPlaylistGUI));
             }
             else
             {
@@ -63,8 +62,7 @@ namespace LantaRel
             // the shortlist is empty.
             if (InvokeRequired)
             {
-                var cb = new ClearShortlistGUICallback(ClearShortlistGUI);
-                Invoke(cb);
+                Invoke(new ClearShortlistGUICallback(ClearShortlistGUI));
             }
             else
             {
@@ -186,8 +184,7 @@ namespace LantaRel
         {
             if (InvokeRequired)
             {
-                var cb = new UpdateAccountConnectionLabelsCallback(UpdateAccountConnectionLabels);
-                Invoke(cb);
+                Invoke(new UpdateAccountConnectionLabelsCallback(UpdateAccountConnectionLabels));
             }
             else
             {
@@ -345,10 +342,9 @@ namespace LantaRel
             // used and its object return value is cast back to MessageResult.
             if (InvokeRequired)
             {
-                var cb = new HandleGUIMessageCallback(HandleGUIMessage);
                 // Invoke wraps the arguments in an object array that must match the delegate's
                 // parameter order: title, message, type, buttons.
-                return (MessageResult) Invoke(cb, new object[] {title, message, messageType, messageButtons});
+                return (MessageResult) Invoke(new HandleGUIMessageCallback(HandleGUIMessage), new object[] {title, message, messageType, messageButtons});
             }
             return GUIHelper.ShowMessageAndGetResponse(title, message, messageType, messageButtons);
         }
@@ -371,8 +367,7 @@ namespace LantaRel
             // worker-thread caller from also building a second dialog.
             if (InvokeRequired)
             {
-                var cb = new HandleOpenDialogEventCallback(HandleOpenWebDialogEvent);
-                Invoke(cb, new object[] {webDialogSpec});
+                Invoke(new HandleOpenDialogEventCallback(HandleOpenWebDialogEvent), new object[] {webDialogSpec});
                 return;
             }
 
@@ -404,8 +399,7 @@ namespace LantaRel
             // is shown.
             if (InvokeRequired)
             {
-                var cb = new HandleGUINotificationMessageCallback(HandleGUINotificationMessage);
-                Invoke(cb, new object[] {messageType, message});
+                Invoke(new HandleGUINotificationMessageCallback(HandleGUINotificationMessage), new object[] {messageType, message});
                 return;
             }
 
@@ -478,8 +472,7 @@ namespace LantaRel
             // the tab counts are refreshed.
             if (InvokeRequired)
             {
-                var cb = new UpdateGUIForPlaylistTrackRemovedCallback(UpdateGUIForPlaylistTrackRemoved);
-                Invoke(cb, new object[] {trackRemoved});
+                Invoke(new UpdateGUIForPlaylistTrackRemovedCallback(UpdateGUIForPlaylistTrackRemoved), new object[] {trackRemoved});
             }
             else
             {
@@ -498,8 +491,7 @@ namespace LantaRel
             // Invoke rather than one cross-thread call per track.
             if (InvokeRequired)
             {
-                var cb = new UpdateGUIForPlaylistTracksRemovedCallback(UpdateGUIForPlaylistTracksRemoved);
-                Invoke(cb, new object[] {tracksRemoved});
+                Invoke(new UpdateGUIForPlaylistTracksRemovedCallback(UpdateGUIForPlaylistTracksRemoved), new object[] {tracksRemoved});
             }
             else
             {
@@ -518,8 +510,7 @@ namespace LantaRel
             // menu state, so those are refreshed too.
             if (InvokeRequired)
             {
-                var cb = new UpdateGUIForShortlistTrackRemovedCallback(UpdateGUIForShortlistTrackRemoved);
-                Invoke(cb, new object[] {trackRemoved});
+                Invoke(new UpdateGUIForShortlistTrackRemovedCallback(UpdateGUIForShortlistTrackRemoved), new object[] {trackRemoved});
             }
             else
             {
@@ -541,8 +532,7 @@ namespace LantaRel
             // row may be wider than the current layout.
             if (InvokeRequired)
             {
-                var cb = new UpdateGUIForTrackLikedCallback(UpdateGUIForTrackLiked);
-                Invoke(cb, new object[] {trackLiked});
+                Invoke(new UpdateGUIForTrackLikedCallback(UpdateGUIForTrackLiked), new object[] {trackLiked});
             }
             else
             {

@@ -50,8 +50,7 @@ namespace LantaRel
             }
             if (InvokeRequired)
             {
-                var progressBarCallback = new UpdateProgressBarCallback(UpdateProgressBar);
-                Invoke(progressBarCallback, new object[] { newValue });
+                Invoke(new UpdateProgressBarCallback(UpdateProgressBar), new object[] { newValue });
             }
             else
             {
@@ -64,8 +63,7 @@ namespace LantaRel
         {
             if (InvokeRequired)
             {
-                var progressBarMaximumCallback = new SetProgressBarMaximumCallback(SetProgressBarMaximum);
-                Invoke(progressBarMaximumCallback, new object[] { newValue });
+                Invoke(new SetProgressBarMaximumCallback(SetProgressBarMaximum), new object[] { newValue });
             }
             else
             {
@@ -79,8 +77,7 @@ namespace LantaRel
         {
             if (InvokeRequired)
             {
-                var callback = new UpdatePlaylistGUICallback(UpdatePlaylistGUI);
-                Invoke(callback);
+                Invoke(new UpdatePlaylistGUICallback(UpdatePlaylistGUI));
                 return;
             }
 
@@ -159,8 +156,7 @@ namespace LantaRel
         {
             if (InvokeRequired)
             {
-                var callback = new UpdateShortlistGUICallback(UpdateShortlistGUI);
-                Invoke(callback);
+                Invoke(new UpdateShortlistGUICallback(UpdateShortlistGUI));
                 return;
             }
 
@@ -206,8 +202,7 @@ namespace LantaRel
         {
             if (InvokeRequired)
             {
-                var rebuildGUIShortlistCallback = new RebuildGUIShortlistCallback(RebuildGUIShortlist);
-                Invoke(rebuildGUIShortlistCallback);
+                Invoke(new RebuildGUIShortlistCallback(RebuildGUIShortlist));
             }
             else
             {
@@ -223,8 +218,7 @@ namespace LantaRel
         {
             if (InvokeRequired)
             {
-                var guiPlaylistCallback = new RebuildGUIPlaylistCallback(RebuildGUIPlaylist);
-                Invoke(guiPlaylistCallback);
+                Invoke(new RebuildGUIPlaylistCallback(RebuildGUIPlaylist));
             }
             else
             {
@@ -266,8 +260,7 @@ namespace LantaRel
         {
             if (InvokeRequired)
             {
-                var progressBarColourCallback = new UpdateProgressBarColourCallback(UpdateProgressBarColour);
-                Invoke(progressBarColourCallback, new object[] { actionResult });
+                Invoke(new UpdateProgressBarColourCallback(UpdateProgressBarColour), new object[] { actionResult });
             }
             else
             {
@@ -626,8 +619,7 @@ namespace LantaRel
         {
             if (InvokeRequired)
             {
-                var playlistIsFocussedCallback = new PlaylistIsFocussedCallback(PlaylistIsFocussed);
-                return (Boolean)Invoke(playlistIsFocussedCallback);
+                return (Boolean)Invoke(new PlaylistIsFocussedCallback(PlaylistIsFocussed));
             }
             return (TrackListTabs.SelectedTab == TrackListTabs.TabPages["PlaylistTab"]);
         }
@@ -636,8 +628,7 @@ namespace LantaRel
         {
             if (InvokeRequired)
             {
-                var shortlistIsFocussedCallback = new ShortlistIsFocussedCallback(ShortlistIsFocussed);
-                return (Boolean)Invoke(shortlistIsFocussedCallback);
+                return (Boolean)Invoke(new ShortlistIsFocussedCallback(ShortlistIsFocussed));
             }
             return (TrackListTabs.SelectedTab == TrackListTabs.TabPages["ShortlistTab"]);
         }
