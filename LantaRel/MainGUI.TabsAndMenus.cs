@@ -42,8 +42,7 @@ namespace LantaRel
             // returns.
             if (InvokeRequired)
             {
-                UpdateTabHeadingsCallback method = UpdateTabHeadings;
-                Invoke(method, new object[] { });
+                Invoke(new UpdateTabHeadingsCallback(UpdateTabHeadings), new object[] { });
                 return;
             }
 
@@ -63,8 +62,7 @@ namespace LantaRel
         {
             if (InvokeRequired)
             {
-                AlignPlaylistColumnsToFitCallback method = AlignPlaylistColumnsToFit;
-                Invoke(method, new object[] {  });
+                Invoke(new AlignPlaylistColumnsToFitCallback(AlignPlaylistColumnsToFit), new object[] {  });
                 return;
             }
 
@@ -82,8 +80,7 @@ namespace LantaRel
         {
             if (InvokeRequired)
             {
-                AlignShortlistColumnsToFitCallback method = AlignShortlistColumnsToFit;
-                Invoke(method, new object[] { });
+                Invoke(new AlignShortlistColumnsToFitCallback(AlignShortlistColumnsToFit), new object[] { });
                 return;
             }
 
@@ -130,8 +127,7 @@ namespace LantaRel
 		{
 			if (InvokeRequired)
 			{
-				UpdateTrackListGUIControlsCallback method = UpdateTrackListGUIControls;
-				Invoke (method, new object [] {});
+				Invoke (new UpdateTrackListGUIControlsCallback(UpdateTrackListGUIControls), new object [] {});
 				return;
 			}
 
@@ -927,8 +923,7 @@ namespace LantaRel
         {
             if (this.InvokeRequired)
             {
-                UpdatePreloadMenuItemStatusCallback method = UpdatePreloadMenuItemStatus;
-                Invoke(method, new object[] {});
+                Invoke(new UpdatePreloadMenuItemStatusCallback(UpdatePreloadMenuItemStatus), new object[] {});
                 return;
             }
 
