@@ -160,20 +160,20 @@ namespace Core
 
         internal void RaiseUpdatePlaylistUIEvent()
         {
-            if (ak != null)
-                ak();
+            if (_updatePlaylistUIHandlers != null)
+                _updatePlaylistUIHandlers();
         }
 
         internal void RaiseUpdateShortlistUIEvent()
         {
-            if (al != null)
-                al();
+            if (_updateShortlistUIHandlers != null)
+                _updateShortlistUIHandlers();
         }
 
         internal void RaiseRedrawPlaylistUIEvent()
         {
-            if (am != null)
-                am();
+            if (_redrawPlaylistUIHandlers != null)
+                _redrawPlaylistUIHandlers();
         }
 
         internal void RaiseTrackLikedEvent(DLL_Track track)

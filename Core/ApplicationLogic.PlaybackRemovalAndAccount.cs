@@ -1082,9 +1082,9 @@ namespace Core
 
         private void RaiseAccountConnectionStateChangedEvent()
         {
-            if (ao != null)
+            if (_accountConnectionStateChangedHandlers != null)
             {
-                ao();
+                _accountConnectionStateChangedHandlers();
             }
         }
 

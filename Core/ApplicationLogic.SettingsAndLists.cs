@@ -282,9 +282,9 @@ namespace Core {
 
         internal static void RaiseUpdateJobLabelEvent(string message)
         {
-            if (ah != null)
+            if (_updateJobLabelHandlers != null)
             {
-                ah(message);
+                _updateJobLabelHandlers(message);
             }
         }
         #endregion

@@ -366,17 +366,17 @@ namespace Core
 
         private static void HandleAutoSyncPollFinishedEvent()
         {
-            if (aj != null)
+            if (_autoSyncPollFinishedHandlers != null)
             {
-                aj();
+                _autoSyncPollFinishedHandlers();
             }
         }
 
         private static void HandleAutoSyncPollStartedEvent()
         {
-            if (ai != null)
+            if (_autoSyncPollStartedHandlers != null)
             {
-                ai();
+                _autoSyncPollStartedHandlers();
             }
         }
 
@@ -723,17 +723,17 @@ namespace Core
         #region Raise Event methods
         internal void RaisePreloadsChangedEvent()
         {
-            if (ap != null)
+            if (_preloadsChangedHandlers != null)
             {
-                ap();
+                _preloadsChangedHandlers();
             }
         }
 
         internal void RaiseOpenWebDialogEvent(WebDialogSpec webDialogSpec)
         {
-            if (an != null)
+            if (_openWebDialogHandlers != null)
             {
-                an(webDialogSpec);
+                _openWebDialogHandlers(webDialogSpec);
             }
         }
 

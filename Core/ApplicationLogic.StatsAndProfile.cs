@@ -38,15 +38,15 @@ namespace Core
 
         private NotifyUserOfUpdateEventHandler af;
         private ApplicationExitEventHandler ag;
-        private static UpdateJobLabelEventHandler ah;
-        private static AutoSyncManager.AutoSyncPollStartedEventHandler ai;
-        private static AutoSyncManager.AutoSyncPollFinishedEventHandler aj;
-        private UpdatePlaylistUIEventHandler ak;
-        private UpdateShortlistUIEventHandler al;
-        private RedrawPlaylistUIEventHandler am;
-        private FacebookManager.OpenWebDialogEventHandler an;
-        private AccountConnectionStateChangedEventHandler ao;
-        private PreloadsChangedEventHandler ap;
+        private static UpdateJobLabelEventHandler _updateJobLabelHandlers;
+        private static AutoSyncManager.AutoSyncPollStartedEventHandler _autoSyncPollStartedHandlers;
+        private static AutoSyncManager.AutoSyncPollFinishedEventHandler _autoSyncPollFinishedHandlers;
+        private UpdatePlaylistUIEventHandler _updatePlaylistUIHandlers;
+        private UpdateShortlistUIEventHandler _updateShortlistUIHandlers;
+        private RedrawPlaylistUIEventHandler _redrawPlaylistUIHandlers;
+        private FacebookManager.OpenWebDialogEventHandler _openWebDialogHandlers;
+        private AccountConnectionStateChangedEventHandler _accountConnectionStateChangedHandlers;
+        private PreloadsChangedEventHandler _preloadsChangedHandlers;
 
         /// <summary>
         /// Handlers added and removed through this event are combined into and taken out of af, so
@@ -70,8 +70,8 @@ namespace Core
         /// </summary>
         public static event UpdateJobLabelEventHandler UpdateJobLabelEvent
         {
-            add { ah += value; }
-            remove { ah -= value; }
+            add { _updateJobLabelHandlers += value; }
+            remove { _updateJobLabelHandlers -= value; }
         }
 
         /// <summary>
@@ -79,50 +79,50 @@ namespace Core
         /// </summary>
         public static event AutoSyncManager.AutoSyncPollStartedEventHandler AutoSyncPollStarted
         {
-            add { ai += value; }
-            remove { ai -= value; }
+            add { _autoSyncPollStartedHandlers += value; }
+            remove { _autoSyncPollStartedHandlers -= value; }
         }
 
         public static event AutoSyncManager.AutoSyncPollFinishedEventHandler AutoSyncPollFinished
         {
-            add { aj += value; }
-            remove { aj -= value; }
+            add { _autoSyncPollFinishedHandlers += value; }
+            remove { _autoSyncPollFinishedHandlers -= value; }
         }
 
         public event UpdatePlaylistUIEventHandler UpdatePlaylistUIEvent
         {
-            add { ak += value; }
-            remove { ak -= value; }
+            add { _updatePlaylistUIHandlers += value; }
+            remove { _updatePlaylistUIHandlers -= value; }
         }
 
         public event UpdateShortlistUIEventHandler UpdateShortlistUIEvent
         {
-            add { al += value; }
-            remove { al -= value; }
+            add { _updateShortlistUIHandlers += value; }
+            remove { _updateShortlistUIHandlers -= value; }
         }
 
         public event RedrawPlaylistUIEventHandler RedrawPlaylistUIEvent
         {
-            add { am += value; }
-            remove { am -= value; }
+            add { _redrawPlaylistUIHandlers += value; }
+            remove { _redrawPlaylistUIHandlers -= value; }
         }
 
         public event FacebookManager.OpenWebDialogEventHandler OpenWebDialogEvent
         {
-            add { an += value; }
-            remove { an -= value; }
+            add { _openWebDialogHandlers += value; }
+            remove { _openWebDialogHandlers -= value; }
         }
 
         public event AccountConnectionStateChangedEventHandler AccountConnectionStateChanged
         {
-            add { ao += value; }
-            remove { ao -= value; }
+            add { _accountConnectionStateChangedHandlers += value; }
+            remove { _accountConnectionStateChangedHandlers -= value; }
         }
 
         public event PreloadsChangedEventHandler PreloadsChangedEvent
         {
-            add { ap += value; }
-            remove { ap -= value; }
+            add { _preloadsChangedHandlers += value; }
+            remove { _preloadsChangedHandlers -= value; }
         }
 
         /// <summary>
