@@ -221,7 +221,7 @@ namespace Core
             _autoSyncTimer.Elapsed += new System.Timers.ElapsedEventHandler(AutoSyncTimerElapsed);
             _autoSyncTimer.Enabled = false;
 
-            _housekeepingTimer = new Timer(300000); // 5mins in ms
+            _housekeepingTimer = new Timer(1000 * HousekeepingPollIntervalSeconds); // 5mins in ms
             _housekeepingTimer.Elapsed += HousekeepingTimerElapsed;
             // The housekeeping timer starts immediately and repeats every 5 minutes. Its first
             // profile update comes after the load-time update below.
