@@ -426,22 +426,21 @@ namespace Core
         /// </summary>
         public void OpenSendFeedbackDialog()
         {
-            // Despite its name, this variable holds the feedback URL; the user's address is only
-            // appended to it as a query parameter.
-            string emailAddress = "http://www.vendor-site.example/GetFeedback";
+            // The user's address is only appended to the feedback URL as a query parameter.
+            string feedbackUrl = "http://www.vendor-site.example/GetFeedback";
             // The query parameter is added only when the login manager returns a non-empty
             // address; otherwise the bare URL is used.
             if (!string.IsNullOrEmpty(_facebookManager.GetUsersEmailAddress()))
             { 
                 // The address is URL-encoded so characters such as @ or + survive as one query
                 // value.
-                emailAddress = emailAddress + "?EmailAddress=" + StringHelper.URLEncode(_facebookManager.GetUsersEmailAddress());
+                feedbackUrl = feedbackUrl + "?EmailAddress=" + StringHelper.URLEncode(_facebookManager.GetUsersEmailAddress());
             }
             var webDialogSpec = new Core.WebDialog.WebDialogSpec
             {
                 Action = Core.WebDialog.WebDialogActions.SendFeedback,
                 Title = "Feedback",
-                URL = emailAddress,
+                URL = feedbackUrl,
                 PostData = "AppInstanceID=" + StringHelper.URLEncode(_appSettings.ApplicationInstanceId),
                 Headers = "Content-Type: application/x-www-form-urlencoded"
             };
