@@ -271,23 +271,23 @@ namespace Core
         /// <returns></returns>
         public List<KeyValuePair<string, int>> GetPlaylistGenreCounts()
         {
-            SortedDictionary<string, int> sourceCounts = new SortedDictionary<string, int>();
+            SortedDictionary<string, int> genreCounts = new SortedDictionary<string, int>();
             foreach (var track in _playlistManager.GetTrackList())
             {
                 // As with sources, tracks with no genre or with several genres are left out of the
                 // counts.
                 if (track.Genres.Count == 1)
                 {
-                    if (!sourceCounts.ContainsKey(track.Genres[0]))
+                    if (!genreCounts.ContainsKey(track.Genres[0]))
                     {
-                        sourceCounts.Add(track.Genres[0], 0);
+                        genreCounts.Add(track.Genres[0], 0);
                     }
-                    sourceCounts[track.Genres[0]] = sourceCounts[track.Genres[0]] + 1;
+                    genreCounts[track.Genres[0]] = genreCounts[track.Genres[0]] + 1;
                 }
             }
 
             //Return top 10
-            return sourceCounts.OrderByDescending(pair => pair.Value).Take(10).ToList();
+            return genreCounts.OrderByDescending(pair => pair.Value).Take(10).ToList();
         }
         
         /// <summary>
@@ -298,18 +298,18 @@ namespace Core
         {
             // Unlike sources and genres, every track is counted here, one count for its single
             // label value.
-            SortedDictionary<string, int> sourceCounts = new SortedDictionary<string, int>();
+            SortedDictionary<string, int> labelCounts = new SortedDictionary<string, int>();
             foreach (var track in _playlistManager.GetTrackList())
             {
-                if (!sourceCounts.ContainsKey(track.PublishingLabel))
+                if (!labelCounts.ContainsKey(track.PublishingLabel))
                 {
-                    sourceCounts.Add(track.PublishingLabel, 0);
+                    labelCounts.Add(track.PublishingLabel, 0);
                 }
-                sourceCounts[track.PublishingLabel] = sourceCounts[track.PublishingLabel] + 1;
+                labelCounts[track.PublishingLabel] = labelCounts[track.PublishingLabel] + 1;
             }
             
             //Return top 10
-            return sourceCounts.OrderByDescending(pair => pair.Value).Take(10).ToList();
+            return labelCounts.OrderByDescending(pair => pair.Value).Take(10).ToList();
         }
 
         /// <summary>
@@ -320,18 +320,18 @@ namespace Core
         {
             // Counts each distinct artist string exactly as stored, so spellings that differ in
             // any way are counted separately.
-            SortedDictionary<string, int> sourceCounts = new SortedDictionary<string, int>();
+            SortedDictionary<string, int> artistCounts = new SortedDictionary<string, int>();
             foreach (var track in _playlistManager.GetTrackList())
             {
-                if (!sourceCounts.ContainsKey(track.Artist))
+                if (!artistCounts.ContainsKey(track.Artist))
                 {
-                    sourceCounts.Add(track.Artist, 0);
+                    artistCounts.Add(track.Artist, 0);
                 }
-                sourceCounts[track.Artist] = sourceCounts[track.Artist] + 1;
+                artistCounts[track.Artist] = artistCounts[track.Artist] + 1;
             }
             // Same top-ten selection as the other reports, with ties kept in alphabetical order of
             // the artist.
-            return sourceCounts.OrderByDescending(pair => pair.Value).Take(10).ToList();
+            return artistCounts.OrderByDescending(pair => pair.Value).Take(10).ToList();
         }
 
         /// <summary>
