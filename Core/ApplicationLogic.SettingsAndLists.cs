@@ -430,7 +430,7 @@ namespace Core {
 
         public Dictionary<string, TimeSpan> GetInitialFetchTimespanOptions()
         {
-            Dictionary<string, TimeSpan> timespanOptions = new Dictionary<string, TimeSpan>
+            return new Dictionary<string, TimeSpan>
                                                           {
                                                               {"Day", new TimeSpan(1, 0, 0, 0)},
                                                               {"4 Days", new TimeSpan(4, 0, 0, 0)},
@@ -438,21 +438,17 @@ namespace Core {
                                                               {"2 Weeks", new TimeSpan(14, 0, 0, 0)},
                                                               {"Month", new TimeSpan(30, 0, 0, 0)},
                                                           };
-
-            return timespanOptions;
         }
 
 
         
         public Dictionary<string, string> GetRecordingQualityOptions()
         {
-            Dictionary<string, string> timespanOptions = new Dictionary<string, string>
+            return new Dictionary<string, string>
                                                           {
                                                               {"Lossy (mp3)", "lossy"},
                                                               {"Lossless (aiff wav)", "lossless"},
                                                           };
-
-            return timespanOptions;
         }
 
         #region Datasource Selection

@@ -580,9 +580,7 @@ namespace Core
             actionButtons.Add(new InAppMessageActionButton("See the Podcast", @"www.musicfinder.example/Podcast"));
             actionButtons.Add(new InAppMessageActionButton("Subscribe", @"www.musicfinder.example/Podcasts/podcast.xml"));
 
-            var message = new InAppMessage(messageID, releaseDate, targetPlatform, null, expirationCriteria, displayCriteria, url, expirationDate, actionButtons);
-
-            return message;
+            return new InAppMessage(messageID, releaseDate, targetPlatform, null, expirationCriteria, displayCriteria, url, expirationDate, actionButtons);
         }
 
         public void MarkInAppMessageRead(InAppMessage message)
