@@ -239,14 +239,14 @@ namespace Core
         {
             if (error.commonError == MediaPlayerCommonError.SourceNotFound)
             {
-                DLL_Track t = GetPlayingTrack();
-                if (t != null && t.IsPreloaded())
+                DLL_Track playingTrack = GetPlayingTrack();
+                if (playingTrack != null && playingTrack.IsPreloaded())
                 {
                     LogWriter.Error("MediaPlayer error, failed playing preloaded preview [" + error.sourceURL + "] Message[" +
                                     error.errorMessage + "], trying to recover by clearing and playing remotely");
                     // Clearing the preload makes the replay fall back to streaming the remote
                     // preview, and the timer replays it outside this error handler.
-                    t.UnPreload();
+                    playingTrack.UnPreload();
                     _replayCurrentTrackTimer.Enabled = true;
                 }
 

@@ -200,7 +200,8 @@ namespace Core
                     {
                         LogWriter.Debug("Removing track from playlist GUI [" + trackToRemove.Title +"]");
 
-                        // v is called with the removed track only when it is not null.
+                        // TrackRemovedFromPlaylistEvent is raised with the removed track only when it
+                        // is not null.
                         if (TrackRemovedFromPlaylistEvent != null)
                         {   
                             TrackRemovedFromPlaylistEvent(trackToRemove);
@@ -478,8 +479,8 @@ namespace Core
                         {
                             LogWriter.Debug("Removing track from shortlist GUI [" + trackToRemove.Title +"]");
 
-                            // y is called with each removed track only when it is not null; tracks
-                            // the manager did not remove are skipped.
+                            // TrackRemovedFromShortlistEvent is raised with each removed track only
+                            // when it is not null; tracks the manager did not remove are skipped.
                             if (TrackRemovedFromShortlistEvent != null)
                             {   
                                 TrackRemovedFromShortlistEvent(trackToRemove);
