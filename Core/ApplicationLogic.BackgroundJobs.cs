@@ -292,11 +292,11 @@ namespace Core
 
         private void BackgroundGetLatestTracks(FilterMode filterMode, int daysFrom)
         {
-            double dbPacentageComplete = 0;
+            double percentageComplete = 0;
             // Progress grows one step per completed genre chunk set, not per fetch. With 8 data
             // chunks each step is 12.5%. Zero chunks gives an infinite step, but the while loop
             // then never runs.
-            double dbStep = 100.0d / _datasourceManager.GetTotalDataChunks();
+            double percentageStep = 100.0d / _datasourceManager.GetTotalDataChunks();
 
             LogWriter.Info("Getting latest tracks");
 
@@ -429,11 +429,11 @@ namespace Core
                 // moving on, so a later cancel keeps the fetch state already reached.
                 if (!_datasourceManager.GenreHasMore())
                 {
-                    dbPacentageComplete += dbStep;
+                    percentageComplete += percentageStep;
                     SaveApplicationSettings();
                 }
                 if (TrackUpdateProgressEvent != null)
-                    TrackUpdateProgressEvent((int)dbPacentageComplete, loopResult);
+                    TrackUpdateProgressEvent((int)percentageComplete, loopResult);
                 if (BackgroundJobManager.StopIsPending()) {
                     cancelled = true;
                     LogWriter.Info("Getting latest tracks cancelled");
