@@ -34,7 +34,7 @@ namespace Core
         public delegate void PlaylistUpdateProgressEventHandler(int progress);
         public delegate void DownloadProgressEventHandler(int progress);
         public delegate MessageResult ShowMessageEventHandler(string title, string message, MessageType messageType, MessageButtons messageButtons);
-        public delegate void LoadEventHandler(ApplicationLogic applicationLogic, string message);
+        public delegate void LoadEventHandler(ApplicationLogic sender, string message);
         public delegate void CleanupProgressEventHandler(int progress, JobActionResult actionResult);
         public delegate void JobFrameUpdateEventHandler(string message, int progress, JobActionResult actionResult, bool showCancelButton);
         public delegate void RecheckPricesProgressEventHandler(int progress, JobActionResult jobActionResult);
@@ -48,7 +48,7 @@ namespace Core
         public delegate void TrackRemovedFromShortlistEventHandler(DLL_Track track);
         public delegate void TracksAddedToPlaylistEventHandler(List<DLL_Track> tracksAdded);
         public delegate void TrackLikedEventHandler(DLL_Track track);
-        public delegate void TrackListClearedEventHandler(ApplicationLogic applicationLogic, TrackListType type);
+        public delegate void TrackListClearedEventHandler(ApplicationLogic sender, TrackListType type);
         public delegate void RedrawPlaylistUIEventHandler();
         public delegate void PreloadFinishedEventHandler();
         public delegate void PreloadsChangedEventHandler();
@@ -77,9 +77,9 @@ namespace Core
                         LogWriter.Debug("App needs updating");
 
                         //signal to GUI to put us in state where nothing can be edited
-                        if (af != null)
+                        if (_notifyUserOfUpdateHandlers != null)
                         {
-                            af();
+                            _notifyUserOfUpdateHandlers();
                         }
 
                         String pathToSaveUpdateFile = _envSettings.TempAppUpdateFilePath;
@@ -122,9 +122,9 @@ namespace Core
         {
             // The update is only marked here and is installed when the application exits.
             _installUpdateOnExit = true;
-            if (ag != null)
+            if (_applicationExitHandlers != null)
             {
-                ag();
+                _applicationExitHandlers();
             }
         }
 

@@ -36,8 +36,8 @@ namespace Core
         /// </summary>
         private MusicFileTypes _musicFileTypeInView = MusicFileTypes.All;
 
-        private NotifyUserOfUpdateEventHandler af;
-        private ApplicationExitEventHandler ag;
+        private NotifyUserOfUpdateEventHandler _notifyUserOfUpdateHandlers;
+        private ApplicationExitEventHandler _applicationExitHandlers;
         private static UpdateJobLabelEventHandler _updateJobLabelHandlers;
         private static AutoSyncManager.AutoSyncPollStartedEventHandler _autoSyncPollStartedHandlers;
         private static AutoSyncManager.AutoSyncPollFinishedEventHandler _autoSyncPollFinishedHandlers;
@@ -49,19 +49,19 @@ namespace Core
         private PreloadsChangedEventHandler _preloadsChangedHandlers;
 
         /// <summary>
-        /// Handlers added and removed through this event are combined into and taken out of af, so
-        /// a handler must be removed through this same event to be detached.
+        /// Handlers added and removed through this event are combined into and taken out of
+        /// _notifyUserOfUpdateHandlers, so a handler must be removed through this same event to be detached.
         /// </summary>
         public event NotifyUserOfUpdateEventHandler NotifyUserOfUpdateEvent
         {
-            add { af += value; }
-            remove { af -= value; }
+            add { _notifyUserOfUpdateHandlers += value; }
+            remove { _notifyUserOfUpdateHandlers -= value; }
         }
 
         public event ApplicationExitEventHandler ApplicationExitEvent
         {
-            add { ag += value; }
-            remove { ag -= value; }
+            add { _applicationExitHandlers += value; }
+            remove { _applicationExitHandlers -= value; }
         }
 
         /// <summary>
