@@ -21,11 +21,6 @@ namespace Core
     public partial class ApplicationLogic
     {
         /// <summary>
-        /// Handler signatures for the events below; most of them pass the ApplicationLogic instance
-        /// that raised the event as their first argument.
-        /// </summary>
-
-        /// <summary>
         /// Readonly fixes only the list reference, so the list's contents can still change but the
         /// field always points to the same list.
         /// </summary>

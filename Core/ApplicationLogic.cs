@@ -22,14 +22,6 @@ namespace Core
 {
     public partial class ApplicationLogic
     {
-        #region Event delegates
-        /// <summary>
-        /// These delegate types fix the argument lists that subscribers must accept, and an event
-        /// declared with one of them passes exactly these values, so changing a signature breaks
-        /// every handler that uses it.
-        /// </summary>
-        #endregion
-
         #region Events
         /// <summary>
         /// A field-like event stays null while it has no subscribers, so code that raises it must
